@@ -1,0 +1,15 @@
+namespace braneTra.Web
+{
+    public enum ApplicationSignInStatus
+    {
+        Success,
+        LockedOut,
+        RequiresVerification,
+        Failure,
+        ExpiredPassword,
+        NotAllowedAtThisTime,
+        DisabledUser,
+        OriginUserNotFound,
+        UnableToLocateOriginDatabase
+    }
+}

@@ -1,0 +1,10 @@
+namespace braneTra.Web
+{
+    public enum FlashMessageType
+    {
+        Success,
+        Info,
+        Warning,
+        Danger
+    }
+}
