@@ -2,7 +2,6 @@ using System.Web;
 using System.Web.Mvc;
 using braneTra.Common;
 using System.Web.UI.WebControls;
-using IdentityModel;
 
 namespace braneTra.Web
 {

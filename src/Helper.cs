@@ -5,7 +5,6 @@ using braneTra.Web.Models;
 using Google.Authenticator;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.Owin;
-using Microsoft.IdentityModel.Protocol.Extensions;
 using Microsoft.Owin;
 using Microsoft.Owin.Security;
 using Microsoft.Owin.Security.Cookies;
@@ -33,7 +32,6 @@ using System.Net.Http.Headers;
 using System.Web.Http;
 using System.Globalization;
 using System.Reflection;
-using DevExpress.Web.Mvc;
 using System.Net.Mail;
 using Microsoft.Owin.Security.Provider;
 

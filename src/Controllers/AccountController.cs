@@ -788,7 +788,7 @@ namespace braneTra.Web.Controllers
 			Thread.CurrentPrincipal = new ClaimsPrincipal(new ClaimsIdentity(User.Identity, new List<Claim>
 			{
 				new Claim("i21.Company", model.Company)
-			}, "ApplicationCookie"));
+			}, "ApplicationCookie", ClaimTypes.Name, ClaimTypes.Role));
 		}
 
 		private void StoreDataInSession(LoginViewModel model)

@@ -25,7 +25,7 @@ namespace braneTra.Web.Controllers
             var parentMenuId = "955FF55A-CA82-419C-95C7-D3F68CA08BAD"; //Custom Reports
             // The user's location list is refreshed here, but the menu request takes the location
             // id from CurrentCompanyLocation, which must already be set.
-            user.CompanyLocations = await GetUserCompanyLocations(user);
+            user.CompanyLocations = await GetCompanyLocations(null, user);
             var query = "i21/api/metafield/getnewreportscustommenus?ParentMenuId={0}&strModuleName={1}&intEntityId={2}&intEntityUserSecurityID={3}&intCompanyLocationId={4}";
             // user.EntityId fills both intEntityId and intEntityUserSecurityID in the query
             // string.

@@ -26,7 +26,6 @@ using braneTra.GCE.Core;
 using System.Configuration;
 using System.Web.Configuration;
 using System.Web.Security;
-using braneTra.Common.Extensions;
 using System.Deployment.Internal;
 
 namespace braneTra.Web.Controllers
@@ -37,6 +36,7 @@ namespace braneTra.Web.Controllers
         /// Gate sequence for the home page: each check returns its own view and stops, so the order
         /// below decides which screen a user sees first when several conditions fail at once.
         /// </summary>
+        [Filters.NoCache, AllowAnonymous]
         public async System.Threading.Tasks.Task<ActionResult> Index()
         {
             if (!Request.IsAuthenticated)

@@ -1,6 +1,5 @@
 using braneTra.Common;
 using braneTra.GCE.Model;
-using braneTra.Web.Common;
 using braneTra.GCE.BusinessLayer;
 using braneTra.Web.Models;
 using System;

@@ -7,7 +7,6 @@ using System.Web.Mvc;
 using braneTra.GCE.Model;
 using braneTra.GCE.BusinessLayer;
 using braneTra.Web.Models;
-using braneTra.Web.Helpers;
 using Hangfire;
 using System.Data.Entity;
 
@@ -142,62 +141,6 @@ namespace braneTra.Web.Controllers
             }
 
             user.PageLabels = localization;
-        }
-
-        public async Task<List<vyuSMUserRoleMenuLocationMVC>> GetMenus(UserViewModel user)
-        {
-            var company = _helper.GetDefaultCompany(user.EntityId);
-            var available = HttpContext.Application[Constants.Available] as IEnumerable<string>;
-
-            var licModules = user.licensedModules;
-            // Menu 51 is kept only when its program name is non-empty and appears in the
-            // application's available list. Children of "Financial Reports" depend on licensing.
-            // "Import FR Templates" needs add-ons plus a license for FinancialReporting when the
-            // default company is "Philippines", and for ExcelExporting otherwise. Every other
-            // child needs only FinancialReporting licensed. All other rows pass regardless of
-            // licensing.
-            var menus = _db.GetQuery<vyuSMUserRoleMenuLocationMVC>()
-                      .Where(w => w.intUserRoleID == user.UserRoleId
-                            && w.intEntityId == user.EntityId
-                             && w.strLocation == "Menu"
-                                && (w.intMenuID == 51 ? (available.Contains(w.strJavascriptProgram) && w.strJavascriptProgram != null
-                                                         && w.strJavascriptProgram != "") : true)
-                                && (w.strParent == "Financial Reports" ? (w.strMenuName == "Import FR Templates") ?
-                                          company == "Philippines" ? licModules.FinancialReporting.IncludeAddOns && licModules.FinancialReporting.Licensed :
-                                            licModules.ExcelExporting.IncludeAddOns && licModules.ExcelExporting.Licensed :
-                                                licModules.FinancialReporting.Licensed : true)
-                      ).Select(s => new
-                      {
-                          intMenuID = s.intMenuID,
-                          strMenuName = s.strMenuName,
-                          strParent = (s.strSubOfMenu == "Project Accounting" && (s.strJavascriptProgram != "" && s.strJavascriptProgram != null
-                          && !available.Contains(s.strJavascriptProgram))) ? "Home" : s.strParent,
-                          intPatternId = s.intPatternId,
-                          strFeatureName = s.strFeatureName,
-                          strLocation = s.strLocation,
-                          intSort = s.intSort,
-                          intOrigSort = s.intOrigSort,
-                          strApplication = s.strApplication,
-                          intApplicationSort = s.intApplicationSort
-                      }).OrderBy(s => s.intOrigSort);
-            // The query runs against the database here; nothing above it touches the data.
-            var result = await menus.ToListAsync();
-            // The query projects into an anonymous type and copies into the entity type only after
-            // loading, because LINQ to Entities cannot construct a mapped entity type inside a
-            // query.
-            return result.Select(s => new vyuSMUserRoleMenuLocationMVC
-            {
-                intMenuID = s.intMenuID,
-                strMenuName = s.strMenuName,
-                strParent = s.strParent,
-                intPatternId = s.intPatternId,
-                strFeatureName = s.strFeatureName,
-                strLocation = s.strLocation,
-                intSort = s.intSort,
-                intOrigSort = s.intOrigSort,
-                strApplication = s.strApplication,
-                intApplicationSort = s.intApplicationSort
-            }).ToList();
         }
     }
 }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using braneTra.GCE.Model;
-using braneTra.Web.Core;
 using braneTra.Web.Models;
 using System.Web.Mvc;
 using System.Threading.Tasks;

@@ -21,7 +21,7 @@ using HtmlAgilityPack;
 namespace braneTra.Web.Controllers
 {
     [Authorize]
-    public class HomeController : Controller
+    public partial class HomeController : Controller
     {
         #region Fields
 
@@ -59,14 +59,6 @@ namespace braneTra.Web.Controllers
         #endregion
 
         #region Action Methods
-
-        [NoCache, AllowAnonymous]
-        public async Task<ActionResult> Index()
-        {
-            var entity = await _db.GetQuery<tblEMEntityCredential>().Where(e => e.strUserName == User.Identity.Name).AsNoTracking().FirstOrDefaultAsync();
-            UserViewModel user = await SigninEntity(entity);
-            return View(user);
-        }
 
         [HttpPost, Authorize]
         public async Task<ActionResult> Index(IdSrvAuthenticationProperties props)

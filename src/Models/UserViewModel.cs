@@ -114,6 +114,8 @@ namespace braneTra.Web.Models
         public ICollection<braneTra.GCE.Model.tblSMLicenseAcceptance> tblSMLicenseAcceptances { get; set; }
         public ICollection<braneTra.GCE.BusinessLayer.LanguageTranslationLight> PageLabels { get; set; }
         public ICollection<braneTra.GCE.BusinessLayer.LanguageTranslationHistory> LanguageTranslationHistories { get; set; }
+        public ICollection<braneTra.GCE.BusinessLayer.LanguageTranslationHomepage> LanguageTranslationHomePage { get; set; }
+        public ICollection<braneTra.GCE.BusinessLayer.LanguageTranslationLabel> LanguageTranslationLabel { get; set; }
         public ICollection<braneTra.GCE.BusinessLayer.ScreenPermission> ScreenPermissions { get; set; }
         public ICollection<braneTra.GCE.BusinessLayer.ScreenPermissionUserRole> ScreenPermissionUserRoles { get; set; }
         public ICollection<braneTra.GCE.BusinessLayer.MasterContactMenu> MasterContactMenus { get; set; }

@@ -1,0 +1,220 @@
+// Stand-in for Microsoft.AspNet.Identity.Owin: per-request instances (CreatePerOwinContext, IdentityFactoryOptions, Get<T>/GetUserManager), SignInManager, the two-factor cookies and DataProtectorTokenProvider.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Security.Claims;
+using System.Text;
+using System.Threading.Tasks;
+using Microsoft.AspNet.Identity;
+using Microsoft.AspNet.Identity.Owin;
+using Microsoft.Owin;
+using Microsoft.Owin.Security;
+using Microsoft.Owin.Security.Cookies;
+using Microsoft.Owin.Security.DataProtection;
+
+namespace Microsoft.AspNet.Identity.Owin
+{
+    public interface IIdentityFactoryProvider<T> where T : IDisposable
+    {
+        T Create(IdentityFactoryOptions<T> options, IOwinContext context);
+        void Dispose(IdentityFactoryOptions<T> options, T instance);
+    }
+
+    public class IdentityFactoryProvider<T> : IIdentityFactoryProvider<T> where T : class, IDisposable
+    {
+        public Func<IdentityFactoryOptions<T>, IOwinContext, T> OnCreate { get; set; }
+        public Action<IdentityFactoryOptions<T>, T> OnDispose { get; set; } = (options, instance) => instance?.Dispose();
+        public virtual T Create(IdentityFactoryOptions<T> options, IOwinContext context) => OnCreate?.Invoke(options, context);
+        public virtual void Dispose(IdentityFactoryOptions<T> options, T instance) => OnDispose?.Invoke(options, instance);
+    }
+
+    public class IdentityFactoryOptions<T> where T : IDisposable
+    {
+        public IDataProtectionProvider DataProtectionProvider { get; set; }
+        public IIdentityFactoryProvider<T> Provider { get; set; }
+    }
+
+    /// <summary>Creates the instance as the request enters the pipeline, keeps it in the OwinContext and disposes it when the request ends.</summary>
+    public class IdentityFactoryMiddleware<TResult, TOptions> : OwinMiddleware where TResult : IDisposable where TOptions : IdentityFactoryOptions<TResult>
+    {
+        public IdentityFactoryMiddleware(OwinMiddleware next, TOptions options) : base(next) { Options = options; }
+
+        public TOptions Options { get; }
+
+        public override async Task Invoke(IOwinContext context)
+        {
+            var instance = Options.Provider.Create(Options, context);
+            try
+            {
+                context.Set(instance);
+                if (Next != null) await Next.Invoke(context);
+            }
+            finally
+            {
+                Options.Provider.Dispose(Options, instance);
+            }
+        }
+    }
+
+    public static class OwinContextExtensions
+    {
+        public static IOwinContext Set<T>(this IOwinContext context, T value) => context.Set("AspNet.Identity.Owin:" + typeof(T).AssemblyQualifiedName, value);
+        public static T Get<T>(this IOwinContext context) => context.Get<T>("AspNet.Identity.Owin:" + typeof(T).AssemblyQualifiedName);
+        public static TManager GetUserManager<TManager>(this IOwinContext context) => context.Get<TManager>();
+    }
+
+    /// <summary>Signs users in with the application cookie; the TwoFactorCookie holds the user between password and code.</summary>
+    public class SignInManager<TUser, TKey> : IDisposable where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+    {
+        public SignInManager(UserManager<TUser, TKey> userManager, IAuthenticationManager authenticationManager)
+        {
+            UserManager = userManager ?? throw new ArgumentNullException(nameof(userManager));
+            AuthenticationManager = authenticationManager ?? throw new ArgumentNullException(nameof(authenticationManager));
+        }
+
+        public string AuthenticationType { get; set; } = DefaultAuthenticationTypes.ApplicationCookie;
+        public UserManager<TUser, TKey> UserManager { get; set; }
+        public IAuthenticationManager AuthenticationManager { get; set; }
+
+        public virtual Task<ClaimsIdentity> CreateUserIdentityAsync(TUser user) => UserManager.CreateIdentityAsync(user, AuthenticationType);
+        public virtual string ConvertIdToString(TKey id) => Convert.ToString(id, CultureInfo.InvariantCulture);
+        public virtual TKey ConvertIdFromString(string id) => id == null ? default(TKey) : (TKey)Convert.ChangeType(id, typeof(TKey), CultureInfo.InvariantCulture);
+
+        /// <summary>Clears the partial (external, two-factor) cookies and signs in; rememberBrowser adds the remember-browser cookie.</summary>
+        public virtual async Task SignInAsync(TUser user, bool isPersistent, bool rememberBrowser)
+        {
+            var identity = await CreateUserIdentityAsync(user);
+            AuthenticationManager.SignOut(DefaultAuthenticationTypes.ExternalCookie, DefaultAuthenticationTypes.TwoFactorCookie);
+            var properties = new AuthenticationProperties { IsPersistent = isPersistent };
+            if (rememberBrowser) AuthenticationManager.SignIn(properties, identity, AuthenticationManager.CreateTwoFactorRememberBrowserIdentity(ConvertIdToString(user.Id)));
+            else AuthenticationManager.SignIn(properties, identity);
+        }
+
+        /// <summary>The user id in the TwoFactorCookie (set after the password step), or default(TKey).</summary>
+        public virtual async Task<TKey> GetVerifiedUserIdAsync()
+        {
+            var result = await AuthenticationManager.AuthenticateAsync(DefaultAuthenticationTypes.TwoFactorCookie);
+            var id = result?.Identity?.FindFirstValue(ClaimTypes.NameIdentifier);
+            return string.IsNullOrEmpty(id) ? default(TKey) : ConvertIdFromString(id);
+        }
+
+        public virtual async Task<bool> HasBeenVerifiedAsync() => !EqualityComparer<TKey>.Default.Equals(await GetVerifiedUserIdAsync(), default(TKey));
+
+        /// <summary>Generates the provider's code for the verified user and sends it through the provider.</summary>
+        public virtual async Task<bool> SendTwoFactorCodeAsync(string provider)
+        {
+            var userId = await GetVerifiedUserIdAsync();
+            if (EqualityComparer<TKey>.Default.Equals(userId, default(TKey))) return false;
+            var token = await UserManager.GenerateTwoFactorTokenAsync(userId, provider);
+            await UserManager.NotifyTwoFactorTokenAsync(userId, provider, token);
+            return true;
+        }
+
+        public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
+        protected virtual void Dispose(bool disposing) { }
+    }
+
+    public static class SignInManagerExtensions
+    {
+        public static TKey GetVerifiedUserId<TUser, TKey>(this SignInManager<TUser, TKey> manager) where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+        {
+            return Task.Run(() => manager.GetVerifiedUserIdAsync()).GetAwaiter().GetResult();
+        }
+    }
+
+    /// <summary>A token is the protected (creation time, user id, purpose, security stamp); valid for TokenLifespan.</summary>
+    public class DataProtectorTokenProvider<TUser, TKey> : IUserTokenProvider<TUser, TKey> where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+    {
+        public DataProtectorTokenProvider(IDataProtector protector) { Protector = protector ?? throw new ArgumentNullException(nameof(protector)); }
+
+        public IDataProtector Protector { get; }
+        public TimeSpan TokenLifespan { get; set; } = TimeSpan.FromDays(1);
+
+        public async Task<string> GenerateAsync(string purpose, UserManager<TUser, TKey> manager, TUser user)
+        {
+            var memory = new MemoryStream();
+            using (var writer = new BinaryWriter(memory, Encoding.UTF8))
+            {
+                writer.Write(DateTimeOffset.UtcNow.UtcTicks);
+                writer.Write(Convert.ToString(user.Id, CultureInfo.InvariantCulture));
+                writer.Write(purpose ?? "");
+                writer.Write(await StampAsync(manager, user));
+            }
+            return Convert.ToBase64String(Protector.Protect(memory.ToArray()));
+        }
+
+        public async Task<bool> ValidateAsync(string purpose, string token, UserManager<TUser, TKey> manager, TUser user)
+        {
+            try
+            {
+                using (var reader = new BinaryReader(new MemoryStream(Protector.Unprotect(Convert.FromBase64String(token))), Encoding.UTF8))
+                {
+                    return new DateTimeOffset(reader.ReadInt64(), TimeSpan.Zero) + TokenLifespan >= DateTimeOffset.UtcNow
+                        && reader.ReadString() == Convert.ToString(user.Id, CultureInfo.InvariantCulture)
+                        && reader.ReadString() == (purpose ?? "")
+                        && reader.ReadString() == await StampAsync(manager, user);
+                }
+            }
+            catch (Exception ex) when (ex is FormatException || ex is System.Security.Cryptography.CryptographicException || ex is IOException || ex is ArgumentNullException)
+            {
+                return false;
+            }
+        }
+
+        private static async Task<string> StampAsync(UserManager<TUser, TKey> manager, TUser user) => manager.SupportsUserSecurityStamp ? await manager.GetSecurityStampAsync(user.Id) ?? "" : "";
+        public Task NotifyAsync(string token, UserManager<TUser, TKey> manager, TUser user) => Task.CompletedTask;
+        public Task<bool> IsValidProviderForUserAsync(UserManager<TUser, TKey> manager, TUser user) => Task.FromResult(true);
+    }
+}
+
+namespace Microsoft.Owin.Security
+{
+    public static class AuthenticationManagerExtensions
+    {
+        public static ClaimsIdentity CreateTwoFactorRememberBrowserIdentity(this IAuthenticationManager manager, string userId)
+        {
+            return new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, userId), new Claim(ClaimTypes.NameIdentifier, userId) }, DefaultAuthenticationTypes.TwoFactorRememberBrowserCookie);
+        }
+
+        public static async Task<bool> TwoFactorBrowserRememberedAsync(this IAuthenticationManager manager, string userId)
+        {
+            var result = await manager.AuthenticateAsync(DefaultAuthenticationTypes.TwoFactorRememberBrowserCookie);
+            return userId != null && (result?.Identity?.FindFirstValue(ClaimTypes.NameIdentifier) ?? result?.Identity?.FindFirstValue(ClaimTypes.Name)) == userId;
+        }
+    }
+}
+
+namespace Owin
+{
+    public static class AppBuilderExtensions
+    {
+        /// <summary>One instance per request, available as context.Get&lt;T&gt;(), disposed at the end of the request.</summary>
+        public static IAppBuilder CreatePerOwinContext<T>(this IAppBuilder app, Func<T> createCallback) where T : class, IDisposable
+            => app.CreatePerOwinContext<T>((options, context) => createCallback());
+
+        public static IAppBuilder CreatePerOwinContext<T>(this IAppBuilder app, Func<IdentityFactoryOptions<T>, IOwinContext, T> createCallback) where T : class, IDisposable
+            => app.CreatePerOwinContext(createCallback, (options, instance) => instance?.Dispose());
+
+        public static IAppBuilder CreatePerOwinContext<T>(this IAppBuilder app, Func<IdentityFactoryOptions<T>, IOwinContext, T> createCallback, Action<IdentityFactoryOptions<T>, T> disposeCallback) where T : class, IDisposable
+        {
+            return app.Use(typeof(IdentityFactoryMiddleware<T, IdentityFactoryOptions<T>>), new IdentityFactoryOptions<T>
+            {
+                DataProtectionProvider = app.GetDataProtectionProvider(),
+                Provider = new IdentityFactoryProvider<T> { OnCreate = createCallback, OnDispose = disposeCallback },
+            });
+        }
+
+        /// <summary>Passive cookie holding the user id between the password step and the code step.</summary>
+        public static void UseTwoFactorSignInCookie(this IAppBuilder app, string authenticationType, TimeSpan expires)
+        {
+            app.UseCookieAuthentication(new CookieAuthenticationOptions { AuthenticationType = authenticationType, AuthenticationMode = AuthenticationMode.Passive, ExpireTimeSpan = expires });
+        }
+
+        /// <summary>Passive cookie that marks a browser as remembered for two-factor sign-in.</summary>
+        public static void UseTwoFactorRememberBrowserCookie(this IAppBuilder app, string authenticationType)
+        {
+            app.UseCookieAuthentication(new CookieAuthenticationOptions { AuthenticationType = authenticationType, AuthenticationMode = AuthenticationMode.Passive });
+        }
+    }
+}

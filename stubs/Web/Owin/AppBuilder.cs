@@ -1,0 +1,173 @@
+// Stand-in for Owin (IAppBuilder) and Microsoft.Owin's builder pieces: OwinStartupAttribute, OwinMiddleware, AppBuilder, app.Use/Run.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.Owin;
+
+namespace Owin
+{
+    /// <summary>Collects the middlewares of an application; Configuration(IAppBuilder) fills it.</summary>
+    public interface IAppBuilder
+    {
+        IDictionary<string, object> Properties { get; }
+        IAppBuilder Use(object middleware, params object[] args);
+        object Build(Type returnType);
+        IAppBuilder New();
+    }
+
+    public static class AppBuilderUseExtensions
+    {
+        /// <summary>Adds an inline middleware: handler(context, next).</summary>
+        public static IAppBuilder Use(this IAppBuilder app, Func<IOwinContext, Func<Task>, Task> handler)
+        {
+            if (app == null) throw new ArgumentNullException(nameof(app));
+            if (handler == null) throw new ArgumentNullException(nameof(handler));
+            return app.Use(new Func<OwinMiddleware, OwinMiddleware>(next => new InlineMiddleware(next, handler)));
+        }
+
+        public static IAppBuilder Use<T>(this IAppBuilder app, params object[] args)
+        {
+            return app.Use(typeof(T), args);
+        }
+
+        /// <summary>Adds a terminal handler: the middlewares after it never run.</summary>
+        public static void Run(this IAppBuilder app, Func<IOwinContext, Task> handler)
+        {
+            if (handler == null) throw new ArgumentNullException(nameof(handler));
+            app.Use(new Func<OwinMiddleware, OwinMiddleware>(next => new InlineMiddleware(next, (ctx, _) => handler(ctx))));
+        }
+    }
+}
+
+namespace Microsoft.Owin
+{
+    /// <summary>Names the class whose Configuration(IAppBuilder) method sets up the OWIN pipeline.</summary>
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public sealed class OwinStartupAttribute : Attribute
+    {
+        public OwinStartupAttribute(Type startupType) : this(string.Empty, startupType, string.Empty) { }
+        public OwinStartupAttribute(string friendlyName, Type startupType) : this(friendlyName, startupType, string.Empty) { }
+        public OwinStartupAttribute(Type startupType, string methodName) : this(string.Empty, startupType, methodName) { }
+        public OwinStartupAttribute(string friendlyName, Type startupType, string methodName)
+        {
+            FriendlyName = friendlyName ?? string.Empty;
+            StartupType = startupType ?? throw new ArgumentNullException(nameof(startupType));
+            MethodName = methodName ?? string.Empty;
+        }
+
+        public string FriendlyName { get; }
+        public Type StartupType { get; }
+        public string MethodName { get; }
+    }
+
+    /// <summary>Base class of a middleware that gets the next one in its constructor.</summary>
+    public abstract class OwinMiddleware
+    {
+        protected OwinMiddleware(OwinMiddleware next) { Next = next; }
+        protected OwinMiddleware Next { get; set; }
+        public abstract Task Invoke(IOwinContext context);
+    }
+
+    internal sealed class InlineMiddleware : OwinMiddleware
+    {
+        private readonly Func<IOwinContext, Func<Task>, Task> _handler;
+
+        public InlineMiddleware(OwinMiddleware next, Func<IOwinContext, Func<Task>, Task> handler) : base(next)
+        {
+            _handler = handler;
+        }
+
+        public override Task Invoke(IOwinContext context)
+        {
+            return _handler(context, () => Next != null ? Next.Invoke(context) : Task.CompletedTask);
+        }
+    }
+
+    /// <summary>Ends a pipeline built outside a host: nothing handled the request, so 404.</summary>
+    internal sealed class NotFoundMiddleware : OwinMiddleware
+    {
+        public NotFoundMiddleware() : base(null) { }
+        public override Task Invoke(IOwinContext context)
+        {
+            context.Response.StatusCode = 404;
+            return Task.CompletedTask;
+        }
+    }
+}
+
+namespace Microsoft.Owin.Builder
+{
+    using global::Owin;
+    using AppFunc = Func<IDictionary<string, object>, Task>;
+
+    /// <summary>
+    /// Keeps the middlewares in the order they were added. A middleware is an OwinMiddleware type
+    /// (constructed with next plus the Use arguments), a Func&lt;OwinMiddleware, OwinMiddleware&gt;
+    /// or a Func&lt;AppFunc, AppFunc&gt;.
+    /// </summary>
+    public class AppBuilder : IAppBuilder
+    {
+        private readonly List<Func<OwinMiddleware, OwinMiddleware>> _factories = new List<Func<OwinMiddleware, OwinMiddleware>>();
+
+        public AppBuilder() : this(new Dictionary<string, object>(StringComparer.Ordinal)) { }
+
+        private AppBuilder(IDictionary<string, object> properties)
+        {
+            Properties = properties;
+        }
+
+        public IDictionary<string, object> Properties { get; }
+
+        public IAppBuilder Use(object middleware, params object[] args)
+        {
+            if (middleware == null) throw new ArgumentNullException(nameof(middleware));
+            _factories.Add(ToFactory(middleware, args ?? new object[0]));
+            return this;
+        }
+
+        public IAppBuilder New()
+        {
+            return new AppBuilder(Properties);
+        }
+
+        /// <summary>Builds an AppFunc (Func&lt;IDictionary&lt;string, object&gt;, Task&gt;) that runs the chain and answers 404 at its end.</summary>
+        public object Build(Type returnType)
+        {
+            var first = BuildMiddleware(new NotFoundMiddleware());
+            AppFunc app = env => first.Invoke(new OwinContext(env));
+            if (returnType == null || returnType.IsAssignableFrom(typeof(AppFunc))) return app;
+            throw new NotSupportedException("Only Func<IDictionary<string, object>, Task> can be built.");
+        }
+
+        /// <summary>Creates the middleware instances in front of <paramref name="terminal"/> and returns the first one.</summary>
+        public OwinMiddleware BuildMiddleware(OwinMiddleware terminal)
+        {
+            var current = terminal;
+            for (int i = _factories.Count - 1; i >= 0; i--)
+            {
+                current = _factories[i](current);
+            }
+            return current;
+        }
+
+        private static Func<OwinMiddleware, OwinMiddleware> ToFactory(object middleware, object[] args)
+        {
+            switch (middleware)
+            {
+                case Func<OwinMiddleware, OwinMiddleware> factory:
+                    return factory;
+                case Type type when typeof(OwinMiddleware).IsAssignableFrom(type):
+                    return next => (OwinMiddleware)Activator.CreateInstance(type, new object[] { next }.Concat(args).ToArray());
+                case Func<AppFunc, AppFunc> appFactory:
+                    return next =>
+                    {
+                        var app = appFactory(env => next.Invoke(new OwinContext(env)));
+                        return new InlineMiddleware(next, (ctx, _) => app(ctx.Environment));
+                    };
+                default:
+                    throw new NotSupportedException("Unsupported middleware: " + middleware.GetType().FullName);
+            }
+        }
+    }
+}
