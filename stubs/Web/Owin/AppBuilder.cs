@@ -159,6 +159,9 @@ namespace Microsoft.Owin.Builder
                     return factory;
                 case Type type when typeof(OwinMiddleware).IsAssignableFrom(type):
                     return next => (OwinMiddleware)Activator.CreateInstance(type, new object[] { next }.Concat(args).ToArray());
+                case Func<IOwinContext, Func<Task>, Task> handler:
+                    // A typed lambda passed to Use binds to this method under newer C#.
+                    return next => new InlineMiddleware(next, handler);
                 case Func<AppFunc, AppFunc> appFactory:
                     return next =>
                     {
