@@ -50,14 +50,7 @@ namespace braneTra.Web.Controllers
 
             if (_type== "Recalculate")
             {
-                var headersCollection = System.Web.HttpContext.Current.Request.Headers;
-                Type type = headersCollection.GetType();
-                type.InvokeMember("MakeReadWrite", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, headersCollection, null);
-                type.InvokeMember("InvalidateCachedArrays", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, headersCollection, null);
-                var tokenn = new ArrayList();
-                tokenn.Add(_token);
-                type.InvokeMember("BaseAdd", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, headersCollection, new Object[] { "Authorization", tokenn });
-                type.InvokeMember("MakeReadOnly", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, headersCollection, null);
+                braneTra.FinancialReportDesigner.RequestHeaders.Set("Authorization", _token);
 
                 var archive = entity.GetArchive(_reportid,"");
                 model.reportid = archive.intReportId;
@@ -453,14 +446,7 @@ namespace braneTra.Web.Controllers
             XtraReport new_report = new XtraReport();
             XtraReport report = new XtraReport();
 
-            var headersCollection = System.Web.HttpContext.Current.Request.Headers;
-            Type type = headersCollection.GetType();
-            type.InvokeMember("MakeReadWrite", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, headersCollection, null);
-            type.InvokeMember("InvalidateCachedArrays", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, headersCollection, null);
-            var token = new ArrayList();
-            token.Add(_token);
-            type.InvokeMember("BaseAdd", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, headersCollection, new Object[] { "Authorization", token });
-            type.InvokeMember("MakeReadOnly", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, headersCollection, null);
+            braneTra.FinancialReportDesigner.RequestHeaders.Set("Authorization", _token);
 
             var entity = new Functions();
 

@@ -24,7 +24,7 @@ namespace braneTra.Web.Controllers
 
         public SrReportViewerController()
         {
-            SrReportViewer = new SrReportViewerBl(HttpContext.Current);
+            SrReportViewer = new SrReportViewerBl(System.Web.HttpContext.Current);
             _reportLogBl = new ExportLogBl(new GCERepository());
         }
 
@@ -157,9 +157,9 @@ namespace braneTra.Web.Controllers
 
         private async Task RunNextExport()
         {
-            var schem = HttpContext.Current.Request.Url.Scheme;
-            var authority = HttpContext.Current.Request.Url.Authority;
-            var path = HttpContext.Current.Request.ApplicationPath;
+            var schem = System.Web.HttpContext.Current.Request.Url.Scheme;
+            var authority = System.Web.HttpContext.Current.Request.Url.Authority;
+            var path = System.Web.HttpContext.Current.Request.ApplicationPath;
             path = (path == "/") ? string.Empty : path;
 
             var url = $"{schem}://{authority}{path}/{"signalr"}";

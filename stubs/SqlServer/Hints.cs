@@ -135,7 +135,7 @@ static class Hints
         {
             if (i == e.Count || d == 0 && e[i].T == T.Op && e[i].S is "+" or "-" or "*" or "/" or "%") { if (i > st) parts.Add(e.GetRange(st, i - st)); st = i + 1; continue; }
             if (Op(e[i], "(")) d++; else if (Op(e[i], ")")) d--;
-            else if (d == 0 && (e[i].T == T.Id && !e[i].Name || e[i].T == T.Op && e[i].S != ".") && !(e[i].T == T.Id)) return null;
+            else if (d == 0 && e[i].T == T.Op && e[i].S != ".") return null;
         }
         if (parts.Count < 2 || parts.Any(p => p.Any(x => x.T == T.Id && (x.Is("AND") || x.Is("OR") || x.Is("IS") || x.Is("LIKE") || x.Is("IN"))))) return null;
         var types = parts.Select(p => TypeOf(p, sel, db, vt, depth + 1)).ToList();

@@ -2,6 +2,7 @@ using System;
 using System.Data.Entity;
 using System.Linq;
 using braneTra.GCE.Model;
+using FRModel = braneTra.FinancialReportDesigner.Model;
 
 namespace braneTra.GCE.BusinessLayer
 {
@@ -65,10 +66,13 @@ namespace braneTra.GCE.BusinessLayer
             typeof(tblSMUserSecurity), typeof(tblSMUserRole), typeof(tblSMCompanyPreference), typeof(tblSMEULA),
             typeof(tblSMLicenseAcceptance), typeof(tblSMLicense), typeof(tblSMLicenseModule), typeof(tblSMOfflineConfiguration),
             typeof(tblSMMultiCompany), typeof(tblSMGridLayout), typeof(tblSMCompanyGridLayout), typeof(tblSMIDPSharedToken),
-            typeof(tblCRMHubspotConfig),
+            typeof(tblCRMHubspotConfig), typeof(tblSMCompanyLocation), typeof(tblSMEntityMenuFavorite), typeof(tblSMUserPreference),
             typeof(tblSMLanguage), typeof(tblSMLanguageTranslation), typeof(tblSMLanguageTranslationHistory),
             typeof(tblSMLanguageTranslationHomepage), typeof(tblSMLanguageTranslationLabel),
-            typeof(vyuSMUserRoleMenuLocationMVC), typeof(vyuSMUserRoleMenuSubRoleMVC)
+            typeof(vyuSMUserRoleMenuLocationMVC), typeof(vyuSMUserRoleMenuSubRoleMVC),
+            typeof(tblSRReport), typeof(tblSRReportArchive), typeof(tblSRExportLog), typeof(tblGLAccount), typeof(tblGLDetail),
+            typeof(FRModel.tblFRReport), typeof(FRModel.tblFRRow), typeof(FRModel.tblFRRowDesign), typeof(FRModel.tblFRColumn), typeof(FRModel.tblFRColumnDesign),
+            typeof(FRModel.tblFRGroupsDetail), typeof(FRModel.tblFRReportHierarchyDetail), typeof(FRModel.tblFRComment), typeof(FRModel.tblFRAuditLog), typeof(FRModel.tblFRArchive)
         };
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)

@@ -40,6 +40,8 @@ namespace braneTra.GCE.Model
         public string strIDPSasURI { get; set; }
         public string strIDPEndpointURI { get; set; }
         public string strIDPApiKey { get; set; }
+        public string strAzureApplicationInsightsInstrumentationKey { get; set; }
+        public int intConcurrencyId { get; set; }
     }
 
     [Table("tblSMEULA")]
@@ -140,5 +142,36 @@ namespace braneTra.GCE.Model
         public string strHsClientId { get; set; }
         public string strHsClientSecret { get; set; }
         public string strHsi21RedirectUrl { get; set; }
+        public string strHsRefreshToken { get; set; }
+    }
+
+    [Table("tblSMCompanyLocation")]
+    public class tblSMCompanyLocation
+    {
+        [Key]
+        public int intCompanyLocationId { get; set; }
+        public string strLocationName { get; set; }
+    }
+
+    [Table("tblSMEntityMenuFavorite")]
+    public class tblSMEntityMenuFavorite
+    {
+        [Key]
+        public int intEntityMenuFavoriteId { get; set; }
+        public int intEntityId { get; set; }
+        public int intCompanyLocationId { get; set; }
+        public int intMenuId { get; set; }
+        public string strMenuName { get; set; }
+        public string strCommand { get; set; }
+        public int intSort { get; set; }
+    }
+
+    [Table("tblSMUserPreference")]
+    public class tblSMUserPreference
+    {
+        [Key]
+        public int intUserPreferenceId { get; set; }
+        public int intEntityUserSecurityId { get; set; }
+        public int intConcurrencyId { get; set; }
     }
 }
