@@ -210,6 +210,8 @@ namespace braneTra.Common
             {
                 var request = new HttpRequestMessage(type == RequestType.GET ? HttpMethod.Get : HttpMethod.Post, GetBaseAddress() + "/" + path);
                 request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                // The call is made for the browser's request, so it carries that browser's user agent.
+                request.Headers.TryAddWithoutValidation("User-Agent", HttpContext.Current?.Request.UserAgent);
                 if (!string.IsNullOrEmpty(token)) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 if (noCache) request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
                 if (headers != null)

@@ -28,7 +28,7 @@ sealed class Db
     readonly Dictionary<string, bool> strCols = new(StringComparer.OrdinalIgnoreCase);
     static readonly Dictionary<string, Db> all = new(StringComparer.OrdinalIgnoreCase);
 
-    public static Db Get(string name) { lock (all) { if (!all.TryGetValue(name, out var d)) all[name] = d = new Db(name); return d; } }
+    public static Db Get(string name) { lock (all) { if (!all.TryGetValue(name, out var d) || !System.IO.File.Exists(d.File)) all[name] = d = new Db(name); return d; } }
     public SqlType ColType(string table, string col) => Types.TryGetValue(table, out var m) && m.TryGetValue(col, out var t) ? t : null;
     public bool IsStrCol(string c) => strCols.TryGetValue(c, out var b) && b;
 
@@ -84,6 +84,21 @@ sealed class Db
         Exec(c, "COMMIT");
     }
 
+    /// <summary>CREATE TABLE / VIEW / INDEX sent at run time: translated like the schema script's (false: not DDL).</summary>
+    public bool Ddl(SqliteConnection c, List<Tok> k)
+    {
+        if (k.Count < 3 || !k[0].Is("CREATE")) return false;
+        var cx = new Ctx { Db = this };
+        lock (this)
+        {
+            if (k[1].Is("TABLE")) Table(c, k, cx, true, "");
+            else if (k[1].Is("VIEW")) View(c, k, cx, "");
+            else if (k.Take(4).Any(x => x.Is("INDEX"))) Index(c, k, cx, "");
+            else return false;
+        }
+        return true;
+    }
+
     static string QI(string s) => "\"" + s.Replace("\"", "\"\"") + "\"";
     static List<List<Tok>> Split(List<Tok> t, int a, int b)
     {
@@ -111,7 +126,7 @@ sealed class Db
         return Rewrite.Tr(keep, cx);
     }
 
-    void Table(SqliteConnection c, List<Tok> k, Ctx cx, bool fresh)
+    void Table(SqliteConnection c, List<Tok> k, Ctx cx, bool fresh, string ifNot = "IF NOT EXISTS ")
     {
         int i = 2; var name = k[i++].S;
         while (k[i].S == "." && k[i + 1].Name) { name = k[i + 1].S; i += 2; }
@@ -136,7 +151,7 @@ sealed class Db
                 var x = el[j];
                 if (x.Is("IDENTITY")) { isId = true; if (j + 1 < el.Count && el[j + 1].S == "(") j = Rewrite.Match(el, j + 1); continue; }
                 if (x.Is("CLUSTERED") || x.Is("NONCLUSTERED") || x.Is("ROWGUIDCOL") || x.Is("SPARSE")) continue;
-                if (x.Is("COLLATE")) { j++; continue; }
+                if (x.Is("COLLATE") || x.Name && x.S.Equals("dbo", StringComparison.OrdinalIgnoreCase) && j + 1 < el.Count && el[j + 1].S == ".") { j++; continue; }
                 if (x.Is("DEFAULT") && j + 1 < el.Count)
                 {
                     int s = j + 1, e = el[s].S == "(" ? Rewrite.Match(el, s) : el[s].S is "-" or "+" ? s + 1 : s + 1 < el.Count && el[s + 1].S == "(" ? Rewrite.Match(el, s + 1) : s;
@@ -157,30 +172,19 @@ sealed class Db
         }
         else if (pkAt >= 0) defs[pkAt] = "PRIMARY KEY (" + string.Join(", ", pk.Select(QI)) + ")";
         var body = string.Join(",\n  ", defs.Where(d => d != null));
-        Exec(c, $"CREATE TABLE IF NOT EXISTS {QI(name)} (\n  {body}\n)");
+        Exec(c, $"CREATE TABLE {ifNot}{QI(name)} (\n  {body}\n)");
         Types[name] = cols;
         foreach (var (cn, ct) in cols) strCols[cn] = (!strCols.TryGetValue(cn, out var was) || was) && ct.Kind == K.Str;
-        if (fresh) return;
-        // An older database file: add the columns that the script has gained since.
-        var have = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        using (var cmd = c.CreateCommand()) { cmd.CommandText = $"SELECT name FROM pragma_table_info({Rewrite.Q(name)})"; using var r = cmd.ExecuteReader(); while (r.Read()) have.Add(r.GetString(0)); }
-        foreach (var d in defs.Where(d => d != null && d.StartsWith("\"")))
-        {
-            var cn = d[1..d.IndexOf('"', 1)];
-            if (have.Contains(cn) || d.Contains("PRIMARY KEY")) continue;
-            try { Exec(c, $"ALTER TABLE {QI(name)} ADD COLUMN {Regex.Replace(d, @"DEFAULT \(strftime[^)]*\)\)", "")}"); }
-            catch (SqliteException ex) { Console.Error.WriteLine($"sql stand-in: could not add {name}.{cn}: {ex.Message}"); }
-        }
     }
 
-    void View(SqliteConnection c, List<Tok> t, Ctx cx)
+    void View(SqliteConnection c, List<Tok> t, Ctx cx, string ifNot = "IF NOT EXISTS ")
     {
         int i = 2; var name = t[i++].S;
         while (t[i].S == "." && t[i + 1].Name) { name = t[i + 1].S; i += 2; }
         while (!t[i].Is("AS")) i++;
         var sel = t.GetRange(i + 1, t.Count - i - 1);
         while (sel.Count > 0 && sel[^1].S == ";") sel.RemoveAt(sel.Count - 1);
-        Exec(c, $"CREATE VIEW IF NOT EXISTS {QI(name)} AS {Rewrite.Tr(sel, cx)}");
+        Exec(c, $"CREATE VIEW {ifNot}{QI(name)} AS {Rewrite.Tr(sel, cx)}");
         var hints = Hints.Of(sel, this, _ => null);
         var cols = new Dictionary<string, SqlType>(StringComparer.OrdinalIgnoreCase);
         if (raw.sqlite3_prepare_v2(c.Handle, $"SELECT * FROM {QI(name)}", out sqlite3_stmt st) != 0) throw new SqlErr(raw.sqlite3_errmsg(c.Handle).utf8_to_string());
@@ -194,10 +198,10 @@ sealed class Db
         Types[name] = cols;
     }
 
-    void Index(SqliteConnection c, List<Tok> k, Ctx cx)
+    void Index(SqliteConnection c, List<Tok> k, Ctx cx, string ifNot = "IF NOT EXISTS ")
     {
         int ix = k.FindIndex(x => x.Is("INDEX")), on = k.FindIndex(x => x.Is("ON")), o = k.FindIndex(on, x => x.S == "(");
-        Exec(c, $"CREATE {(k[1].Is("UNIQUE") ? "UNIQUE " : "")}INDEX IF NOT EXISTS {QI(k[ix + 1].S)} ON {Rewrite.Tr(k, on + 1, o, cx)} {Rewrite.Tr(k, o, Rewrite.Match(k, o) + 1, cx)}");
+        Exec(c, $"CREATE {(k[1].Is("UNIQUE") ? "UNIQUE " : "")}INDEX {ifNot}{QI(k[ix + 1].S)} ON {Rewrite.Tr(k, on + 1, o, cx)} {Rewrite.Tr(k, o, Rewrite.Match(k, o) + 1, cx)}");
     }
 
     /// <summary>SQL Server type of result column i: the hint, else the origin table column's declared type, else the decltype.</summary>
@@ -253,14 +257,13 @@ sealed class Db
         F("dateadd", a => a[2] == null ? null : SqlType.DateText(Add(Part(a[0]), SqlType.ToLong(a[1]), D(a[2]))));
         F("datediff", a => a[1] == null || a[2] == null ? null : Diff(Part(a[0]), D(a[1]), D(a[2])));
         F("datepart", a => a[1] == null ? null : PartOf(Part(a[0]), D(a[1])));
-        F("datename", a => a[1] == null ? null : Part(a[0]) switch { "month" => D(a[1]).ToString("MMMM", CultureInfo.InvariantCulture), "weekday" => D(a[1]).DayOfWeek.ToString(), var p => PartOf(p, D(a[1])).ToString() });
         F("year", a => a[0] == null ? null : (long)D(a[0]).Year);
         F("month", a => a[0] == null ? null : (long)D(a[0]).Month);
         F("day", a => a[0] == null ? null : (long)D(a[0]).Day);
         F("tsql_datetime", a => a[0] == null ? null : SqlType.DateText(D(a[0])));
         F("tsql_objname", a => a[0] == null ? null : SqlType.ToStr(a[0]).Split('.')[^1].Trim('[', ']', '"'));
         F("db_name", _ => Name);
-        F("user_name", _ => "dbo"); F("suser_sname", _ => "sa"); F("suser_name", _ => "sa"); F("host_name", _ => Environment.MachineName);
+        F("user_name", _ => "dbo"); F("suser_sname", _ => "sa");
         F("serverproperty", a => (SqlType.ToStr(a[0]) ?? "").ToLowerInvariant() switch
         {
             "engineedition" => 2L, "edition" => "Standard Edition (64-bit)", "productversion" => "13.0.4001.0", "productlevel" => "SP1",
@@ -268,11 +271,8 @@ sealed class Db
         });
         F("raise_error", a => throw new Exception(SqlType.ToStr(a[0])));
         F("concat", a => string.Concat(a.Select(SqlType.ToStr)));
+        F("replicate", a => a[0] == null ? null : string.Concat(Enumerable.Repeat(SqlType.ToStr(a[0]), (int)Math.Max(0, SqlType.ToLong(a[1])))));
         F("ceiling", a => a[0] == null ? null : Math.Ceiling(SqlType.ToDouble(a[0])));
         F("floor", a => a[0] == null ? null : Math.Floor(SqlType.ToDouble(a[0])));
-        F("replicate", a => a[0] == null ? null : string.Concat(Enumerable.Repeat(SqlType.ToStr(a[0]), (int)Math.Max(0, SqlType.ToLong(a[1])))));
-        F("space", a => new string(' ', (int)Math.Max(0, SqlType.ToLong(a[0]))));
-        F("isnumeric", a => a[0] is long or double || double.TryParse(SqlType.ToStr(a[0]), NumberStyles.Float, CultureInfo.InvariantCulture, out _) ? 1L : 0L);
-        F("isdate", a => DateTime.TryParse(SqlType.ToStr(a[0]), CultureInfo.InvariantCulture, DateTimeStyles.None, out _) ? 1L : 0L);
     }
 }

@@ -104,7 +104,7 @@ static class Hints
             if (u == "COUNT_BIG") return SqlType.BigInt;
             if (u is "SCOPE_IDENTITY" or "IDENT_CURRENT") return SqlType.Dec38;
             if (u is "GETDATE" or "GETUTCDATE" or "SYSDATETIME" or "SYSUTCDATETIME") return SqlType.DateTime;
-            if (u == "DATEADD") return TypeOf(Args(2), sel, db, vt, depth + 1) ?? SqlType.DateTime;
+            if (u == "DATEADD") return TypeOf(Args(2), sel, db, vt, depth + 1) is { Kind: K.DateTime2 or K.Date } d ? d : SqlType.DateTime;
             if (u == "NEWID") return SqlType.Guid;
             if (u == "IIF") return TypeOf(Args(1), sel, db, vt, depth + 1) ?? TypeOf(Args(2), sel, db, vt, depth + 1);
             if (IntFuncs.Contains(u)) return SqlType.Int;

@@ -14,10 +14,8 @@ static class Rewrite
     static readonly Dictionary<string, string> Catalog = new(StringComparer.OrdinalIgnoreCase)
     {
         ["INFORMATION_SCHEMA.TABLES"] = "(SELECT '{db}' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE FROM sqlite_master WHERE type IN ('table','view') AND name NOT LIKE 'sqlite%')",
-        ["INFORMATION_SCHEMA.VIEWS"] = "(SELECT '{db}' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME FROM sqlite_master WHERE type = 'view')",
-        ["INFORMATION_SCHEMA.COLUMNS"] = "(SELECT '{db}' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name AS TABLE_NAME, p.name AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION, lower(CASE WHEN instr(p.type, '(') > 0 THEN substr(p.type, 1, instr(p.type, '(') - 1) ELSE p.type END) AS DATA_TYPE, CASE p.\"notnull\" WHEN 1 THEN 'NO' ELSE 'YES' END AS IS_NULLABLE FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table','view'))",
+        ["INFORMATION_SCHEMA.COLUMNS"] = "(SELECT '{db}' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name AS TABLE_NAME, p.name AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION, replace(lower(CASE WHEN instr(p.type, '(') > 0 THEN substr(p.type, 1, instr(p.type, '(') - 1) ELSE p.type END), 'integer', 'int') AS DATA_TYPE, CASE p.\"notnull\" WHEN 1 THEN 'NO' ELSE 'YES' END AS IS_NULLABLE FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table','view'))",
         ["SYS.TABLES"] = "(SELECT name, rowid AS object_id, 'U' AS type FROM sqlite_master WHERE type = 'table')",
-        ["SYS.VIEWS"] = "(SELECT name, rowid AS object_id, 'V' AS type FROM sqlite_master WHERE type = 'view')",
         ["SYS.OBJECTS"] = "(SELECT name, rowid AS object_id, CASE type WHEN 'view' THEN 'V' ELSE 'U' END AS type FROM sqlite_master WHERE type IN ('table','view'))",
         ["SYS.DATABASES"] = "(SELECT '{db}' AS name, 5 AS database_id, 'SQL_Latin1_General_CP1_CI_AS' AS collation_name)",
     };
@@ -30,6 +28,7 @@ static class Rewrite
         ["101"] = "%m/%d/%Y", ["102"] = "%Y.%m.%d", ["103"] = "%d/%m/%Y", ["104"] = "%d.%m.%Y", ["110"] = "%m-%d-%Y", ["111"] = "%Y/%m/%d",
         ["112"] = "%Y%m%d", ["108"] = "%H:%M:%S", ["120"] = "%Y-%m-%d %H:%M:%S", ["121"] = "%Y-%m-%d %H:%M:%f", ["126"] = "%Y-%m-%dT%H:%M:%f", ["23"] = "%Y-%m-%d" };
 
+    static readonly HashSet<string> ItemStops = new(TSql.Clauses, StringComparer.OrdinalIgnoreCase) { "," };
     public static string Q(string s) => "'" + s.Replace("'", "''") + "'";
     static string QI(string s) => "\"" + s.Replace("\"", "\"\"") + "\"";
 
@@ -73,12 +72,13 @@ static class Rewrite
 
     public static string Tr(List<Tok> t, int a, int b, Ctx cx)
     {
-        var sb = new StringBuilder(); var ins = new Dictionary<int, string>();
+        var sb = new StringBuilder(); var ins = new Dictionary<int, string>(); var aliasAt = new Dictionary<int, int>();
         void W(string s) { if (sb.Length > 0) sb.Append(' '); sb.Append(s); }
         (string, int) Operand(int j) => t[j].S == "(" ? ("(" + Tr(t, j + 1, Match(t, j), cx) + ")", Match(t, j) + 1) : (Tr(t, j, j + 1, cx), j + 1);
         for (int i = a; i < b; i++)
         {
             if (ins.Remove(i, out var pre)) W(pre);
+            if (aliasAt.Remove(i)) { i++; continue; }
             var k = t[i]; var nx = i + 1 < b ? t[i + 1] : null;
             bool call = nx != null && nx.T == T.Op && nx.S == "(";
             switch (k.T)
@@ -118,6 +118,16 @@ static class Rewrite
                             bool pct = j < b && t[j].Is("PERCENT"); if (pct) j++;
                             if (j + 1 < b && t[j].Is("WITH") && t[j + 1].Is("TIES")) j += 2;
                             if (!pct) { int e = SelEnd(t, i, b); ins[e] = "LIMIT " + lim + (ins.TryGetValue(e, out var o) ? " " + o : ""); }
+                        }
+                        // T-SQL "alias = expr" select items become "expr AS alias"
+                        for (int it = j; it < b;)
+                        {
+                            int e = Math.Min(b, TSql.End(t, it, "SELECT", ItemStops));
+                            if (e > it + 2 && t[it].Name && t[it + 1].T == T.Op && t[it + 1].S == "=")
+                            {
+                                aliasAt[it] = e; ins[e] = "AS " + QI(t[it].S) + (ins.TryGetValue(e, out var o) ? " " + o : "");
+                            }
+                            if (e < b && t[e].S == ",") it = e + 1; else break;
                         }
                         i = j - 1; continue;
                     }
@@ -192,6 +202,17 @@ static class Rewrite
         var k = t[i];
         if (k.T == T.Str) return true;
         if (k.T == T.Var) return cx.VarType(k.S)?.Kind == K.Str;
+        if (dir < 0 && k.Is("END") || dir > 0 && k.Is("CASE"))
+        {
+            int c = i, e = i, n = 0; // the CASE ... END around k; a string if a THEN/ELSE branch starts with a string
+            for (int j = i; dir < 0 ? j >= bound : j < bound; j += dir) { if (t[j].Is("END")) n++; else if (t[j].Is("CASE")) n--; if (n == 0) { if (dir < 0) c = j; else e = j; break; } }
+            for (int j = c + 1, lvl = 0; j < e; j++)
+            {
+                if (t[j].Is("CASE")) lvl++; else if (t[j].Is("END")) lvl--;
+                else if (lvl == 0 && (t[j].Is("THEN") || t[j].Is("ELSE")) && IsStr(t, j + 1, e, cx, 1)) return true;
+            }
+            return false;
+        }
         if (dir > 0 && k.Name && i + 2 < bound && t[i + 1].S == "." && t[i + 2].Name) k = t[i + 2];
         if (k.Name)
         {

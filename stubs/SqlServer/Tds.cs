@@ -14,7 +14,6 @@ sealed class SqlType
     public SqlType(K k, int len = -1, byte p = 38, byte s = 0) { Kind = k; Len = len; Prec = p; Scale = s; }
     public static readonly SqlType Int = new(K.Int), BigInt = new(K.BigInt), Bit = new(K.Bit), Float = new(K.Float),
         NStr = new(K.Str), Bin = new(K.Bin), DateTime = new(K.DateTime), Guid = new(K.Guid), Dec38 = new(K.Dec, -1, 38, 0);
-    public bool IsInt => Kind is K.Int or K.BigInt or K.SmallInt or K.TinyInt or K.Bit;
 
     public static SqlType Parse(string name, string a1 = null, string a2 = null)
     {
@@ -52,7 +51,7 @@ sealed class SqlType
     }
 
     // Conversions from SQLite's storage values (long, double, string, byte[], null).
-    static readonly string[] DateFormats = { "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-dd", "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm" };
+    static readonly string[] DateFormats = { "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-dd", "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm", "yyyy.MM.dd", "yyyyMMdd", "MM/dd/yyyy", "MM/dd/yyyy HH:mm:ss" };
     public static long ToLong(object v) => v switch
     {
         long l => l, double d => (long)Math.Round(d), byte[] b => b.Length,
@@ -69,14 +68,14 @@ sealed class SqlType
         null => null, string s => s, double d => d.ToString("R", CultureInfo.InvariantCulture), byte[] b => Encoding.UTF8.GetString(b),
         _ => Convert.ToString(v, CultureInfo.InvariantCulture)
     };
-    public static DateTime ToDate(object v)
+    public static System.DateTime ToDate(object v)
     {
         var s = ToStr(v)?.Trim();
-        if (DateTime.TryParseExact(s, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)) return d;
-        if (DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) return d;
+        if (System.DateTime.TryParseExact(s, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)) return d;
+        if (System.DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) return d;
         throw new SqlErr($"Conversion failed when converting date and/or time from character string '{s}'.", 241);
     }
-    public static string DateText(DateTime d) => d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+    public static string DateText(System.DateTime d) => d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
 
     /// <summary>Converts a value to this type's SQLite storage form.</summary>
     public object Store(object v)
@@ -95,6 +94,7 @@ sealed class SqlType
     }
 }
 
+sealed class AttnException : Exception { }
 sealed class SqlErr : Exception { public int Number; public SqlErr(string m, int n = 50000) : base(m) { Number = n; } }
 
 /// <summary>Reads the little-endian payload of a client message.</summary>
@@ -132,15 +132,8 @@ sealed class Rd
         switch (ty)
         {
             case 0x26: { int ml = U8(); t = ml == 8 ? SqlType.BigInt : ml == 2 ? new(K.SmallInt) : ml == 1 ? new(K.TinyInt) : SqlType.Int; return Int(U8()); }
-            case 0x30: t = new(K.TinyInt); return Int(1);
-            case 0x34: t = new(K.SmallInt); return Int(2);
-            case 0x38: t = SqlType.Int; return Int(4);
-            case 0x7F: t = SqlType.BigInt; return Int(8);
-            case 0x32: t = SqlType.Bit; return (long)U8();
             case 0x68: U8(); t = SqlType.Bit; return (l = U8()) == 0 ? null : (long)(U8() != 0 ? 1 : 0);
             case 0x6D: U8(); t = SqlType.Float; return (l = U8()) == 0 ? null : l == 4 ? F32() : F64();
-            case 0x3E: t = SqlType.Float; return F64();
-            case 0x3B: t = SqlType.Float; return (double)F32();
             case 0x6A: case 0x6C:
                 {
                     U8(); byte p = U8(), s = U8(); t = new(K.Dec, -1, p, s);
@@ -149,19 +142,13 @@ sealed class Rd
                     return (pos ? 1 : -1) * (double)mag / Math.Pow(10, s);
                 }
             case 0x6E: U8(); t = new(K.Dec, -1, 19, 4); return (l = U8()) == 0 ? null : Money(l);
-            case 0x3C: t = new(K.Dec, -1, 19, 4); return Money(8);
-            case 0x7A: t = new(K.Dec, -1, 10, 4); return Money(4);
             case 0x6F: U8(); t = SqlType.DateTime; return (l = U8()) == 0 ? null : Dt(l);
-            case 0x3D: t = SqlType.DateTime; return Dt(8);
-            case 0x3A: t = SqlType.DateTime; return Dt(4);
             case 0x28: t = new(K.Date); return (l = U8()) == 0 ? null : Day(Le(Bytes(3)), 0).ToString("yyyy-MM-dd");
-            case 0x29: case 0x2A: case 0x2B:
+            case 0x2A: case 0x2B:
                 {
-                    int sc = U8(); t = ty == 0x29 ? SqlType.NStr : new(K.DateTime2);
+                    int sc = U8(); t = new(K.DateTime2);
                     if ((l = U8()) == 0) return null;
-                    int tl = l - (ty == 0x29 ? 0 : 3) - (ty == 0x2B ? 2 : 0);
-                    long ticks = Le(Bytes(tl)) * (long)Math.Pow(10, 7 - sc);
-                    if (ty == 0x29) return new TimeSpan(ticks).ToString("c");
+                    long ticks = Le(Bytes(l - (ty == 0x2B ? 5 : 3))) * (long)Math.Pow(10, 7 - sc);
                     var d = Day(Le(Bytes(3)), ticks);
                     if (ty == 0x2B) d = d.AddMinutes(I16());
                     return SqlType.DateText(d);
@@ -183,7 +170,6 @@ sealed class Rd
                     var raw = Bytes(l);
                     return ty == 0x22 ? raw : ty == 0x63 ? Encoding.Unicode.GetString(raw) : Encoding.Latin1.GetString(raw);
                 }
-            case 0xF1: { if (U8() != 0) { BVar(); BVar(); Ucs(U16()); } t = SqlType.NStr; var raw = Plp(); return raw == null ? null : Encoding.Unicode.GetString(raw); }
             default: throw new SqlErr($"The stand-in does not read parameters of TDS type 0x{ty:X2}.", 8016);
         }
     }
@@ -240,12 +226,19 @@ sealed class Tds
         var d = o.ToArray(); int off = 0;
         for (; d.Length - off > max; off += max) Send(d, off, max, false);
         o.SetLength(0); o.Write(d, off, d.Length - off);
+        // The client may have sent ATTENTION (cancel) meanwhile: stop the running request.
+        if (s is System.Net.Sockets.NetworkStream ns && ns.DataAvailable && Read(out var type, out _) != null && type == 6) throw new AttnException();
     }
     /// <summary>Ends the response: the pending DONE becomes final (or the given final token is written).</summary>
     public void End(byte finalTok = 0xFD, ushort st = 0)
     {
         if (finalTok == 0xFD && st == 0 && pending is { } p) { pending = null; DoneRaw(p.tok, p.st, p.cmd, p.n); }
         else { Tok(); DoneRaw(finalTok, st, 0, 0); }
+        Send();
+    }
+    /// <summary>Sends the buffered tokens as one message.</summary>
+    public void Send()
+    {
         var d = o.ToArray(); o.SetLength(0); int max = PacketSize - 8, off = 0;
         do { int n = Math.Min(max, d.Length - off); Send(d, off, n, off + n == d.Length); off += n; } while (off < d.Length);
         s.Flush(); pid = 1;

@@ -42,17 +42,18 @@ namespace Microsoft.AspNet.Identity.Owin
 
         public TOptions Options { get; }
 
+        /// <summary>The instance is made on first use in the request, so it sees what the request set before (such as the company).</summary>
         public override async Task Invoke(IOwinContext context)
         {
-            var instance = Options.Provider.Create(Options, context);
+            var instance = new Lazy<TResult>(() => Options.Provider.Create(Options, context));
             try
             {
-                context.Set(instance);
+                context.Set<object>("AspNet.Identity.Owin:" + typeof(TResult).AssemblyQualifiedName, instance);
                 if (Next != null) await Next.Invoke(context);
             }
             finally
             {
-                Options.Provider.Dispose(Options, instance);
+                if (instance.IsValueCreated) Options.Provider.Dispose(Options, instance.Value);
             }
         }
     }
@@ -60,7 +61,11 @@ namespace Microsoft.AspNet.Identity.Owin
     public static class OwinContextExtensions
     {
         public static IOwinContext Set<T>(this IOwinContext context, T value) => context.Set("AspNet.Identity.Owin:" + typeof(T).AssemblyQualifiedName, value);
-        public static T Get<T>(this IOwinContext context) => context.Get<T>("AspNet.Identity.Owin:" + typeof(T).AssemblyQualifiedName);
+        public static T Get<T>(this IOwinContext context)
+        {
+            var value = context.Get<object>("AspNet.Identity.Owin:" + typeof(T).AssemblyQualifiedName);
+            return value is Lazy<T> lazy ? lazy.Value : value is T instance ? instance : default(T);
+        }
         public static TManager GetUserManager<TManager>(this IOwinContext context) => context.Get<TManager>();
     }
 

@@ -212,7 +212,7 @@ namespace Microsoft.Owin.Security.Infrastructure
             await handler.Initialize(Options, context);
             try
             {
-                if (Next != null) await Next.Invoke(context);
+                if (!await handler.InvokeAsync() && Next != null) await Next.Invoke(context);
             }
             finally
             {
@@ -231,7 +231,8 @@ namespace Microsoft.Owin.Security.Infrastructure
     public abstract class AuthenticationHandler
     {
         private Task<AuthenticationTicket> _authenticate;
-        private bool _applied;
+        private Task _applied;
+        private readonly object _applyLock = new object();
 
         protected IOwinContext Context { get; private set; }
         protected IOwinRequest Request => Context.Request;
@@ -257,10 +258,17 @@ namespace Microsoft.Owin.Security.Infrastructure
 
         protected abstract Task<AuthenticationTicket> AuthenticateCoreAsync();
 
-        internal async Task ApplyResponseAsync()
+        /// <summary>True when the handler answered the request itself (the rest of the pipeline is skipped).</summary>
+        public virtual Task<bool> InvokeAsync() => Task.FromResult(false);
+
+        /// <summary>Applied once; the host's sending of headers and the end of the chain may ask from two threads, and both wait for the same work.</summary>
+        internal Task ApplyResponseAsync()
         {
-            if (_applied) return;
-            _applied = true;
+            lock (_applyLock) return _applied ?? (_applied = ApplyCoreAsync());
+        }
+
+        private async Task ApplyCoreAsync()
+        {
             await ApplyResponseGrantAsync();
             await ApplyResponseChallengeAsync();
         }
