@@ -1093,7 +1093,7 @@ namespace braneTra.Web
                     userVM.ysnPortalAccess = await contactQuery.AnyAsync(p => p.ysnPortalAccess);
                     userVM.CompanyName = ExecuteScalar<string>(Security.GetCompanyName(), "SELECT strCompanyName FROM tblSMCompanySetup");
                     userVM.ysnAllowUserToChangePassword = true;
-                    userVM.ysnEnableMonitoring = appUser.Security.ysnEnableMonitoring;
+                    userVM.ysnEnableMonitoring = appUser.Security?.ysnEnableMonitoring;
                     userVM.strDateFormat = contact.strDateFormat;
                     userVM.strNumberFormat = contact.strNumberFormat;
 

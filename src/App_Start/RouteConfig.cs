@@ -9,6 +9,11 @@ namespace braneTra.Web
         {
             routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
 
+            // /Fott is also the folder of its page template, so folders are routed too; files (a
+            // path with an extension) are still served as they are.
+            routes.RouteExistingFiles = true;
+            routes.IgnoreRoute("{*file}", new { file = @".*\.\w+" });
+
             routes.MapRoute(
                 name: "Fott",
                 url: "Fott",

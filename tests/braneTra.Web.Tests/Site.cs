@@ -14,6 +14,7 @@ namespace braneTra.Web.Tests
     public class Site : IDisposable
     {
         public static readonly string Url = ConfigurationManager.AppSettings["SiteUrl"];
+        public static readonly string Root = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../.."));
         public readonly CookieContainer Cookies = new CookieContainer();
         public readonly HttpClient Client;
 
@@ -64,6 +65,15 @@ namespace braneTra.Web.Tests
             // A history entry, so the first sign-in is not taken for a first-time password.
             Scalar("INSERT INTO tblSMUserSecurityPasswordHistory (intEntityId, strPassword, dtmDateChange) VALUES (@p0, @p1, @p2)", id, password, DateTime.UtcNow);
             return id;
+        }
+
+        /// <summary>Signs a new user in and returns its name.</summary>
+        public async Task<string> SignInNewUser(string prefix = "u")
+        {
+            var name = NewName(prefix);
+            CreateUser(name, "Secret-1");
+            await Login(name, "Secret-1");
+            return name;
         }
 
         public static int AdminRole()
