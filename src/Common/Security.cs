@@ -33,7 +33,7 @@ namespace braneTra.Common
         {
             get
             {
-                var path = HttpContext.Current != null ? HttpContext.Current.Request.ApplicationPath : "/";
+                var path = HttpContext.Current?.Request.ApplicationPath ?? "/";
                 return "i21" + new System.Text.RegularExpressions.Regex(@"[^\w]+").Replace(path.ToLower(), "_");
             }
         }
@@ -44,6 +44,11 @@ namespace braneTra.Common
             if (!string.IsNullOrEmpty(claim)) return claim;
             var basic = GetBasicCredentials();
             if (basic != null && basic.Length > 2) return basic[2];
+            // A page that names a company (the login, forgot-password and create-admin forms) works
+            // on that company before the cookie holds it.
+            var request = HttpContext.Current?.Request;
+            var named = request?.QueryString["Company"] ?? (request != null && request.HttpMethod == "POST" ? request.Form["Company"] : null);
+            if (!string.IsNullOrEmpty(named) && ConfigurationManager.ConnectionStrings[named] != null) return named;
             return GetCookieValue<string>("Company");
         }
 

@@ -2,28 +2,23 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
+using System.Web.Mvc;
 using DevExpress.XtraReports.UI;
 
 namespace braneTra.Reports.Helper.Models
 {
-    /// <summary>How one SR report is asked for: its identifier in the viewer session, whether the archived document is
-    /// wanted, the company's number and date formats, and the values of the report's @-parameters.</summary>
+    // How an SR report is asked for: its viewer identifier, whether the archived document is wanted, the company's formats and the report's @-parameters.
     public class SrParameters
     {
         public string ReportIdentifier { get; set; }
         public bool IsArchive { get; set; }
         public string NumberFormat { get; set; }
         public string DateFormat { get; set; }
-        public Dictionary<string, string> Parameters { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public Dictionary<string, string> Parameters { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>The query string that SrReportBinder reads back.</summary>
-        public string ToQueryString()
-        {
-            var parts = new List<string> { "reportIdentifier=" + HttpUtility.UrlEncode(ReportIdentifier ?? "") };
-            if (IsArchive) parts.Add("isArchive=true");
-            parts.AddRange(Parameters.Select(p => HttpUtility.UrlEncode("@" + p.Key) + "=" + HttpUtility.UrlEncode(p.Value ?? "")));
-            return string.Join("&", parts);
-        }
+        // The query string that SrReportBinder reads back.
+        public string ToQueryString() => string.Join("&", new[] { "reportIdentifier=" + HttpUtility.UrlEncode(ReportIdentifier ?? "") }
+            .Concat(IsArchive ? ["isArchive=true"] : []).Concat(Parameters.Select(p => HttpUtility.UrlEncode("@" + p.Key) + "=" + HttpUtility.UrlEncode(p.Value ?? ""))));
     }
 
     public class SrReportViewModel
@@ -37,28 +32,24 @@ namespace braneTra.Reports.Helper.Models
 
 namespace braneTra.Reports.Helper.Binders
 {
-    using System.Web.Mvc;
     using braneTra.Reports.Helper.Models;
 
-    /// <summary>Reads SrParameters from the query string and form: reportIdentifier (a new one when missing), isArchive,
-    /// and each "@name" value as the report parameter "name".</summary>
+    // SrParameters from the query string and form: reportIdentifier (a new one when missing), isArchive, and each "@name" value as parameter "name".
     public class SrReportBinder : IModelBinder
     {
         public object BindModel(ControllerContext controllerContext, ModelBindingContext bindingContext)
         {
             var request = controllerContext.HttpContext.Request;
-            var result = new SrParameters { ReportIdentifier = request["reportIdentifier"] };
+            var result = new SrParameters { ReportIdentifier = request["reportIdentifier"], IsArchive = bool.TryParse((request["isArchive"] ?? "").Split(',')[0], out var archive) && archive };
             if (string.IsNullOrWhiteSpace(result.ReportIdentifier)) result.ReportIdentifier = Guid.NewGuid().ToString("N");
-            bool archive;
-            result.IsArchive = bool.TryParse((request["isArchive"] ?? "").Split(',')[0], out archive) && archive;
-            foreach (var collection in new[] { request.QueryString, request.Form })
-                foreach (var key in collection.AllKeys.Where(k => k != null && k.StartsWith("@") && k.Length > 1))
-                    result.Parameters[key.Substring(1)] = collection[key];
+            foreach (var values in new[] { request.QueryString, request.Form })
+                foreach (var key in values.AllKeys.Where(k => k?.Length > 1 && k[0] == '@'))
+                    result.Parameters[key.Substring(1)] = values[key];
             return result;
         }
     }
 
-    /// <summary>The report identifier of an export request: Id, else reportIdentifier.</summary>
+    // The report identifier of an export request: Id, else reportIdentifier.
     public class SrReportParamBinder : IModelBinder
     {
         public object BindModel(ControllerContext controllerContext, ModelBindingContext bindingContext)

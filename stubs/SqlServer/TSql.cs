@@ -1,260 +1,195 @@
-// Stand-in for Microsoft SQL Server: T-SQL lexing, statement parsing and rewriting into SQLite SQL.
+// Stand-in for Microsoft SQL Server: T-SQL lexing and statement parsing.
 using System.Text;
 
 namespace SqlStub;
 
-enum T { Id, QId, Var, Sys, Str, Num, Hex, Op }
+enum T { Id, QId, Var, Sys, Str, Num, Op }
 
-sealed class Tok
+sealed record Tok(T T, string S)
 {
-    public T T; public string S;
-    public Tok(T t, string s) { T = t; S = s; }
     public string U => T == T.Id ? S.ToUpperInvariant() : "";
     public bool Is(string kw) => T == T.Id && S.Equals(kw, StringComparison.OrdinalIgnoreCase);
     public bool Name => T is T.Id or T.QId;
-    public override string ToString() => S;
 }
 
-abstract class Stmt { }
-sealed class SqlS : Stmt { public List<Tok> Toks; }
-sealed class DeclS : Stmt { public List<(string name, SqlType type, List<Tok> init)> Vars = new(); }
-sealed class SetS : Stmt { public string Var; public List<Tok> Expr; }
-sealed class SelAssign : Stmt { public List<(string var, List<Tok> expr)> Items = new(); public List<Tok> Rest; }
-sealed class IfS : Stmt { public List<Tok> Cond; public Stmt Then, Else; }
-sealed class BlockS : Stmt { public List<Stmt> Body = new(); }
-sealed class ExecS : Stmt { public string RetVar, Proc; public List<(string name, List<Tok> expr, bool output)> Args = new(); }
-sealed class RetS : Stmt { public List<Tok> Expr; }
-sealed class TranS : Stmt { public string Op; }
-sealed class NoopS : Stmt { }
-
-sealed class Proc
-{
-    public string Name; public List<(string name, SqlType type, List<Tok> def, bool output)> Params = new(); public List<Stmt> Body;
-}
+abstract record Stmt;
+sealed record SqlS(List<Tok> Toks) : Stmt;
+sealed record DeclS(List<(string name, SqlType type, List<Tok> init)> Vars) : Stmt;
+sealed record SetS(string Var, List<Tok> Expr) : Stmt;
+sealed record SelAssign(List<(string var, List<Tok> expr)> Items, List<Tok> Rest) : Stmt; // SELECT @a = x, @b = y FROM ...
+sealed record IfS(List<Tok> Cond, Stmt Then, Stmt Else) : Stmt;
+sealed record BlockS(List<Stmt> Body) : Stmt;
+sealed record ExecS(string Proc, List<(List<Tok> expr, bool output)> Args) : Stmt;
+sealed record NoopS : Stmt;
+sealed record Proc(string Name, List<(string name, SqlType type)> Params, List<Stmt> Body);
 
 static class TSql
 {
-    // ---------------------------------------------------------------- lexer
     public static List<Tok> Lex(string s)
     {
         var r = new List<Tok>(); int i = 0, n = s.Length;
+        char At(int k) => k < n ? s[k] : '\0';
         while (i < n)
         {
             char c = s[i];
-            if (char.IsWhiteSpace(c)) { i++; continue; }
-            if (c == '-' && i + 1 < n && s[i + 1] == '-') { while (i < n && s[i] != '\n') i++; continue; }
-            if (c == '/' && i + 1 < n && s[i + 1] == '*') { int e = s.IndexOf("*/", i + 2); i = e < 0 ? n : e + 2; continue; }
-            if (c == '\'' || ((c == 'N' || c == 'n') && i + 1 < n && s[i + 1] == '\''))
-            {
-                if (c != '\'') i++;
-                var sb = new StringBuilder(); i++;
-                while (i < n) { if (s[i] == '\'') { if (i + 1 < n && s[i + 1] == '\'') { sb.Append('\''); i += 2; continue; } i++; break; } sb.Append(s[i++]); }
-                r.Add(new Tok(T.Str, sb.ToString())); continue;
-            }
-            if (c == '[' || c == '"')
-            {
-                char end = c == '[' ? ']' : '"'; var sb = new StringBuilder(); i++;
-                while (i < n) { if (s[i] == end) { if (i + 1 < n && s[i + 1] == end) { sb.Append(end); i += 2; continue; } i++; break; } sb.Append(s[i++]); }
-                r.Add(new Tok(T.QId, sb.ToString())); continue;
-            }
-            if (c == '0' && i + 1 < n && (s[i + 1] == 'x' || s[i + 1] == 'X'))
-            {
-                int st = i += 2; while (i < n && Uri.IsHexDigit(s[i])) i++;
-                r.Add(new Tok(T.Hex, s[st..i])); continue;
-            }
-            if (char.IsDigit(c) || (c == '.' && i + 1 < n && char.IsDigit(s[i + 1])))
+            if (char.IsWhiteSpace(c)) i++;
+            else if (c == '-' && At(i + 1) == '-') while (i < n && s[i] != '\n') i++;
+            else if (c == '/' && At(i + 1) == '*') { int e = s.IndexOf("*/", i + 2); i = e < 0 ? n : e + 2; }
+            else if (c == '\'' || c is 'N' or 'n' && At(i + 1) == '\'') r.Add(new(T.Str, Quoted(s, ref i, c == '\'' ? i : i + 1, '\'')));
+            else if (c is '[' or '"') r.Add(new(T.QId, Quoted(s, ref i, i, c == '[' ? ']' : '"')));
+            else if (char.IsDigit(c) || c == '.' && char.IsDigit(At(i + 1)))
             {
                 int st = i; while (i < n && (char.IsDigit(s[i]) || s[i] == '.')) i++;
-                if (i < n && (s[i] == 'e' || s[i] == 'E')) { i++; if (i < n && (s[i] == '+' || s[i] == '-')) i++; while (i < n && char.IsDigit(s[i])) i++; }
-                r.Add(new Tok(T.Num, s[st..i])); continue;
+                r.Add(new(T.Num, s[st..i]));
             }
-            if (c == '@' || c == '#' || char.IsLetter(c) || c == '_')
+            else if (c is '@' or '#' or '_' || char.IsLetter(c))
             {
-                int st = i++; if (c == '@' && i < n && s[i] == '@') i++;
-                while (i < n && (char.IsLetterOrDigit(s[i]) || s[i] is '_' or '@' or '#' or '$')) i++;
+                int st = i++; while (i < n && (char.IsLetterOrDigit(s[i]) || s[i] is '_' or '@' or '#' or '$')) i++;
                 var w = s[st..i];
-                r.Add(w.StartsWith("@@") ? new Tok(T.Sys, w.ToUpperInvariant()) : c == '@' ? new Tok(T.Var, w.ToLowerInvariant()) : new Tok(T.Id, w));
-                continue;
+                r.Add(w.StartsWith("@@") ? new(T.Sys, w.ToUpperInvariant()) : c == '@' ? new(T.Var, w.ToLowerInvariant()) : new(T.Id, w));
             }
-            var two = i + 1 < n ? s.Substring(i, 2) : "";
-            if (two is "<=" or ">=" or "<>" or "!=" or "!<" or "!>" or "||" or "+=" or "-=" or "*=" or "/=") { r.Add(new Tok(T.Op, two)); i += 2; continue; }
-            r.Add(new Tok(T.Op, c.ToString())); i++;
+            else
+            {
+                var two = s.Substring(i, Math.Min(2, n - i)); bool pair = two is "<=" or ">=" or "<>" or "!=";
+                r.Add(new(T.Op, pair ? two : c.ToString())); i += pair ? 2 : 1;
+            }
         }
         return r;
     }
+    /// <summary>A quoted string or identifier whose opening quote is at `open`; a doubled closing quote stands for itself.</summary>
+    static string Quoted(string s, ref int i, int open, char end)
+    {
+        var sb = new StringBuilder();
+        for (i = open + 1; i < s.Length; i++)
+            if (s[i] != end) sb.Append(s[i]);
+            else if (i + 1 < s.Length && s[i + 1] == end) sb.Append(s[++i]);
+            else { i++; break; }
+        return sb.ToString();
+    }
 
-    // ---------------------------------------------------------------- statements
-    static readonly HashSet<string> Starters = new(StringComparer.OrdinalIgnoreCase) {
-        "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "DECLARE", "IF", "ELSE", "BEGIN", "END", "EXEC", "EXECUTE", "TRUNCATE", "RETURN",
-        "PRINT", "WHILE", "CREATE", "ALTER", "DROP", "WITH", "COMMIT", "ROLLBACK", "USE", "MERGE", "RAISERROR", "THROW", "GO" };
-    public static readonly HashSet<string> Clauses = new(StringComparer.OrdinalIgnoreCase) {
-        "FROM", "WHERE", "GROUP", "ORDER", "HAVING", "UNION", "EXCEPT", "INTERSECT", "INTO", "OPTION", "FOR" };
+    public static readonly HashSet<string> Starters = new(StringComparer.OrdinalIgnoreCase) {
+        "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "DECLARE", "IF", "ELSE", "BEGIN", "END", "EXEC", "EXECUTE", "TRUNCATE" };
+    public static readonly HashSet<string> ItemStops = new(StringComparer.OrdinalIgnoreCase) {
+        ",", "FROM", "WHERE", "GROUP", "ORDER", "HAVING", "UNION", "EXCEPT", "INTERSECT", "INTO" };
+    static readonly HashSet<string> Comma = [","];
 
-    /// <summary>Index where the statement (or expression) starting at j ends: ';', an unbalanced ')', or the next statement's keyword.</summary>
+    /// <summary>Index where the statement or expression from j ends: ';', an unbalanced ')', a stop, or the next statement's keyword.</summary>
     public static int End(List<Tok> t, int j, string lead, HashSet<string> stops = null)
     {
-        int d = 0, c = 0; bool flag = false;
-        for (; j < t.Count; j++)
+        bool flag = false; // INSERT has had VALUES or its SELECT; UPDATE has had its SET
+        for (int depth = 0, cases = 0; j < t.Count; j++)
         {
             var k = t[j];
-            if (k.S == "(" && k.T == T.Op) { d++; continue; }
-            if (k.S == ")" && k.T == T.Op) { if (d == 0) return j; d--; continue; }
-            if (d > 0) continue;
-            if (k.T == T.Op) { if (k.S == ";" || (stops != null && stops.Contains(k.S))) return j; continue; }
-            if (k.T != T.Id) continue;
+            if (k.T == T.Op)
+            {
+                if (k.S == "(") depth++;
+                else if (k.S == ")" && depth-- == 0) return j;
+                else if (depth == 0 && (k.S == ";" || stops?.Contains(k.S) == true)) return j;
+                continue;
+            }
+            if (k.T != T.Id || depth > 0) continue;
             var u = k.U;
-            if (u == "CASE") { c++; continue; }
-            if (u == "END" && c > 0) { c--; continue; }
-            if (c > 0) continue;
-            if (stops != null && stops.Contains(u)) return j;
-            if (lead == "INSERT" && u == "VALUES") flag = true;
-            if (!Starters.Contains(u)) continue;
-            var prev = j > 0 ? t[j - 1].U : "";
-            if (u == "SELECT" && prev is "UNION" or "ALL" or "EXCEPT" or "INTERSECT") continue;
-            if (u == "WITH" && j + 1 < t.Count && t[j + 1].S == "(") continue;
-            if (!flag && ((lead == "INSERT" && u is "SELECT" or "WITH") || (lead == "UPDATE" && u == "SET") || (lead == "VIEW" && u is "SELECT" or "WITH"))) { flag = true; continue; }
-            if (!flag && lead == "WITH" && u is "SELECT" or "INSERT" or "UPDATE" or "DELETE" or "MERGE") { lead = u; flag = u != "INSERT" && u != "UPDATE"; continue; }
-            return j;
+            if (u == "CASE") cases++;
+            else if (u == "END" && cases > 0) cases--;
+            else if (cases > 0) continue;
+            else if (stops?.Contains(u) == true) return j;
+            else if (lead == "INSERT" && u == "VALUES") flag = true;
+            else if (!Starters.Contains(u) || u == "SELECT" && t[j - 1].U is "UNION" or "ALL" or "EXCEPT" or "INTERSECT") continue;
+            else if (!flag && (lead == "INSERT" && u == "SELECT" || lead == "UPDATE" && u == "SET")) flag = true;
+            else return j;
         }
         return j;
     }
 
-    public static List<Stmt> Parse(List<Tok> t)
+    public static List<Stmt> Parse(string sql) => Parse(Lex(sql));
+    static List<Stmt> Parse(List<Tok> t)
     {
-        var r = new List<Stmt>(); int i = 0;
-        while (i < t.Count) { if (t[i].S == ";") { i++; continue; } r.Add(One(t, ref i)); }
+        var r = new List<Stmt>();
+        for (int i = 0; i < t.Count;) if (t[i].S == ";") i++; else r.Add(One(t, ref i));
         return r;
     }
-
     static List<Tok> Slice(List<Tok> t, int a, int b) => t.GetRange(a, Math.Max(0, b - a));
-    static readonly HashSet<string> Comma = new() { "," };
-    static readonly HashSet<string> CommaClause = new(Clauses, StringComparer.OrdinalIgnoreCase) { "," };
 
     public static SqlType Type(List<Tok> t, ref int i)
     {
-        var name = t[i++].S;
-        if (i + 1 < t.Count && t[i].S == "." && t[i + 1].Name) name = t[(i += 2) - 1].S;
-        string a1 = null, a2 = null;
+        var name = t[i++].S; string a1 = null, a2 = null;
         if (i < t.Count && t[i].S == "(") { a1 = t[i + 1].S; i += 2; if (t[i].S == ",") { a2 = t[i + 1].S; i += 2; } i++; }
         return SqlType.Parse(name, a1, a2) ?? SqlType.NStr;
     }
 
     static Stmt One(List<Tok> t, ref int i)
     {
-        var k = t[i]; var u = k.U; int s;
-        Tok At(int x) => x < t.Count ? t[x] : new Tok(T.Op, ";");
-        switch (u)
+        Tok At(int x) => x < t.Count ? t[x] : new(T.Op, "");
+        int s = i;
+        switch (t[i].U)
         {
             case "BEGIN":
-                if (At(i + 1).Is("TRAN") || At(i + 1).Is("TRANSACTION")) { i += 2; if (At(i).T is T.Id or T.Var && !Starters.Contains(At(i).S)) i++; return new TranS { Op = "BEGIN" }; }
                 {
-                    var b = new BlockS(); i++; if (At(i).Is("TRY")) i++;
-                    while (i < t.Count && !t[i].Is("END")) { if (t[i].S == ";") i++; else b.Body.Add(One(t, ref i)); }
-                    i++; if (At(i).Is("TRY")) { i++; if (At(i).Is("BEGIN") && At(i + 1).Is("CATCH")) { int d = 0; for (i += 2; i < t.Count; i++) { if (t[i].Is("END") && d-- == 0) { i += 2; break; } if (t[i].Is("BEGIN") || t[i].Is("CASE")) d++; } } }
-                    return b;
+                    var body = new List<Stmt>();
+                    for (i++; i < t.Count && !t[i].Is("END");) if (t[i].S == ";") i++; else body.Add(One(t, ref i));
+                    i++; return new BlockS(body);
                 }
             case "IF":
                 {
-                    s = ++i; i = End(t, i, "IF");
-                    var f = new IfS { Cond = Slice(t, s, i) };
-                    f.Then = One(t, ref i);
+                    i = End(t, i + 1, "IF");
+                    var cond = Slice(t, s + 1, i); var then = One(t, ref i);
                     int j = i; while (At(j).S == ";") j++;
-                    if (At(j).Is("ELSE")) { i = j + 1; f.Else = One(t, ref i); }
-                    return f;
+                    Stmt other = null;
+                    if (At(j).Is("ELSE")) { i = j + 1; other = One(t, ref i); }
+                    return new IfS(cond, then, other);
                 }
             case "DECLARE":
                 {
-                    var d = new DeclS(); i++;
-                    while (i < t.Count && At(i).T == T.Var)
+                    var vars = new List<(string, SqlType, List<Tok>)>();
+                    for (i++; At(i).T == T.Var; i++)
                     {
-                        var name = t[i++].S; if (At(i).Is("AS")) i++;
-                        if (At(i).Is("TABLE")) throw new SqlErr("The stand-in does not support table variables.", 8016);
-                        var ty = Type(t, ref i); List<Tok> init = null;
-                        if (At(i).S == "=") { s = ++i; i = End(t, i, "DECLARE", Comma); init = Slice(t, s, i); }
-                        d.Vars.Add((name, ty, init));
-                        if (At(i).S == ",") i++; else break;
+                        var name = t[i++].S; var type = Type(t, ref i); List<Tok> init = null;
+                        if (At(i).S == "=") { int e = End(t, i + 1, "DECLARE", Comma); init = Slice(t, i + 1, e); i = e; }
+                        vars.Add((name, type, init));
+                        if (At(i).S != ",") break;
                     }
-                    return d;
+                    return new DeclS(vars);
                 }
             case "SET":
-                if (At(i + 1).T == T.Var && At(i + 2).T == T.Op && At(i + 2).S.EndsWith("="))
+                i = End(t, i + 1, "SET");
+                return At(s + 1).T == T.Var && At(s + 2).S == "=" ? new SetS(t[s + 1].S, Slice(t, s + 3, i)) : new NoopS(); // other SETs are options
+            case "SELECT" when At(i + 1).T == T.Var && At(i + 2).S == "=":
                 {
-                    var v = t[i + 1].S; var op = t[i + 2].S; s = i += 3; i = End(t, i, "SET");
-                    var e = Slice(t, s, i);
-                    if (op != "=") { e.Insert(0, new Tok(T.Op, "(")); e.Add(new Tok(T.Op, ")")); e.InsertRange(0, new[] { new Tok(T.Var, v), new Tok(T.Op, op[..1]) }); }
-                    return new SetS { Var = v, Expr = e };
-                }
-                i = End(t, i + 1, "SET"); return new NoopS();
-            case "SELECT":
-                if (At(i + 1).T == T.Var && At(i + 2).S == "=")
-                {
-                    var a = new SelAssign(); i++;
-                    while (At(i).T == T.Var && At(i + 1).S == "=")
+                    var items = new List<(string, List<Tok>)>();
+                    for (i++; At(i).T == T.Var && At(i + 1).S == "="; i++)
                     {
-                        var v = t[i].S; s = i += 2; i = End(t, i, "SELECT", CommaClause);
-                        a.Items.Add((v, Slice(t, s, i)));
-                        if (At(i).S == ",") i++; else break;
+                        int e = End(t, i + 2, "SELECT", ItemStops);
+                        items.Add((t[i].S, Slice(t, i + 2, e))); i = e;
+                        if (At(i).S != ",") break;
                     }
-                    s = i; i = End(t, i, "SELECT"); a.Rest = Slice(t, s, i); return a;
+                    s = i; i = End(t, i, "SELECT");
+                    return new SelAssign(items, Slice(t, s, i));
                 }
-                break;
-            case "EXEC": case "EXECUTE":
+            case "EXEC" or "EXECUTE":
                 {
-                    var e = new ExecS(); i++;
-                    if (At(i).T == T.Var && At(i + 1).S == "=") { e.RetVar = t[i].S; i += 2; }
-                    if (!At(i).Name) throw new SqlErr("The stand-in runs EXEC of a named procedure only.", 8016);
-                    e.Proc = t[i++].S;
-                    while (At(i).S == "." && At(i + 1).Name) { e.Proc = t[i + 1].S; i += 2; }
-                    while (i < t.Count && At(i).S != ";" && !(At(i).T == T.Id && Starters.Contains(At(i).S)))
+                    var args = new List<(List<Tok>, bool)>();
+                    for (i += 2; i < t.Count && t[i].S != ";" && !(t[i].T == T.Id && Starters.Contains(t[i].S)); i++)
                     {
-                        string name = null;
-                        if (At(i).T == T.Var && At(i + 1).S == "=") { name = t[i].S; i += 2; }
-                        s = i; i = End(t, i, "EXEC", Comma);
-                        bool output = i - 1 > s && (t[i - 1].Is("OUT") || t[i - 1].Is("OUTPUT"));
-                        e.Args.Add((name, Slice(t, s, output ? i - 1 : i), output));
-                        if (At(i).S == ",") i++; else break;
+                        int e = End(t, i, "EXEC", Comma); bool output = e - 1 > i && (t[e - 1].Is("OUT") || t[e - 1].Is("OUTPUT"));
+                        args.Add((Slice(t, i, output ? e - 1 : e), output)); i = e;
+                        if (At(i).S != ",") break;
                     }
-                    return e;
-                }
-            case "RETURN":
-                s = ++i; i = End(t, i, "RETURN");
-                return new RetS { Expr = i > s ? Slice(t, s, i) : null };
-            case "COMMIT": case "ROLLBACK":
-                i++; if (At(i).Is("TRAN") || At(i).Is("TRANSACTION") || At(i).Is("WORK")) i++;
-                if (At(i).T is T.Id or T.Var && !Starters.Contains(At(i).S)) i++;
-                return new TranS { Op = u };
-            case "PRINT": case "USE": case "GO":
-                i = End(t, i + 1, u); return new NoopS();
-            case "RAISERROR": case "THROW":
-                {
-                    s = i; i = End(t, i + 1, u);
-                    var msg = Slice(t, s, i).FirstOrDefault(x => x.T == T.Str)?.S ?? "Error raised.";
-                    return new SqlS { Toks = new List<Tok> { new(T.Id, "SELECT"), new(T.Id, "raise_error"), new(T.Op, "("), new(T.Str, msg), new(T.Op, ")") } };
+                    return new ExecS(t[s + 1].S, args);
                 }
         }
-        s = i; i = End(t, i + 1, t[i].Is("CREATE") && At(i + 1).Is("VIEW") ? "VIEW" : u);
-        if (i == s) i++;
-        return new SqlS { Toks = Slice(t, s, i) };
+        i = Math.Max(End(t, i + 1, t[i].U), i + 1);
+        return new SqlS(Slice(t, s, i));
     }
 
-    /// <summary>Parses CREATE PROC[EDURE] name params AS body.</summary>
+    /// <summary>Parses CREATE PROCEDURE name @param type [OUTPUT], ... AS body.</summary>
     public static Proc ParseProc(List<Tok> t)
     {
-        var p = new Proc(); int i = 2;
-        p.Name = t[i++].S; while (t[i].S == "." && t[i + 1].Name) { p.Name = t[i + 1].S; i += 2; }
-        bool paren = t[i].S == "("; if (paren) i++;
+        var ps = new List<(string, SqlType)>(); int i = 3;
         while (t[i].T == T.Var)
         {
-            var name = t[i++].S; if (t[i].Is("AS")) i++;
-            var ty = Type(t, ref i); List<Tok> def = null; bool output = false;
-            if (t[i].S == "=") { int s = ++i; while (!(t[i].S == "," || t[i].Is("AS") || t[i].Is("OUT") || t[i].Is("OUTPUT") || t[i].Is("READONLY") || t[i].S == ")")) i++; def = Slice(t, s, i); }
-            while (t[i].Is("OUT") || t[i].Is("OUTPUT") || t[i].Is("READONLY")) { output |= !t[i].Is("READONLY"); i++; }
-            p.Params.Add((name, ty, def, output));
-            if (t[i].S == ",") i++;
+            var name = t[i++].S; ps.Add((name, Type(t, ref i)));
+            while (t[i].S == "," || t[i].Is("OUT") || t[i].Is("OUTPUT")) i++;
         }
-        if (paren && t[i].S == ")") i++;
-        while (!t[i].Is("AS")) i++;
-        p.Body = Parse(Slice(t, i + 1, t.Count));
-        return p;
+        return new Proc(t[2].S, ps, Parse(Slice(t, i + 1, t.Count)));
     }
 }

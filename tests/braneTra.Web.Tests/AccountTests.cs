@@ -10,15 +10,7 @@ namespace braneTra.Web.Tests
     /// <summary>Login page, password sign-in, lockout, expired password and log off (J2, J3, J5, J8).</summary>
     public class AccountTests
     {
-        static AccountTests()
-        {
-            if (Site.Scalar("SELECT COUNT(*) FROM tblSMCompanySetup").ToString() == "0")
-                Site.Scalar("INSERT INTO tblSMCompanySetup (strCompanyName, ysnGlobalLogo) VALUES ('Demo Company', 0)");
-            if (Site.Scalar("SELECT COUNT(*) FROM tblSMCompanyPreference").ToString() == "0")
-                Site.Scalar("INSERT INTO tblSMCompanyPreference (strEnvironmentType) VALUES ('Test')");
-        }
-
-        static int Policy(string columns, params object[] values) =>
+        public static int Policy(string columns, params object[] values) =>
             Convert.ToInt32(Site.Scalar($"INSERT INTO tblSMSecurityPolicy ({columns}) VALUES ({string.Join(", ", values.Select((v, i) => "@p" + i))}); SELECT CAST(SCOPE_IDENTITY() AS INT)", values));
 
         [Fact]

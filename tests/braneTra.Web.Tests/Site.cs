@@ -18,6 +18,25 @@ namespace braneTra.Web.Tests
         public readonly CookieContainer Cookies = new CookieContainer();
         public readonly HttpClient Client;
 
+        static Site()
+        {
+            // The demo company: its name, environment and the local mail sink as its SMTP server.
+            if (Scalar("SELECT COUNT(*) FROM tblSMCompanySetup").ToString() == "0")
+                Scalar("INSERT INTO tblSMCompanySetup (strCompanyName, ysnGlobalLogo) VALUES ('Demo Company', 0)");
+            if (Scalar("SELECT COUNT(*) FROM tblSMCompanyPreference").ToString() == "0")
+                Scalar("INSERT INTO tblSMCompanyPreference (strEnvironmentType) VALUES ('Test')");
+            Scalar("UPDATE tblSMCompanyPreference SET strSMTPHost = '127.0.0.1', intSMTPPort = 2525, strSMTPUserName = 'mailer', strSMTPPassword = 'secret', strSMTPFromEmail = 'noreply@example.test', strSMTPFromName = 'Demo Company', strSMTPSsl = 'false'");
+        }
+
+        /// <summary>The newest mail the local mail sink received for that address, or null.</summary>
+        public static string LastMail(string to)
+        {
+            var folder = System.IO.Path.Combine(Root, ".data", "mail", "new");
+            if (!System.IO.Directory.Exists(folder)) return null;
+            return new System.IO.DirectoryInfo(folder).GetFiles().OrderByDescending(f => f.LastWriteTimeUtc)
+                .Select(f => System.IO.File.ReadAllText(f.FullName)).FirstOrDefault(m => m.Contains("To: " + to));
+        }
+
         public Site()
         {
             Client = new HttpClient(new HttpClientHandler { CookieContainer = Cookies, AllowAutoRedirect = false, UseCookies = true }) { BaseAddress = new Uri(Url) };

@@ -563,6 +563,8 @@ CREATE TABLE tblFRArchive (
 )
 GO
 
+-- dbo.fnAESEncrypt is the database's CLR function that encrypts a password as the site's
+-- Security.AesEncrypt does (same AesPassphrase).
 CREATE PROCEDURE uspSMCreateAdminAccount
     @userName NVARCHAR(100),
     @password NVARCHAR(100),
@@ -583,7 +585,7 @@ BEGIN
     SET @entityId = SCOPE_IDENTITY()
 
     INSERT INTO tblEMEntityCredential (intEntityId, strUserName, strPassword, strSecurityStamp)
-    VALUES (@entityId, @userName, @password, N'')
+    VALUES (@entityId, @userName, dbo.fnAESEncrypt(@password), N'')
 
     INSERT INTO tblEMEntityToContact (intEntityId, intEntityContactId, ysnDefaultContact, ysnPortalAccess)
     VALUES (@entityId, @entityId, 1, 0)

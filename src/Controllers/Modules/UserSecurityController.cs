@@ -46,6 +46,20 @@ namespace braneTra.Web.Controllers.Modules
                 return Ok(await helper.GetUserInfo(new ClaimsPrincipal(identity)));
         }
 
+        /// <summary>Mails the user name and password of the entity with that e-mail, for a caller holding a Basic token of the company.</summary>
+        [HttpPost]
+        public async Task<IHttpActionResult> SendPassword(string email)
+        {
+            if (Security.GetBasicCredentials() == null) return Unauthorized();
+
+            var entity = await _db.GetQuery<tblEMEntity>().AsNoTracking().FirstOrDefaultAsync(e => e.strEmail == email);
+            var credential = entity == null ? null : await _db.GetQuery<tblEMEntityCredential>().AsNoTracking().FirstOrDefaultAsync(c => c.intEntityId == entity.intEntityId);
+            if (credential == null) return NotFound();
+
+            Mailer.Send("Your i21 password", string.Format("User name: {0}\nPassword: {1}", credential.strUserName, Security.AesDecrypt(credential.strPassword)), email, Security.GetCompanyName());
+            return Ok("Your password has been sent to your email.");
+        }
+
         [HttpGet]
         public IEnumerable<LicenseInfoViewModel> GetLicenseInfo()
         {

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.XtraPrinting (DevExpress.Printing.Core): the printing system with its document pages of text bricks, page settings, export options, PrintingSystemAccessor's page save/load, and XtraPrintingLinks' CompositeLink. Units are hundredths of an inch.
+// Stand-in for DevExpress.XtraPrinting (DevExpress.Printing.Core): the printing system with its pages of text bricks, page settings, export options and PrintingSystemAccessor's page save/load, and DevExpress.Utils.PointFloat. Units are hundredths of an inch.
 using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
@@ -11,182 +11,127 @@ using System.Xml.Linq;
 namespace DevExpress.XtraPrinting
 {
     public enum TextExportMode { Value, Text }
+    public enum TextAlignment { TopLeft, TopCenter, TopRight }
 
-    public enum TextAlignment { TopLeft, TopCenter, TopRight, MiddleLeft, MiddleCenter, MiddleRight, BottomLeft, BottomCenter, BottomRight }
-
-    /// <summary>One piece of text placed on a page (a label after layout).</summary>
+    // A label's text placed on a page.
     public class Brick
     {
-        public string Text { get; set; }
-        public float X { get; set; }
-        public float Y { get; set; }
-        public float Width { get; set; }
-        public float Height { get; set; }
-        public TextAlignment Alignment { get; set; }
-        internal string Align => Alignment.ToString().EndsWith("Right") ? "right" : Alignment.ToString().EndsWith("Center") ? "center" : "left";
+        public string Text;
+        public float X, Y, Width, Height;
+        public TextAlignment Alignment;
+        internal string Align => Alignment == TextAlignment.TopRight ? "right" : Alignment == TextAlignment.TopCenter ? "center" : "left";
     }
 
-    public class Page
+    public class Page(float width, float height)
     {
-        public Page(float width, float height) { Width = width; Height = height; }
-        public float Width { get; set; }
-        public float Height { get; set; }
-        public List<Brick> Bricks { get; } = new List<Brick>();
+        public float Width = width, Height = height;
+        public readonly List<Brick> Bricks = new();
     }
-
-    public class PageList : List<Page> { }
 
     public class XtraPageSettings
     {
-        public bool Landscape { get; set; }
-        public PaperKind PaperKind { get; set; } = PaperKind.Letter;
+        public bool Landscape;
+        public PaperKind PaperKind = PaperKind.Letter;
     }
 
-    public class PrintingSystem : IDisposable
+    public class PrintingSystem
     {
-        public PageList Pages { get; } = new PageList();
-        public XtraPageSettings PageSettings { get; } = new XtraPageSettings();
-        public ExportOptions ExportOptions { get; } = new ExportOptions();
-        public bool ContinuousPageNumbering { get; set; }
-        public string DocumentName { get; set; } = "";
+        public readonly List<Page> Pages = new();
+        public readonly XtraPageSettings PageSettings = new();
+        public readonly ExportOptions ExportOptions = new();
+        public bool ContinuousPageNumbering;
+        public string DocumentName = "";
+    }
 
-        public void ExportToPdf(Stream stream) { Exporter.Pdf(this, ExportOptions.Pdf, stream); }
-        public void ExportToXlsx(Stream stream) { Exporter.Xlsx(this, ExportOptions.Xlsx, stream); }
-        public void ExportToXls(Stream stream) { Exporter.Xls(this, ExportOptions.Xls, stream); }
-        public void ExportToImage(Stream stream) { Exporter.Image(this, ExportOptions.Image, stream); }
-        public void ExportToText(Stream stream) { Exporter.Text(this, ExportOptions.Text, stream); }
-        public void ExportToCsv(Stream stream) { Exporter.Text(this, ExportOptions.Csv, stream); }
-        public void ExportToRtf(Stream stream) { Exporter.Rtf(this, stream); }
-        public void ExportToHtml(Stream stream) { Exporter.Html(this, ExportOptions.Html, stream); }
-        public void ExportToMht(Stream stream) { Exporter.Mht(this, ExportOptions.Mht, stream); }
+    public class ExportOptions
+    {
+        public readonly PdfExportOptions Pdf = new();
+        public readonly XlsxExportOptions Xlsx = new();
+        public readonly XlsExportOptions Xls = new();
+        public readonly ImageExportOptions Image = new();
+        public readonly TextExportOptions Text = new();
+        public readonly CsvExportOptions Csv = new();
+        public readonly RtfExportOptions Rtf = new();
+        public readonly MhtExportOptions Mht = new();
+        public readonly HtmlExportOptions Html = new();
+    }
 
-        public void Dispose() { Pages.Clear(); }
+    public class PdfExportOptions { public readonly PdfDocumentOptions DocumentOptions = new(); }
+    public class PdfDocumentOptions { public string Author, Subject, Title; }
+    public class XlsxExportOptions { public TextExportMode TextExportMode; }
+    public class XlsExportOptions { public TextExportMode TextExportMode; }
+    public class ImageExportOptions { public ImageFormat Format = ImageFormat.Png; }
+    public class RtfExportOptions { }
+    public class HtmlExportOptions { }
+    public class MhtExportOptions : HtmlExportOptions { }
 
-        // The document as XML (<PrintingSystemDocument> of <Page> of <Brick>): what PrintingSystemAccessor saves and loads.
-        internal void SavePages(Stream stream)
+    public class TextExportOptions
+    {
+        public string Separator = "\t";
+        public Encoding Encoding = Encoding.UTF8;
+        public TextExportMode TextExportMode = TextExportMode.Text;
+    }
+
+    // CSV also quotes cells holding the separator, a quote or a line break, and skips empty rows.
+    public class CsvExportOptions : TextExportOptions
+    {
+        public CsvExportOptions() { Separator = ","; }
+        public bool SkipEmptyColumns = true;
+    }
+
+    static class Xml
+    {
+        internal static XAttribute A(string name, object value) => new(name, value ?? "");
+
+        // The stream's XML root; InvalidDataException when it is another one (a layout is not a document and the other way round).
+        internal static XElement Root(Stream stream, string name)
         {
-            new XElement("PrintingSystemDocument", new XAttribute("DocumentName", DocumentName ?? ""), new XAttribute("ContinuousPageNumbering", ContinuousPageNumbering),
-                Pages.Select(p => new XElement("Page", new XAttribute("Width", p.Width), new XAttribute("Height", p.Height),
-                    p.Bricks.Select(b => new XElement("Brick", new XAttribute("X", b.X), new XAttribute("Y", b.Y), new XAttribute("W", b.Width),
-                        new XAttribute("H", b.Height), new XAttribute("Align", b.Alignment), b.Text ?? ""))))).Save(stream);
+            var e = XElement.Load(stream);
+            return e.Name == name ? e : throw new InvalidDataException($"<{name}> expected, not <{e.Name}>.");
         }
 
-        internal void LoadPages(Stream stream)
+        internal static T Parse<T>(XElement e, string name) => (T)Enum.Parse(typeof(T), (string)e.Attribute(name));
+    }
+}
+
+namespace DevExpress.XtraPrinting.InternalAccess
+{
+    using static Xml;
+
+    // The document as XML: <PrintingSystemDocument> of <Page> of <Brick>.
+    public static class PrintingSystemAccessor
+    {
+        public static void SaveIndependentPages(PrintingSystem ps, Stream stream) => new XElement("PrintingSystemDocument", A("DocumentName", ps.DocumentName),
+            A("ContinuousPageNumbering", ps.ContinuousPageNumbering), ps.Pages.Select(p => new XElement("Page", A("Width", p.Width), A("Height", p.Height),
+                p.Bricks.Select(b => new XElement("Brick", A("X", b.X), A("Y", b.Y), A("W", b.Width), A("H", b.Height), A("Align", b.Alignment), b.Text ?? ""))))).Save(stream);
+
+        public static void LoadVirtualDocument(PrintingSystem ps, Stream stream)
         {
-            var root = XElement.Load(stream);
-            if (root.Name != "PrintingSystemDocument") throw new InvalidDataException("The stream does not hold a saved document (root <" + root.Name + ">).");
-            Pages.Clear();
-            DocumentName = (string)root.Attribute("DocumentName");
-            ContinuousPageNumbering = (bool)root.Attribute("ContinuousPageNumbering");
+            var root = Root(stream, "PrintingSystemDocument");
+            ps.DocumentName = (string)root.Attribute("DocumentName");
+            ps.ContinuousPageNumbering = (bool)root.Attribute("ContinuousPageNumbering");
+            ps.Pages.Clear();
             foreach (var p in root.Elements("Page"))
             {
                 var page = new Page((float)p.Attribute("Width"), (float)p.Attribute("Height"));
                 page.Bricks.AddRange(p.Elements("Brick").Select(b => new Brick
                 {
                     Text = b.Value, X = (float)b.Attribute("X"), Y = (float)b.Attribute("Y"), Width = (float)b.Attribute("W"), Height = (float)b.Attribute("H"),
-                    Alignment = (TextAlignment)Enum.Parse(typeof(TextAlignment), (string)b.Attribute("Align"))
+                    Alignment = Parse<TextAlignment>(b, "Align")
                 }));
-                Pages.Add(page);
+                ps.Pages.Add(page);
             }
         }
     }
-
-    public class ExportOptions
-    {
-        public PdfExportOptions Pdf { get; } = new PdfExportOptions();
-        public XlsxExportOptions Xlsx { get; } = new XlsxExportOptions();
-        public XlsExportOptions Xls { get; } = new XlsExportOptions();
-        public ImageExportOptions Image { get; } = new ImageExportOptions();
-        public TextExportOptions Text { get; } = new TextExportOptions();
-        public CsvExportOptions Csv { get; } = new CsvExportOptions();
-        public RtfExportOptions Rtf { get; } = new RtfExportOptions();
-        public MhtExportOptions Mht { get; } = new MhtExportOptions();
-        public HtmlExportOptions Html { get; } = new HtmlExportOptions();
-    }
-
-    public class PdfDocumentOptions
-    {
-        public string Author { get; set; }
-        public string Subject { get; set; }
-        public string Title { get; set; }
-        public string Keywords { get; set; }
-        public string Application { get; set; }
-    }
-
-    public class PdfExportOptions { public PdfDocumentOptions DocumentOptions { get; } = new PdfDocumentOptions(); }
-
-    public abstract class XlExportOptionsBase
-    {
-        public TextExportMode TextExportMode { get; set; } = TextExportMode.Value;
-        public string SheetName { get; set; } = "Sheet";
-    }
-
-    public class XlsxExportOptions : XlExportOptionsBase { }
-
-    public class XlsExportOptions : XlExportOptionsBase { }
-
-    public class ImageExportOptions
-    {
-        public ImageFormat Format { get; set; } = ImageFormat.Png;
-        public int Resolution { get; set; } = 96;
-    }
-
-    public abstract class TextExportOptionsBase
-    {
-        public string Separator { get; set; }
-        public Encoding Encoding { get; set; } = Encoding.UTF8;
-        public bool QuoteStringsWithSeparators { get; set; }
-        public TextExportMode TextExportMode { get; set; } = TextExportMode.Text;
-    }
-
-    public class TextExportOptions : TextExportOptionsBase
-    {
-        public TextExportOptions() { Separator = "\t"; }
-    }
-
-    public class CsvExportOptions : TextExportOptionsBase
-    {
-        public CsvExportOptions() { Separator = ","; QuoteStringsWithSeparators = true; }
-        public bool SkipEmptyColumns { get; set; } = true;
-        public bool SkipEmptyRows { get; set; } = true;
-    }
-
-    public class RtfExportOptions { }
-
-    public class HtmlExportOptions { public string Title { get; set; } = ""; }
-
-    public class MhtExportOptions : HtmlExportOptions { }
 }
 
-namespace DevExpress.XtraPrinting.InternalAccess
+namespace DevExpress.Utils
 {
-    public static class PrintingSystemAccessor
-    {
-        public static void SaveIndependentPages(PrintingSystem ps, Stream stream) { ps.SavePages(stream); }
-
-        /// <summary>Loads saved pages; throws InvalidDataException when the stream holds something else (e.g. a report layout).</summary>
-        public static void LoadVirtualDocument(PrintingSystem ps, Stream stream) { ps.LoadPages(stream); }
-    }
+    public struct PointFloat(float x, float y) { public float X = x, Y = y; }
 }
 
 namespace DevExpress.XtraPrintingLinks
 {
-    using DevExpress.XtraPrinting;
-
-    /// <summary>Joins the documents of several reports into one printing system.</summary>
-    public class CompositeLink
-    {
-        public PrintingSystem PrintingSystem { get; set; } = new PrintingSystem();
-        public List<DevExpress.XtraReports.UI.XtraReport> Links { get; } = new List<DevExpress.XtraReports.UI.XtraReport>();
-
-        public void CreateDocument()
-        {
-            PrintingSystem.Pages.Clear();
-            foreach (var report in Links)
-            {
-                if (report.Pages.Count == 0) report.CreateDocument();
-                PrintingSystem.Pages.AddRange(report.Pages);
-            }
-        }
-    }
+    // Only named by a using of the financial report viewer.
+    public class CompositeLink { }
 }

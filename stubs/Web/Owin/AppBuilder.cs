@@ -31,6 +31,24 @@ namespace Owin
             return app.Use(typeof(T), args);
         }
 
+        /// <summary>Runs the branch for paths under pathMatch (moved into PathBase); its end answers 404.</summary>
+        public static IAppBuilder Map(this IAppBuilder app, string pathMatch, Action<IAppBuilder> configuration)
+        {
+            var match = new PathString(pathMatch);
+            var branch = (Microsoft.Owin.Builder.AppBuilder)app.New();
+            configuration(branch);
+            var first = branch.BuildMiddleware(new NotFoundMiddleware());
+            return app.Use(async (IOwinContext ctx, Func<Task> next) =>
+            {
+                var path = ctx.Request.Path; var pathBase = ctx.Request.PathBase;
+                if (!path.StartsWithSegments(match)) { await next(); return; }
+                ctx.Request.PathBase = pathBase + match;
+                ctx.Request.Path = new PathString(path.Value.Substring(match.Value.Length));
+                try { await first.Invoke(ctx); }
+                finally { ctx.Request.PathBase = pathBase; ctx.Request.Path = path; }
+            });
+        }
+
         /// <summary>Adds a terminal handler: the middlewares after it never run.</summary>
         public static void Run(this IAppBuilder app, Func<IOwinContext, Task> handler)
         {

@@ -34,10 +34,13 @@ namespace Microsoft.Owin.Host.SystemWeb
 
         public void Init(HttpApplication context)
         {
-            EnsureStarted();
             context.AddOnPostAuthenticateRequestAsync((s, e, cb, st) => Begin(s, cb, st, OnPostAuthenticateRequestAsync), End);
             context.AddOnEndRequestAsync((s, e, cb, st) => Begin(s, cb, st, OnEndRequestAsync), End);
             context.PreSendRequestHeaders += OnPreSendRequestHeaders;
+            // Mono's System.Web sets no SynchronizationContext: without one, HttpContext.Current is lost after an await.
+            context.BeginRequest += (s, e) => RequestSynchronizationContext.LeaveAny();
+            context.PreRequestHandlerExecute += (s, e) => RequestSynchronizationContext.Enter(((HttpApplication)s).Context);
+            context.PostRequestHandlerExecute += (s, e) => RequestSynchronizationContext.LeaveAny();
         }
 
         /// <summary>
@@ -120,9 +123,12 @@ namespace Microsoft.Owin.Host.SystemWeb
 
         private static async Task OnPostAuthenticateRequestAsync(HttpApplication application)
         {
+            EnsureStarted(); // at the first request, not in Init: under Mono the request URL lacks its port during Init
             var request = OwinRequestState.For(new HttpContextWrapper(application.Context));
             if (_pipeline == null || request.ChainTask != null) return;
-            request.ChainTask = RunChain(request);
+            var previous = RequestSynchronizationContext.Enter(application.Context);
+            try { request.ChainTask = RunChain(request); }
+            finally { RequestSynchronizationContext.Leave(previous); }
             var first = await Task.WhenAny(request.StageReached.Task, request.ChainTask);
             if (first == request.ChainTask)
             {
@@ -167,6 +173,46 @@ namespace Microsoft.Owin.Host.SystemWeb
                 request.StageReached.TrySetResult(null);
                 return request.RequestEnding.Task;
             }
+        }
+    }
+
+    /// <summary>
+    /// Mono keeps HttpContext.Current in the illogical call context, which awaits drop. This context runs
+    /// a request's await continuations with it set, and suppresses execution-context flow so that they
+    /// do not run inside a captured ExecutionContext (which would hide it again).
+    /// </summary>
+    internal sealed class RequestSynchronizationContext : SynchronizationContext
+    {
+        private readonly HttpContext _http;
+        private RequestSynchronizationContext(HttpContext http) { _http = http; }
+
+        public static (SynchronizationContext Previous, bool Suppressed) Enter(HttpContext http)
+        {
+            var previous = Current;
+            SetSynchronizationContext(new RequestSynchronizationContext(http));
+            var suppress = !ExecutionContext.IsFlowSuppressed();
+            if (suppress) ExecutionContext.SuppressFlow();
+            return (previous, suppress);
+        }
+
+        public static void Leave((SynchronizationContext Previous, bool Suppressed) scope)
+        {
+            SetSynchronizationContext(scope.Previous);
+            if (scope.Suppressed && ExecutionContext.IsFlowSuppressed()) ExecutionContext.RestoreFlow();
+        }
+
+        public static void LeaveAny() { if (Current is RequestSynchronizationContext) Leave((null, true)); }
+
+        public override SynchronizationContext CreateCopy() => new RequestSynchronizationContext(_http);
+        public override void Post(SendOrPostCallback d, object state) => ThreadPool.UnsafeQueueUserWorkItem(_ => Send(d, state), null);
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            var http = HttpContext.Current;
+            var scope = Enter(_http);
+            HttpContext.Current = _http;
+            try { d(state); }
+            finally { Leave(scope); HttpContext.Current = http; }
         }
     }
 
