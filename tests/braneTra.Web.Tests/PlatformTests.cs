@@ -88,6 +88,7 @@ namespace braneTra.Web.Tests
                 Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
                 Assert.Equal("/Account/Login?Company=demo", response.Headers.Location.OriginalString);
                 Assert.True((await site.Get("/")).Headers.CacheControl.NoStore);
+                Assert.Contains("<meta name=\"build\" content=\"1.0.0\" />", await site.GetText("/Account/Login"));
             }
         }
     }
