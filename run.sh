@@ -5,6 +5,8 @@ ROOT="$(cd "$(dirname "$0")" && pwd)"
 DATA="$ROOT/.data"
 PORT="${PORT:-8080}"
 export MONO_IOMAP=all
+# Trace output (Loupe stand-in, start-up failures) goes to the site log.
+export MONO_TRACE_LISTENER=Console.Out
 mkdir -p "$DATA"
 
 build() {
