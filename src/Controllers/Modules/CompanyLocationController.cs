@@ -9,13 +9,10 @@ namespace braneTra.Web.Controllers.Modules
 {
     /// <summary>i21/api/CompanyLocation: the company's locations.</summary>
     [Authorize]
-    public class CompanyLocationController : ApiController
+    public class CompanyLocationController : ModuleApiController
     {
-        private readonly IGCERepository _db;
-
-        public CompanyLocationController(IGCERepository db)
+        public CompanyLocationController(IGCERepository db) : base(db)
         {
-            _db = db;
         }
 
         [HttpGet]

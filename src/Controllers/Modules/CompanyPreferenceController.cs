@@ -8,13 +8,10 @@ namespace braneTra.Web.Controllers.Modules
 {
     /// <summary>i21/api/CompanyPreference: the company preference and whether it changed since a concurrency id.</summary>
     [Authorize]
-    public class CompanyPreferenceController : ApiController
+    public class CompanyPreferenceController : ModuleApiController
     {
-        private readonly IGCERepository _db;
-
-        public CompanyPreferenceController(IGCERepository db)
+        public CompanyPreferenceController(IGCERepository db) : base(db)
         {
-            _db = db;
         }
 
         [HttpGet]

@@ -9,13 +9,10 @@ namespace braneTra.Web.Controllers.Modules
 {
     /// <summary>i21/api/EntityMenuFavorite: the menus a user keeps on the home page of a location.</summary>
     [Authorize]
-    public class EntityMenuFavoriteController : ApiController
+    public class EntityMenuFavoriteController : ModuleApiController
     {
-        private readonly IGCERepository _db;
-
-        public EntityMenuFavoriteController(IGCERepository db)
+        public EntityMenuFavoriteController(IGCERepository db) : base(db)
         {
-            _db = db;
         }
 
         [HttpGet]

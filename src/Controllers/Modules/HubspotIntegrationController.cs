@@ -7,13 +7,10 @@ namespace braneTra.Web.Controllers.Modules
 {
     /// <summary>crm/api/hubspotintegration: keeps the HubSpot refresh token of the company's CRM configuration.</summary>
     [Authorize]
-    public class HubspotIntegrationController : ApiController
+    public class HubspotIntegrationController : ModuleApiController
     {
-        private readonly IGCERepository _db;
-
-        public HubspotIntegrationController(IGCERepository db)
+        public HubspotIntegrationController(IGCERepository db) : base(db)
         {
-            _db = db;
         }
 
         [HttpPost]

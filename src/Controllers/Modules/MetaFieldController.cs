@@ -8,13 +8,10 @@ namespace braneTra.Web.Controllers.Modules
 {
     /// <summary>i21/api/metafield: the custom report menus of a module, by location or by role.</summary>
     [Authorize]
-    public class MetaFieldController : ApiController
+    public class MetaFieldController : ModuleApiController
     {
-        private readonly IGCERepository _db;
-
-        public MetaFieldController(IGCERepository db)
+        public MetaFieldController(IGCERepository db) : base(db)
         {
-            _db = db;
         }
 
         [HttpGet]

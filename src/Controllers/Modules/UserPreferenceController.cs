@@ -8,13 +8,10 @@ namespace braneTra.Web.Controllers.Modules
 {
     /// <summary>i21/api/UserPreference: a user's preference and whether it changed since a concurrency id.</summary>
     [Authorize]
-    public class UserPreferenceController : ApiController
+    public class UserPreferenceController : ModuleApiController
     {
-        private readonly IGCERepository _db;
-
-        public UserPreferenceController(IGCERepository db)
+        public UserPreferenceController(IGCERepository db) : base(db)
         {
-            _db = db;
         }
 
         [HttpGet]

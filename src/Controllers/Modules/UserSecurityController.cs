@@ -17,13 +17,10 @@ using Newtonsoft.Json.Linq;
 namespace braneTra.Web.Controllers.Modules
 {
     /// <summary>i21/api/usersecurity: the back office's sign-in of an entity and its licence figures.</summary>
-    public class UserSecurityController : ApiController
+    public class UserSecurityController : ModuleApiController
     {
-        private readonly IGCERepository _db;
-
-        public UserSecurityController(IGCERepository db)
+        public UserSecurityController(IGCERepository db) : base(db)
         {
-            _db = db;
         }
 
         /// <summary>
@@ -86,12 +83,6 @@ namespace braneTra.Web.Controllers.Modules
             if (value == null) return null;
             try { return Encoding.UTF8.GetString(Convert.FromBase64String(value)); }
             catch (FormatException) { return null; }
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing) _db.Dispose();
-            base.Dispose(disposing);
         }
     }
 }
