@@ -21,9 +21,16 @@ namespace braneTra.Web
             );
 
             routes.MapRoute(
-                name: "Home",
+                name: "Default",
                 url: "{controller}/{action}/{id}",
                 defaults: new { controller = "Home", action = "Index", id = UrlParameter.Optional }
+            );
+
+            // The home page, by name only (RedirectToRoute("Home", values) puts the values in its query).
+            routes.MapRoute(
+                name: "Home",
+                url: "",
+                defaults: new { controller = "Home", action = "Index" }
             );
         }
     }

@@ -69,6 +69,7 @@ namespace braneTra.Web.Controllers
         [HttpPost]
         public async Task<ActionResult> ChangeCompanyLocation(CurrentCompanyLocationVM model)
        {
+            setCurrentCompanyLocation(model);
             return RedirectToRoute("Home", model);
         }
 

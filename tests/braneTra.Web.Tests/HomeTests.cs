@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace braneTra.Web.Tests
@@ -71,6 +75,26 @@ namespace braneTra.Web.Tests
                 Assert.Contains("window.ocr = {", fott);
                 Assert.Equal("/", (await site.Get("/Home/AuthenticateHubSpot?code=c&state=" + Uri.EscapeDataString("http://elsewhere.test/back"))).Headers.Location.OriginalString);
                 Assert.Equal("/", (await site.Get("/Home/AuthorizeHubSpot")).Headers.Location.OriginalString);
+            }
+        }
+
+        [Fact]
+        public async Task ChangingCompanyLocationStoresItAndGoesHome()
+        {
+            using (var site = new Site())
+            {
+                await site.SignInNewUser();
+                foreach (var location in new[] { "3", "4" })
+                {
+                    var answer = await site.Client.PostAsync("/Home/ChangeCompanyLocation", new FormUrlEncodedContent(new Dictionary<string, string>
+                        { ["EntityId"] = "2", ["Company"] = "demo", ["CompanyLocation"] = location }));
+                    Assert.Equal("/?EntityId=2&Company=demo&CompanyLocation=" + location, answer.Headers.Location.OriginalString);
+                }
+                var cookie = site.Cookies.GetCookies(new Uri(Site.Url))["i21_"].Value;
+                var stored = JObject.Parse(WebUtility.UrlDecode(cookie))["CurrentCompanyLocations"];
+                Assert.Equal("[{\"EntityId\":2,\"Company\":\"demo\",\"CompanyLocation\":4}]", stored.ToString(Formatting.None));
+                var home = await site.Get("/?EntityId=2&Company=demo&CompanyLocation=4");
+                Assert.Contains("Company registration", await site.GetText(home.Headers.Location.OriginalString));
             }
         }
 
