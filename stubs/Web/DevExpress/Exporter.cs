@@ -136,13 +136,20 @@ static class Exporter
     static string PdfString(string text) => "(" + string.Concat(Ansi.GetBytes(text ?? "").Select(b =>
         b == '(' || b == ')' || b == '\\' ? "\\" + (char)b : b < 32 || b > 126 ? "\\" + Convert.ToString(b, 8).PadLeft(3, '0') : ((char)b).ToString())) + ")";
 
-    // Image: a blank (white) picture of the first page's size at 96 dpi.
+    // Image: the first page at 96 dpi, black on white, each brick's text at its place and width as the HTML page sets it.
     internal static void Image(PrintingSystem ps, Stream s)
     {
         var page = PagesOf(ps)[0];
         using (var bmp = new Bitmap((int)Math.Ceiling(page.Width * 96 / 100), (int)Math.Ceiling(page.Height * 96 / 100)))
         {
-            using (var g = Graphics.FromImage(bmp)) g.Clear(Color.White);
+            using (var g = Graphics.FromImage(bmp))
+            using (var font = new Font("Arial", 11, GraphicsUnit.Pixel))
+            {
+                g.Clear(Color.White);
+                foreach (var b in page.Bricks)
+                    using (var format = new StringFormat(StringFormatFlags.NoWrap) { Alignment = b.Align == "right" ? StringAlignment.Far : b.Align == "center" ? StringAlignment.Center : StringAlignment.Near })
+                        g.DrawString(b.Text, font, Brushes.Black, new RectangleF(b.X * 0.96f, b.Y * 0.96f, b.Width * 0.96f, b.Height * 0.96f), format);
+            }
             bmp.Save(s, ps.ExportOptions.Image.Format);
         }
     }
