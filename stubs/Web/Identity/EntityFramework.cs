@@ -120,31 +120,17 @@ namespace Microsoft.AspNet.Identity.EntityFramework
         }
 
         public DbContext Context { get; private set; }
-        /// <summary>Save after Create/Update/Delete (default true).</summary>
+        /// <summary>Save after Update (default true).</summary>
         public bool AutoSaveChanges { get; set; }
         /// <summary>Dispose the context with the store (default false: the context belongs to the request).</summary>
         public bool DisposeContext { get; set; }
         public IQueryable<TUser> Users { get { ThrowIfDisposed(); return Context.Set<TUser>(); } }
-
-        public virtual async Task CreateAsync(TUser user)
-        {
-            ThrowIfDisposed();
-            Context.Set<TUser>().Add(user ?? throw new ArgumentNullException(nameof(user)));
-            await SaveChanges();
-        }
 
         /// <summary>Marks the user Modified and saves; new entities added to its tracked navigation collections are inserted too.</summary>
         public virtual async Task UpdateAsync(TUser user)
         {
             ThrowIfDisposed();
             Context.Entry(user ?? throw new ArgumentNullException(nameof(user))).State = EntityState.Modified;
-            await SaveChanges();
-        }
-
-        public virtual async Task DeleteAsync(TUser user)
-        {
-            ThrowIfDisposed();
-            Context.Set<TUser>().Remove(user ?? throw new ArgumentNullException(nameof(user)));
             await SaveChanges();
         }
 
@@ -168,17 +154,6 @@ namespace Microsoft.AspNet.Identity.EntityFramework
             return Users.FirstOrDefaultAsync(u => u.UserName.ToUpper() == userName.ToUpper());
         }
 
-        public virtual Task<TUser> FindByEmailAsync(string email)
-        {
-            ThrowIfDisposed();
-            return Users.FirstOrDefaultAsync(u => u.Email.ToUpper() == email.ToUpper());
-        }
-
-        public virtual Task SetPasswordHashAsync(TUser user, string passwordHash) => Set(user, u => u.PasswordHash = passwordHash);
-        public virtual Task<string> GetPasswordHashAsync(TUser user) => Get(user, u => u.PasswordHash);
-        public virtual Task<bool> HasPasswordAsync(TUser user) => Get(user, u => u.PasswordHash != null);
-
-        public virtual Task SetSecurityStampAsync(TUser user, string stamp) => Set(user, u => u.SecurityStamp = stamp);
         public virtual Task<string> GetSecurityStampAsync(TUser user) => Get(user, u => u.SecurityStamp);
 
         /// <summary>DateTimeOffset.MinValue (default) when there is no lockout end.</summary>
@@ -196,20 +171,14 @@ namespace Microsoft.AspNet.Identity.EntityFramework
         public virtual Task ResetAccessFailedCountAsync(TUser user) => Set(user, u => u.AccessFailedCount = 0);
         public virtual Task<int> GetAccessFailedCountAsync(TUser user) => Get(user, u => u.AccessFailedCount);
         public virtual Task<bool> GetLockoutEnabledAsync(TUser user) => Get(user, u => u.LockoutEnabled);
-        public virtual Task SetLockoutEnabledAsync(TUser user, bool enabled) => Set(user, u => u.LockoutEnabled = enabled);
 
-        public virtual Task SetTwoFactorEnabledAsync(TUser user, bool enabled) => Set(user, u => u.TwoFactorEnabled = enabled);
         public virtual Task<bool> GetTwoFactorEnabledAsync(TUser user) => Get(user, u => u.TwoFactorEnabled);
 
-        public virtual Task SetEmailAsync(TUser user, string email) => Set(user, u => u.Email = email);
         public virtual Task<string> GetEmailAsync(TUser user) => Get(user, u => u.Email);
         public virtual Task<bool> GetEmailConfirmedAsync(TUser user) => Get(user, u => u.EmailConfirmed);
-        public virtual Task SetEmailConfirmedAsync(TUser user, bool confirmed) => Set(user, u => u.EmailConfirmed = confirmed);
 
-        public virtual Task SetPhoneNumberAsync(TUser user, string phoneNumber) => Set(user, u => u.PhoneNumber = phoneNumber);
         public virtual Task<string> GetPhoneNumberAsync(TUser user) => Get(user, u => u.PhoneNumber);
         public virtual Task<bool> GetPhoneNumberConfirmedAsync(TUser user) => Get(user, u => u.PhoneNumberConfirmed);
-        public virtual Task SetPhoneNumberConfirmedAsync(TUser user, bool confirmed) => Set(user, u => u.PhoneNumberConfirmed = confirmed);
 
         private Task<T> Get<T>(TUser user, Func<TUser, T> read)
         {

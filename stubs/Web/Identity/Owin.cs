@@ -2,9 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Security.Claims;
-using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.Owin;
@@ -86,16 +84,6 @@ namespace Microsoft.AspNet.Identity.Owin
         public virtual string ConvertIdToString(TKey id) => Convert.ToString(id, CultureInfo.InvariantCulture);
         public virtual TKey ConvertIdFromString(string id) => id == null ? default(TKey) : (TKey)Convert.ChangeType(id, typeof(TKey), CultureInfo.InvariantCulture);
 
-        /// <summary>Clears the partial (external, two-factor) cookies and signs in; rememberBrowser adds the remember-browser cookie.</summary>
-        public virtual async Task SignInAsync(TUser user, bool isPersistent, bool rememberBrowser)
-        {
-            var identity = await CreateUserIdentityAsync(user);
-            AuthenticationManager.SignOut(DefaultAuthenticationTypes.ExternalCookie, DefaultAuthenticationTypes.TwoFactorCookie);
-            var properties = new AuthenticationProperties { IsPersistent = isPersistent };
-            if (rememberBrowser) AuthenticationManager.SignIn(properties, identity, AuthenticationManager.CreateTwoFactorRememberBrowserIdentity(ConvertIdToString(user.Id)));
-            else AuthenticationManager.SignIn(properties, identity);
-        }
-
         /// <summary>The user id in the TwoFactorCookie (set after the password step), or default(TKey).</summary>
         public virtual async Task<TKey> GetVerifiedUserIdAsync()
         {
@@ -128,48 +116,10 @@ namespace Microsoft.AspNet.Identity.Owin
         }
     }
 
-    /// <summary>A token is the protected (creation time, user id, purpose, security stamp); valid for TokenLifespan.</summary>
-    public class DataProtectorTokenProvider<TUser, TKey> : IUserTokenProvider<TUser, TKey> where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
+    /// <summary>Set as the manager's UserTokenProvider; the site asks it for no token.</summary>
+    public class DataProtectorTokenProvider<TUser, TKey> where TUser : class, IUser<TKey> where TKey : IEquatable<TKey>
     {
-        public DataProtectorTokenProvider(IDataProtector protector) { Protector = protector ?? throw new ArgumentNullException(nameof(protector)); }
-
-        public IDataProtector Protector { get; }
-        public TimeSpan TokenLifespan { get; set; } = TimeSpan.FromDays(1);
-
-        public async Task<string> GenerateAsync(string purpose, UserManager<TUser, TKey> manager, TUser user)
-        {
-            var memory = new MemoryStream();
-            using (var writer = new BinaryWriter(memory, Encoding.UTF8))
-            {
-                writer.Write(DateTimeOffset.UtcNow.UtcTicks);
-                writer.Write(Convert.ToString(user.Id, CultureInfo.InvariantCulture));
-                writer.Write(purpose ?? "");
-                writer.Write(await StampAsync(manager, user));
-            }
-            return Convert.ToBase64String(Protector.Protect(memory.ToArray()));
-        }
-
-        public async Task<bool> ValidateAsync(string purpose, string token, UserManager<TUser, TKey> manager, TUser user)
-        {
-            try
-            {
-                using (var reader = new BinaryReader(new MemoryStream(Protector.Unprotect(Convert.FromBase64String(token))), Encoding.UTF8))
-                {
-                    return new DateTimeOffset(reader.ReadInt64(), TimeSpan.Zero) + TokenLifespan >= DateTimeOffset.UtcNow
-                        && reader.ReadString() == Convert.ToString(user.Id, CultureInfo.InvariantCulture)
-                        && reader.ReadString() == (purpose ?? "")
-                        && reader.ReadString() == await StampAsync(manager, user);
-                }
-            }
-            catch (Exception ex) when (ex is FormatException || ex is System.Security.Cryptography.CryptographicException || ex is IOException || ex is ArgumentNullException)
-            {
-                return false;
-            }
-        }
-
-        private static async Task<string> StampAsync(UserManager<TUser, TKey> manager, TUser user) => manager.SupportsUserSecurityStamp ? await manager.GetSecurityStampAsync(user.Id) ?? "" : "";
-        public Task NotifyAsync(string token, UserManager<TUser, TKey> manager, TUser user) => Task.CompletedTask;
-        public Task<bool> IsValidProviderForUserAsync(UserManager<TUser, TKey> manager, TUser user) => Task.FromResult(true);
+        public DataProtectorTokenProvider(IDataProtector protector) { }
     }
 }
 
@@ -180,12 +130,6 @@ namespace Microsoft.Owin.Security
         public static ClaimsIdentity CreateTwoFactorRememberBrowserIdentity(this IAuthenticationManager manager, string userId)
         {
             return new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, userId), new Claim(ClaimTypes.NameIdentifier, userId) }, DefaultAuthenticationTypes.TwoFactorRememberBrowserCookie);
-        }
-
-        public static async Task<bool> TwoFactorBrowserRememberedAsync(this IAuthenticationManager manager, string userId)
-        {
-            var result = await manager.AuthenticateAsync(DefaultAuthenticationTypes.TwoFactorRememberBrowserCookie);
-            return userId != null && (result?.Identity?.FindFirstValue(ClaimTypes.NameIdentifier) ?? result?.Identity?.FindFirstValue(ClaimTypes.Name)) == userId;
         }
     }
 }

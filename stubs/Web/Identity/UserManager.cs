@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Security.Claims;
-using System.Text;
 using System.Threading.Tasks;
 
 namespace Microsoft.AspNet.Identity
@@ -17,33 +16,28 @@ namespace Microsoft.AspNet.Identity
         public UserManager(IUserStore<TUser, TKey> store)
         {
             Store = store ?? throw new ArgumentNullException(nameof(store));
-            UserValidator = new UserValidator<TUser, TKey>(this);
-            PasswordValidator = new PasswordValidator { RequiredLength = 6 };
-            PasswordHasher = new PasswordHasher();
             ClaimsIdentityFactory = new ClaimsIdentityFactory<TUser, TKey>();
             DefaultAccountLockoutTimeSpan = TimeSpan.Zero;
         }
 
         protected internal IUserStore<TUser, TKey> Store { get; set; }
 
-        public IPasswordHasher PasswordHasher { get; set; }
-
         public IIdentityValidator<TUser> UserValidator { get; set; }
-        public IIdentityValidator<string> PasswordValidator { get; set; }
+        public PasswordValidator PasswordValidator { get; set; }
 
         public IClaimsIdentityFactory<TUser, TKey> ClaimsIdentityFactory { get; set; }
 
         public IIdentityMessageService EmailService { get; set; }
         public IIdentityMessageService SmsService { get; set; }
-        public IUserTokenProvider<TUser, TKey> UserTokenProvider { get; set; }
+        public Owin.DataProtectorTokenProvider<TUser, TKey> UserTokenProvider { get; set; }
         public bool UserLockoutEnabledByDefault { get; set; }
         public int MaxFailedAccessAttemptsBeforeLockout { get; set; }
         public TimeSpan DefaultAccountLockoutTimeSpan { get; set; }
         public IDictionary<string, IUserTokenProvider<TUser, TKey>> TwoFactorProviders => _factors;
 
         public virtual bool SupportsUserSecurityStamp { get { ThrowIfDisposed(); return Store is IUserSecurityStampStore<TUser, TKey>; } }
-        public virtual bool SupportsUserRole { get { ThrowIfDisposed(); return Store is IUserRoleStore<TUser, TKey>; } }
-        public virtual bool SupportsUserClaim { get { ThrowIfDisposed(); return Store is IUserClaimStore<TUser, TKey>; } }
+        public virtual bool SupportsUserRole => false;
+        public virtual bool SupportsUserClaim => false;
         public virtual bool SupportsUserEmail { get { ThrowIfDisposed(); return Store is IUserEmailStore<TUser, TKey>; } }
         public virtual bool SupportsUserPhoneNumber { get { ThrowIfDisposed(); return Store is IUserPhoneNumberStore<TUser, TKey>; } }
 
@@ -83,32 +77,10 @@ namespace Microsoft.AspNet.Identity
             return user != null && await VerifyPasswordAsync(GetStore<IUserPasswordStore<TUser, TKey>>(), user, password);
         }
 
-        protected virtual async Task<bool> VerifyPasswordAsync(IUserPasswordStore<TUser, TKey> store, TUser user, string password)
-        {
-            var hash = await store.GetPasswordHashAsync(user);
-            return PasswordHasher.VerifyHashedPassword(hash, password) != PasswordVerificationResult.Failed;
-        }
+        // Passwords are checked and changed by the subclass (it has the encryption); there is no hasher here.
+        protected virtual Task<bool> VerifyPasswordAsync(IUserPasswordStore<TUser, TKey> store, TUser user, string password) => throw new NotSupportedException();
 
-        protected virtual async Task<IdentityResult> UpdatePassword(IUserPasswordStore<TUser, TKey> passwordStore, TUser user, string newPassword)
-        {
-            if (PasswordValidator != null)
-            {
-                var result = await PasswordValidator.ValidateAsync(newPassword);
-                if (!result.Succeeded) return result;
-            }
-            await passwordStore.SetPasswordHashAsync(user, PasswordHasher.HashPassword(newPassword));
-            await UpdateSecurityStampInternal(user);
-            return IdentityResult.Success;
-        }
-
-        public virtual async Task<IdentityResult> ChangePasswordAsync(TKey userId, string currentPassword, string newPassword)
-        {
-            var store = GetStore<IUserPasswordStore<TUser, TKey>>();
-            var user = await FindUser(userId);
-            if (!await VerifyPasswordAsync(store, user, currentPassword)) return IdentityResult.Failed("Incorrect password.");
-            var result = await UpdatePassword(store, user, newPassword);
-            return result.Succeeded ? await UpdateAsync(user) : result;
-        }
+        public virtual Task<IdentityResult> ChangePasswordAsync(TKey userId, string currentPassword, string newPassword) => throw new NotSupportedException();
 
         // ---- security stamp
 
@@ -117,31 +89,11 @@ namespace Microsoft.AspNet.Identity
             return await GetStore<IUserSecurityStampStore<TUser, TKey>>().GetSecurityStampAsync(await FindUser(userId));
         }
 
-        internal async Task<byte[]> CreateSecurityTokenAsync(TKey userId)
-        {
-            return Encoding.Unicode.GetBytes(await GetSecurityStampAsync(userId) ?? string.Empty);
-        }
-
-        private async Task UpdateSecurityStampInternal(TUser user)
-        {
-            if (SupportsUserSecurityStamp) await GetStore<IUserSecurityStampStore<TUser, TKey>>().SetSecurityStampAsync(user, NewSecurityStamp());
-        }
-
-        private static string NewSecurityStamp() => Guid.NewGuid().ToString();
-
         // ---- roles and claims (an EF UserStore here keeps neither: see UserStore)
 
-        public virtual async Task<IList<string>> GetRolesAsync(TKey userId)
-        {
-            ThrowIfDisposed();
-            return Store is IUserRoleStore<TUser, TKey> store ? await store.GetRolesAsync(await FindUser(userId)) : new List<string>();
-        }
+        public virtual Task<IList<string>> GetRolesAsync(TKey userId) => Task.FromResult<IList<string>>(new List<string>());
 
-        public virtual async Task<IList<Claim>> GetClaimsAsync(TKey userId)
-        {
-            ThrowIfDisposed();
-            return Store is IUserClaimStore<TUser, TKey> store ? await store.GetClaimsAsync(await FindUser(userId)) : new List<Claim>();
-        }
+        public virtual Task<IList<Claim>> GetClaimsAsync(TKey userId) => Task.FromResult<IList<Claim>>(new List<Claim>());
 
         // ---- e-mail and phone
 

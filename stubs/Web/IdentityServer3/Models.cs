@@ -95,7 +95,7 @@ namespace IdentityServer3.Core.Services
 
 	public interface IClientStore { Task<Client> FindClientByIdAsync(string clientId); }
 	public interface IScopeStore { Task<IEnumerable<Scope>> FindScopesAsync(IEnumerable<string> scopeNames); }
-	public interface ICorsPolicyService { Task<bool> IsOriginAllowedAsync(string origin); }
+	public interface ICorsPolicyService { }
 
 	public class OwinEnvironmentService
 	{
@@ -108,7 +108,6 @@ namespace IdentityServer3.Core.Services
 		public class DefaultCorsPolicyService : ICorsPolicyService
 		{
 			public bool AllowAll;
-			public Task<bool> IsOriginAllowedAsync(string origin) => Task.FromResult(AllowAll);
 		}
 	}
 

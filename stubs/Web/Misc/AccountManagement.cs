@@ -11,8 +11,6 @@ namespace System.DirectoryServices.AccountManagement
     {
         bool _disposed;
 
-        public PrincipalContext(ContextType contextType) : this(contextType, null) { }
-
         /// <param name="name">The domain (Domain) or "host[:port]" of the directory server (ApplicationDirectory).</param>
         public PrincipalContext(ContextType contextType, string name)
         {
@@ -23,7 +21,6 @@ namespace System.DirectoryServices.AccountManagement
 
         public ContextType ContextType { get; }
         public string Name { get; }
-        public string ConnectedServer => Name;
 
         public TimeSpan ConnectTimeout { get; set; } = TimeSpan.FromSeconds(10);
 

@@ -23,15 +23,6 @@ namespace Gibraltar.Agent
             Trace.TraceError(Line(category, caption, description, args) + (exception == null ? "" : Environment.NewLine + exception));
         }
 
-        public static void Warning(string category, string caption, string description, params object[] args)
-            => Trace.TraceWarning(Line(category, caption, description, args));
-
-        public static void Information(string category, string caption, string description, params object[] args)
-            => Trace.TraceInformation(Line(category, caption, description, args));
-
-        public static void Verbose(string category, string caption, string description, params object[] args)
-            => Trace.WriteLine(Line(category, caption, description, args), "Verbose");
-
         static string Line(string category, string caption, string description, object[] args)
         {
             var text = Format(description, args);
@@ -121,17 +112,13 @@ namespace Gibraltar.Agent.Web.Mvc.Filters
 
 namespace Gibraltar.Agent.EntityFramework
 {
-    /// <summary>EF6 interceptor: traces failed commands, and every command's text at verbose level when LogQuery is on.</summary>
+    /// <summary>EF6 interceptor: traces failed commands.</summary>
     public class LoupeCommandInterceptor : IDbCommandInterceptor
     {
         static readonly object Gate = new object();
         static LoupeCommandInterceptor _registered;
 
-        public bool LogQuery { get; set; }
-
-        public static LoupeCommandInterceptor Register() => Register(false);
-
-        public static LoupeCommandInterceptor Register(bool logQuery)
+        public static LoupeCommandInterceptor Register()
         {
             lock (Gate)
             {
@@ -140,22 +127,16 @@ namespace Gibraltar.Agent.EntityFramework
                     _registered = new LoupeCommandInterceptor();
                     DbInterception.Add(_registered);
                 }
-                _registered.LogQuery = logQuery;
                 return _registered;
             }
         }
 
-        public void NonQueryExecuting(DbCommand command, DbCommandInterceptionContext<int> ctx) => Executing(command);
+        public void NonQueryExecuting(DbCommand command, DbCommandInterceptionContext<int> ctx) { }
         public void NonQueryExecuted(DbCommand command, DbCommandInterceptionContext<int> ctx) => Executed(command, ctx.Exception);
-        public void ReaderExecuting(DbCommand command, DbCommandInterceptionContext<DbDataReader> ctx) => Executing(command);
+        public void ReaderExecuting(DbCommand command, DbCommandInterceptionContext<DbDataReader> ctx) { }
         public void ReaderExecuted(DbCommand command, DbCommandInterceptionContext<DbDataReader> ctx) => Executed(command, ctx.Exception);
-        public void ScalarExecuting(DbCommand command, DbCommandInterceptionContext<object> ctx) => Executing(command);
+        public void ScalarExecuting(DbCommand command, DbCommandInterceptionContext<object> ctx) { }
         public void ScalarExecuted(DbCommand command, DbCommandInterceptionContext<object> ctx) => Executed(command, ctx.Exception);
-
-        void Executing(DbCommand command)
-        {
-            if (LogQuery) Log.Verbose("Database.Query", "Executing command", "{0}", Describe(command));
-        }
 
         void Executed(DbCommand command, Exception exception)
         {

@@ -10,8 +10,6 @@ namespace IdentityModel.Client
     {
         readonly string _authorizeEndpoint;
 
-        public AuthorizeRequest(Uri authorizeEndpoint) : this(authorizeEndpoint?.AbsoluteUri) { }
-
         public AuthorizeRequest(string authorizeEndpoint)
         {
             if (string.IsNullOrEmpty(authorizeEndpoint)) throw new ArgumentNullException(nameof(authorizeEndpoint));

@@ -23,9 +23,7 @@ namespace System.IdentityModel.Tokens
         public JwtSecurityToken(MsJwt.JwtSecurityToken token) { InnerToken = token ?? throw new ArgumentNullException(nameof(token)); }
 
         public MsJwt.JwtSecurityToken InnerToken { get; }
-        public string RawData => InnerToken.RawData;
         public string Issuer => InnerToken.Issuer;
-        public IEnumerable<string> Audiences => InnerToken.Audiences;
         public IEnumerable<Claim> Claims => InnerToken.Claims;
         public override string Id => InnerToken.Id;
         public override ReadOnlyCollection<SecurityKey> SecurityKeys => new ReadOnlyCollection<SecurityKey>(new List<SecurityKey>());

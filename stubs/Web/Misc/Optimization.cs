@@ -1,11 +1,9 @@
 // Stand-in for System.Web.Optimization (Microsoft ASP.NET Web Optimization): bundles rendered as one tag per included file on disk.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Web.Hosting;
 
 namespace System.Web.Optimization
@@ -22,8 +20,6 @@ namespace System.Web.Optimization
 
         public string Path { get; }
 
-        public IReadOnlyList<string> IncludedVirtualPaths => _includes;
-
         public virtual Bundle Include(params string[] virtualPaths)
         {
             foreach (var p in virtualPaths ?? new string[0])
@@ -35,46 +31,16 @@ namespace System.Web.Optimization
             return this;
         }
 
+        /// <summary>The included files that exist on disk.</summary>
         public IEnumerable<string> EnumerateFiles()
         {
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var include in _includes)
-                foreach (var f in Expand(include))
-                    if (seen.Add(f)) yield return f;
-        }
-
-        static IEnumerable<string> Expand(string include)
-        {
-            int slash = include.LastIndexOf('/');
-            string dir = include.Substring(0, slash), name = include.Substring(slash + 1);
-            if (name.IndexOf('*') < 0 && name.IndexOf("{version}", StringComparison.OrdinalIgnoreCase) < 0)
             {
                 var physical = MapPath(include);
-                if (physical == null || File.Exists(physical)) yield return include;
-                yield break;
-            }
-            var physicalDir = MapPath(dir);
-            if (physicalDir == null || !Directory.Exists(physicalDir)) yield break;
-            var rx = new Regex("^" + string.Concat(Regex.Split(name, @"(\*|\{version\})", RegexOptions.IgnoreCase).Select(part =>
-                part == "*" ? ".*" : part.Equals("{version}", StringComparison.OrdinalIgnoreCase) ? @"\d+(?:\.\d+){1,3}(?:-[0-9A-Za-z][0-9A-Za-z.-]*)?" : Regex.Escape(part))) + "$",
-                RegexOptions.IgnoreCase);
-            var files = Directory.GetFiles(physicalDir).Select(System.IO.Path.GetFileName)
-                .Where(f => rx.IsMatch(f) && !IsAlwaysIgnored(f)).OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList();
-            // Of x.js and x.min.js (or .css) keep one: the minified file when optimizing, else the plain one.
-            var names = new HashSet<string>(files, StringComparer.OrdinalIgnoreCase);
-            foreach (var f in files)
-            {
-                var ext = System.IO.Path.GetExtension(f);
-                var stem = f.Substring(0, f.Length - ext.Length);
-                bool isMin = stem.EndsWith(".min", StringComparison.OrdinalIgnoreCase);
-                var other = isMin ? stem.Substring(0, stem.Length - 4) + ext : stem + ".min" + ext;
-                if (names.Contains(other) && isMin != BundleTable.EnableOptimizations) continue;
-                yield return dir + "/" + f;
+                if ((physical == null || File.Exists(physical)) && seen.Add(include)) yield return include;
             }
         }
-
-        static bool IsAlwaysIgnored(string file) =>
-            file.EndsWith(".intellisense.js", StringComparison.OrdinalIgnoreCase) || file.EndsWith("-vsdoc.js", StringComparison.OrdinalIgnoreCase);
 
         internal static string MapPath(string virtualPath)
         {
@@ -86,17 +52,12 @@ namespace System.Web.Optimization
         }
     }
 
-    public class ScriptBundle : Bundle
-    {
-        public ScriptBundle(string virtualPath) : base(virtualPath) { }
-    }
-
     public class StyleBundle : Bundle
     {
         public StyleBundle(string virtualPath) : base(virtualPath) { }
     }
 
-    public class BundleCollection : IEnumerable<Bundle>
+    public class BundleCollection
     {
         readonly List<Bundle> _bundles = new List<Bundle>();
 
@@ -114,19 +75,11 @@ namespace System.Web.Optimization
         {
             lock (_bundles) return _bundles.FirstOrDefault(b => string.Equals(b.Path, bundleVirtualPath, StringComparison.OrdinalIgnoreCase));
         }
-
-        public void Clear() { lock (_bundles) _bundles.Clear(); }
-
-        public IEnumerator<Bundle> GetEnumerator() { lock (_bundles) return _bundles.ToList().GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public static class BundleTable
     {
         public static BundleCollection Bundles { get; } = new BundleCollection();
-
-        /// <summary>Chooses x.min.js over x.js among wildcard matches; files are always served one by one.</summary>
-        public static bool EnableOptimizations { get; set; }
     }
 
     static class TagRenderer
@@ -149,17 +102,9 @@ namespace System.Web.Optimization
             path.StartsWith("~/", StringComparison.Ordinal) || path == "~" ? VirtualPathUtility.ToAbsolute(path) : path;
     }
 
-    public static class Scripts
-    {
-        public static string DefaultTagFormat { get; set; } = "<script src=\"{0}\"></script>";
-        public static IHtmlString Render(params string[] paths) => TagRenderer.Render(DefaultTagFormat, paths);
-        public static IHtmlString RenderFormat(string tagFormat, params string[] paths) => TagRenderer.Render(tagFormat, paths);
-    }
-
     public static class Styles
     {
         public static string DefaultTagFormat { get; set; } = "<link href=\"{0}\" rel=\"stylesheet\"/>";
         public static IHtmlString Render(params string[] paths) => TagRenderer.Render(DefaultTagFormat, paths);
-        public static IHtmlString RenderFormat(string tagFormat, params string[] paths) => TagRenderer.Render(tagFormat, paths);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Owin (IAppBuilder) and Microsoft.Owin's builder pieces: OwinStartupAttribute, OwinMiddleware, AppBuilder, app.Use/Run.
+// Stand-in for Owin (IAppBuilder) and Microsoft.Owin's builder pieces: OwinStartupAttribute, OwinMiddleware, AppBuilder, app.Use/Map.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +12,6 @@ namespace Owin
     {
         IDictionary<string, object> Properties { get; }
         IAppBuilder Use(object middleware, params object[] args);
-        object Build(Type returnType);
         IAppBuilder New();
     }
 
@@ -24,11 +23,6 @@ namespace Owin
             if (app == null) throw new ArgumentNullException(nameof(app));
             if (handler == null) throw new ArgumentNullException(nameof(handler));
             return app.Use(new Func<OwinMiddleware, OwinMiddleware>(next => new InlineMiddleware(next, handler)));
-        }
-
-        public static IAppBuilder Use<T>(this IAppBuilder app, params object[] args)
-        {
-            return app.Use(typeof(T), args);
         }
 
         /// <summary>Runs the branch for paths under pathMatch (moved into PathBase); its end answers 404.</summary>
@@ -48,13 +42,6 @@ namespace Owin
                 finally { ctx.Request.PathBase = pathBase; ctx.Request.Path = path; }
             });
         }
-
-        /// <summary>Adds a terminal handler: the middlewares after it never run.</summary>
-        public static void Run(this IAppBuilder app, Func<IOwinContext, Task> handler)
-        {
-            if (handler == null) throw new ArgumentNullException(nameof(handler));
-            app.Use(new Func<OwinMiddleware, OwinMiddleware>(next => new InlineMiddleware(next, (ctx, _) => handler(ctx))));
-        }
     }
 }
 
@@ -64,19 +51,12 @@ namespace Microsoft.Owin
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class OwinStartupAttribute : Attribute
     {
-        public OwinStartupAttribute(Type startupType) : this(string.Empty, startupType, string.Empty) { }
-        public OwinStartupAttribute(string friendlyName, Type startupType) : this(friendlyName, startupType, string.Empty) { }
-        public OwinStartupAttribute(Type startupType, string methodName) : this(string.Empty, startupType, methodName) { }
-        public OwinStartupAttribute(string friendlyName, Type startupType, string methodName)
+        public OwinStartupAttribute(Type startupType)
         {
-            FriendlyName = friendlyName ?? string.Empty;
             StartupType = startupType ?? throw new ArgumentNullException(nameof(startupType));
-            MethodName = methodName ?? string.Empty;
         }
 
-        public string FriendlyName { get; }
         public Type StartupType { get; }
-        public string MethodName { get; }
     }
 
     /// <summary>Base class of a middleware that gets the next one in its constructor.</summary>
@@ -117,12 +97,11 @@ namespace Microsoft.Owin
 namespace Microsoft.Owin.Builder
 {
     using global::Owin;
-    using AppFunc = Func<IDictionary<string, object>, Task>;
 
     /// <summary>
     /// Keeps the middlewares in the order they were added. A middleware is an OwinMiddleware type
     /// (constructed with next plus the Use arguments), a Func&lt;OwinMiddleware, OwinMiddleware&gt;
-    /// or a Func&lt;AppFunc, AppFunc&gt;.
+    /// or an inline handler.
     /// </summary>
     public class AppBuilder : IAppBuilder
     {
@@ -149,15 +128,6 @@ namespace Microsoft.Owin.Builder
             return new AppBuilder(Properties);
         }
 
-        /// <summary>Builds an AppFunc (Func&lt;IDictionary&lt;string, object&gt;, Task&gt;) that runs the chain and answers 404 at its end.</summary>
-        public object Build(Type returnType)
-        {
-            var first = BuildMiddleware(new NotFoundMiddleware());
-            AppFunc app = env => first.Invoke(new OwinContext(env));
-            if (returnType == null || returnType.IsAssignableFrom(typeof(AppFunc))) return app;
-            throw new NotSupportedException("Only Func<IDictionary<string, object>, Task> can be built.");
-        }
-
         /// <summary>Creates the middleware instances in front of <paramref name="terminal"/> and returns the first one.</summary>
         public OwinMiddleware BuildMiddleware(OwinMiddleware terminal)
         {
@@ -180,12 +150,6 @@ namespace Microsoft.Owin.Builder
                 case Func<IOwinContext, Func<Task>, Task> handler:
                     // A typed lambda passed to Use binds to this method under newer C#.
                     return next => new InlineMiddleware(next, handler);
-                case Func<AppFunc, AppFunc> appFactory:
-                    return next =>
-                    {
-                        var app = appFactory(env => next.Invoke(new OwinContext(env)));
-                        return new InlineMiddleware(next, (ctx, _) => app(ctx.Environment));
-                    };
                 default:
                     throw new NotSupportedException("Unsupported middleware: " + middleware.GetType().FullName);
             }

@@ -14,47 +14,22 @@ namespace Microsoft.Owin.Security.Cookies
     public static class CookieAuthenticationDefaults
     {
         public const string AuthenticationType = "Cookies";
-        public const string CookiePrefix = ".AspNet.";
         public const string ReturnUrlParameter = "ReturnUrl";
-        public static readonly PathString LoginPath = new PathString("/Account/Login");
-        public static readonly PathString LogoutPath = new PathString("/Account/Logout");
-    }
-
-    public enum CookieSecureOption
-    {
-        SameAsRequest,
-        Never,
-        Always,
     }
 
     public class CookieAuthenticationOptions : AuthenticationOptions
     {
-        private string _cookieName;
-
         public CookieAuthenticationOptions() : base(CookieAuthenticationDefaults.AuthenticationType)
         {
             ReturnUrlParameter = CookieAuthenticationDefaults.ReturnUrlParameter;
             ExpireTimeSpan = TimeSpan.FromDays(14);
             SlidingExpiration = true;
-            CookieHttpOnly = true;
-            CookieSecure = CookieSecureOption.SameAsRequest;
         }
 
-        /// <summary>Defaults to ".AspNet." + AuthenticationType.</summary>
-        public string CookieName
-        {
-            get => _cookieName ?? CookieAuthenticationDefaults.CookiePrefix + AuthenticationType;
-            set => _cookieName = value;
-        }
-
-        public string CookieDomain { get; set; }
-        public string CookiePath { get; set; }
-        public bool CookieHttpOnly { get; set; }
-        public CookieSecureOption CookieSecure { get; set; }
+        public string CookieName => ".AspNet." + AuthenticationType;
         public TimeSpan ExpireTimeSpan { get; set; }
         public bool SlidingExpiration { get; set; }
         public PathString LoginPath { get; set; }
-        public PathString LogoutPath { get; set; }
         public string ReturnUrlParameter { get; set; }
         public ISecureDataFormat<AuthenticationTicket> TicketDataFormat { get; set; }
     }
@@ -105,10 +80,9 @@ namespace Microsoft.Owin.Security.Cookies
 
             var cookieOptions = new CookieOptions
             {
-                Domain = Options.CookieDomain,
-                HttpOnly = Options.CookieHttpOnly,
-                Path = Options.CookiePath ?? (Request.PathBase.HasValue ? Request.PathBase.Value : "/"),
-                Secure = Options.CookieSecure == CookieSecureOption.Always || (Options.CookieSecure == CookieSecureOption.SameAsRequest && Request.IsSecure),
+                HttpOnly = true,
+                Path = Request.PathBase.HasValue ? Request.PathBase.Value : "/",
+                Secure = Request.IsSecure,
             };
 
             if (signin != null)

@@ -17,25 +17,17 @@ namespace Microsoft.Owin.Security.OAuth
 
     public class OAuthAuthorizationServerOptions : AuthenticationOptions
     {
-        public OAuthAuthorizationServerOptions() : base(OAuthDefaults.AuthenticationType)
-        {
-            AccessTokenExpireTimeSpan = TimeSpan.FromMinutes(20);
-        }
+        public OAuthAuthorizationServerOptions() : base(OAuthDefaults.AuthenticationType) { }
 
-        public PathString AuthorizeEndpointPath { get; set; }
-        public PathString TokenEndpointPath { get; set; }
-        public TimeSpan AccessTokenExpireTimeSpan { get; set; }
         public bool AllowInsecureHttp { get; set; }
         public ISecureDataFormat<AuthenticationTicket> AccessTokenFormat { get; set; }
         public ISecureDataFormat<AuthenticationTicket> RefreshTokenFormat { get; set; }
-        public ISecureDataFormat<AuthenticationTicket> AuthorizationCodeFormat { get; set; }
     }
 
     public class OAuthBearerAuthenticationOptions : AuthenticationOptions
     {
         public OAuthBearerAuthenticationOptions() : base(OAuthDefaults.AuthenticationType) { }
 
-        public string Realm { get; set; }
         public string Challenge { get; set; }
         public ISecureDataFormat<AuthenticationTicket> AccessTokenFormat { get; set; }
     }
@@ -45,7 +37,7 @@ namespace Microsoft.Owin.Security.OAuth
         public OAuthBearerAuthenticationMiddleware(OwinMiddleware next, global::Owin.IAppBuilder app, OAuthBearerAuthenticationOptions options) : base(next, options)
         {
             if (string.IsNullOrEmpty(Options.Challenge))
-                Options.Challenge = string.IsNullOrEmpty(Options.Realm) ? "Bearer" : "Bearer realm=\"" + Options.Realm + "\"";
+                Options.Challenge = "Bearer";
             if (Options.AccessTokenFormat == null)
                 Options.AccessTokenFormat = new TicketDataFormat(app.CreateDataProtector("Microsoft.Owin.Security.OAuth", "Access_Token", "v1"));
         }

@@ -26,15 +26,6 @@ namespace Microsoft.Owin
     /// <summary>A view of an OWIN environment; all state lives in the environment, so two views of one environment agree.</summary>
     public class OwinContext : IOwinContext
     {
-        public OwinContext() : this(new Dictionary<string, object>(StringComparer.Ordinal)
-        {
-            ["owin.Version"] = "1.0", ["owin.RequestMethod"] = "GET", ["owin.RequestScheme"] = "http", ["owin.RequestPathBase"] = "",
-            ["owin.RequestPath"] = "/", ["owin.RequestQueryString"] = "", ["owin.RequestProtocol"] = "HTTP/1.1", ["owin.RequestBody"] = Stream.Null,
-            ["owin.RequestHeaders"] = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase),
-            ["owin.ResponseHeaders"] = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase),
-            ["owin.ResponseBody"] = new MemoryStream(), ["owin.CallCancelled"] = CancellationToken.None,
-        }) { }
-
         public OwinContext(IDictionary<string, object> environment)
         {
             Environment = environment ?? throw new ArgumentNullException(nameof(environment));

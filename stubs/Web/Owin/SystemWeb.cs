@@ -18,7 +18,7 @@ namespace Microsoft.Owin.Host.SystemWeb
 {
     /// <summary>
     /// Register under system.web/httpModules and system.webServer/modules. Once per app domain it
-    /// finds [assembly: OwinStartup(typeof(X))] (or appSetting owin:appStartup), calls
+    /// finds [assembly: OwinStartup(typeof(X))], calls
     /// X.Configuration(IAppBuilder) and builds the middleware chain. Per request the chain runs at
     /// PostAuthenticateRequest; its end lets System.Web go on (MVC, Web API), and the code after
     /// "await next()" runs at EndRequest. Header work (cookie sign-in/out, the 401 → login
@@ -97,23 +97,19 @@ namespace Microsoft.Owin.Host.SystemWeb
 
         private static OwinMiddleware BuildPipeline()
         {
-            var settings = System.Web.Configuration.WebConfigurationManager.AppSettings;
-            if (string.Equals(settings["owin:AutomaticAppStartup"], "false", StringComparison.OrdinalIgnoreCase)) return null;
             var assemblies = new List<Assembly>();
             try { assemblies.AddRange(System.Web.Compilation.BuildManager.GetReferencedAssemblies().Cast<Assembly>()); } catch (Exception) { } // not in a web host
             assemblies.AddRange(AppDomain.CurrentDomain.GetAssemblies());
-            var named = settings["owin:appStartup"];
             var startup = assemblies.Distinct().Where(a => !a.IsDynamic)
                 .SelectMany(a => { try { return a.GetCustomAttributes<OwinStartupAttribute>(); } catch (Exception) { return Enumerable.Empty<OwinStartupAttribute>(); } })
-                .FirstOrDefault(a => a.FriendlyName == (named ?? "") || a.StartupType.FullName == named);
+                .FirstOrDefault();
             if (startup == null)
             {
                 Trace.TraceWarning("OwinHttpModule: no [assembly: OwinStartup] found; the OWIN pipeline is empty.");
                 return null;
             }
-            var methodName = string.IsNullOrEmpty(startup.MethodName) ? "Configuration" : startup.MethodName;
-            var method = startup.StartupType.GetMethod(methodName, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static, null, new[] { typeof(global::Owin.IAppBuilder) }, null)
-                ?? throw new MissingMethodException(startup.StartupType.FullName, methodName);
+            var method = startup.StartupType.GetMethod("Configuration", BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static, null, new[] { typeof(global::Owin.IAppBuilder) }, null)
+                ?? throw new MissingMethodException(startup.StartupType.FullName, "Configuration");
             var builder = new AppBuilder();
             builder.Properties["host.AppName"] = System.Web.Hosting.HostingEnvironment.SiteName;
             builder.SetDataProtectionProvider(new AppDataProtectionProvider());
