@@ -34,7 +34,7 @@ namespace braneTra.Web
             {
                 var policy = _user.Security != null ? _user.Security.Policy : null;
                 var history = policy != null ? policy.intEnforcePasswordHistory : 0;
-                if (history > 0 && _user.PasswordHistory.OrderByDescending(h => h.dtmDateChange).Take(history).Any(h => h.strPassword == newPassword))
+                if (history > 0 && _user.PasswordHistory.OrderByDescending(h => h.dtmDateChange).Take(history).Any(h => (Common.Security.AesDecrypt(h.strPassword) ?? h.strPassword) == newPassword))
                 {
                     errors.Add(string.Format("The new password cannot be one of your last {0} passwords.", history));
                 }

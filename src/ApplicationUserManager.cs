@@ -129,7 +129,8 @@ namespace braneTra.Web
             var intervalFromPolicy = user.Security != null && user.Security.Policy != null ? TimeSpan.FromMinutes(user.Security.Policy.intLockUserAccountDuration) : DefaultAccountLockoutTimeSpan;
             var maxFailedAccess = user.Security != null && user.Security.Policy != null ? user.Security.Policy.intLockUserAccountAfter : MaxFailedAccessAttemptsBeforeLockout;
 
-            if (count >= maxFailedAccess)
+            // A policy count of 0 means the lockout is disabled.
+            if (maxFailedAccess > 0 && count >= maxFailedAccess)
             {
                 await store.SetLockoutEndDateAsync(user, DateTimeOffset.UtcNow.Add(intervalFromPolicy));
                 await store.ResetAccessFailedCountAsync(user);
@@ -170,7 +171,7 @@ namespace braneTra.Web
                 history.Add(new ApplicationUserPasswordHistory()
                 {
                     intEntityId = user.Id,
-                    strPassword = Common.Security.AesDecrypt(user.PasswordHash),
+                    strPassword = user.PasswordHash,
                     dtmDateChange = DateTime.UtcNow
                 });
 
@@ -196,12 +197,13 @@ namespace braneTra.Web
                     return false;
 
                 // This is a work around. Value from GetDate() is not stripped out to 00:00:00.000
-                lastChange.dtmDateChange = new DateTime(lastChange.dtmDateChange.Year,
+                // The stored history row keeps its time; only this copy is stripped.
+                DateTime lastChangeDate = new DateTime(lastChange.dtmDateChange.Year,
                     lastChange.dtmDateChange.Month,
                     lastChange.dtmDateChange.Day);
 
                 DateTime today = DateTime.UtcNow;                                                       // Example: 2017-04-12 16:14:44
-                DateTime passwordExpires = lastChange.dtmDateChange.AddDays(policy.intPasswordExpires); // Example: 2017-04-12 00:00:00 + 30 ==> 2017-05-12 00:00:00
+                DateTime passwordExpires = lastChangeDate.AddDays(policy.intPasswordExpires);           // Example: 2017-04-12 00:00:00 + 30 ==> 2017-05-12 00:00:00
                 if (Math.Ceiling(passwordExpires.Subtract(today).TotalDays) <= 0)                       // 2017-05-12 - 2017-04-12
                     return true;
             }
@@ -229,8 +231,14 @@ namespace braneTra.Web
             DateTime strtHr = DateTime.Today.AddHours(busHourStart.Hour).AddMinutes(busHourStart.Minute);
             DateTime endHr = DateTime.Today.AddHours(busHourEnd.Hour).AddMinutes(busHourEnd.Minute);
 
+            // A window that spans midnight began yesterday while now is before today's end time.
             if (strtHr.CompareTo(endHr) > 0)
-                endHr = endHr.AddDays(1);
+            {
+                if (now.CompareTo(endHr) < 0)
+                    strtHr = strtHr.AddDays(-1);
+                else
+                    endHr = endHr.AddDays(1);
+            }
 
             if (now.CompareTo(strtHr) < 0 || now.CompareTo(endHr) >= 0)
             {
@@ -313,7 +321,7 @@ namespace braneTra.Web
                 user.PasswordHistory.Add(new ApplicationUserPasswordHistory()
                 {
                     intEntityId = user.Id,
-                    strPassword = newPassword,
+                    strPassword = user.PasswordHash,
                     dtmDateChange = DateTime.UtcNow
                 });
                 return await UpdateAsync(user);

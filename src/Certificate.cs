@@ -8,7 +8,7 @@ namespace braneTra.Web
         public static X509Certificate2 Get()
         {
             using (var stream = File.OpenRead(Directory.GetParent(System.AppDomain.CurrentDomain.BaseDirectory).FullName + @"\IdSvr\idsrv3test.pfx"))
-                return new X509Certificate2(ReadStream(stream), "idsrv3test");
+                return new X509Certificate2(ReadStream(stream), System.Configuration.ConfigurationManager.AppSettings["IdSvrCertificatePassword"]);
         }
 
         private static byte[] ReadStream(Stream input)

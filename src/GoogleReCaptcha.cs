@@ -19,8 +19,9 @@ namespace braneTra.Web
             string url = response;
             if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(secret)) { return false; }
 
-            var client = new WebClient();
-            var result = await client.DownloadStringTaskAsync(new Uri(string.Format("https://www.google.com/recaptcha/api/siteverify?secret={0}&response={1}", secret, url)));
+            string result;
+            using (var client = new WebClient())
+                result = await client.DownloadStringTaskAsync(new Uri(string.Format("https://www.google.com/recaptcha/api/siteverify?secret={0}&response={1}", secret, url)));
 
             var serializer = new JavaScriptSerializer();
             var captchaResponse = serializer.Deserialize<GoogleVerificationResponse>(result);

@@ -834,7 +834,7 @@ namespace braneTra.Web
                 {
                     new SqlParameter("@userId", userName.ToUpper())
                 };
-                strSessionID = ExecuteScalar<object>("GlobalConfigDB", strSessionIDSql, paramSSID).ToString();
+                strSessionID = ExecuteScalar<object>("GlobalConfigDB", strSessionIDSql, paramSSID)?.ToString() ?? strSessionID;
             }
 
             return strSessionID;
@@ -977,10 +977,10 @@ namespace braneTra.Web
 
             // Entity Contact Info
             var entityContact = await GetEntityContact(appUser.Id);
-            userVM.strMobile = entityContact.strMobile;
-            userVM.strMobileLookUp = entityContact.strMobileLookUp;
-            userVM.strEmail = entityContact.strEmail;
-            userVM.ContactId = entityContact.intEntityContactId;
+            userVM.strMobile = entityContact?.strMobile;
+            userVM.strMobileLookUp = entityContact?.strMobileLookUp;
+            userVM.strEmail = entityContact?.strEmail;
+            userVM.ContactId = entityContact?.intEntityContactId ?? 0;
 
             // API Settings
             userVM.strApiKey = appUser.strApiKey;
@@ -1017,12 +1017,12 @@ namespace braneTra.Web
             userVM.ysnRequiredTFA = !appUser.TwoFactorEnabled && (appUser.Security != null && appUser.Security.Policy != null ? appUser.Security.Policy.ysnReqTwoFactorAuth : false);
             userVM.PhoneNumberFormat = new vyuEMEntityContact
             {
-                strPhoneCountry = entityContact.strPhoneCountry,
-                strFormatCountry = entityContact.strFormatCountry,
-                strFormatArea = entityContact.strFormatArea,
-                strFormatLocal = entityContact.strFormatLocal,
-                intAreaCityLength = entityContact.intAreaCityLength,
-                intCountryId = entityContact.intCountryId
+                strPhoneCountry = entityContact?.strPhoneCountry,
+                strFormatCountry = entityContact?.strFormatCountry,
+                strFormatArea = entityContact?.strFormatArea,
+                strFormatLocal = entityContact?.strFormatLocal,
+                intAreaCityLength = entityContact?.intAreaCityLength,
+                intCountryId = entityContact?.intCountryId
             };
 
             return userVM;

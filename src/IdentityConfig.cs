@@ -25,7 +25,7 @@ namespace braneTra.Web
     {
         public Task SendAsync(IdentityMessage message)
         {
-            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
             var result = SMS.SendMessage(string.Format("+{0}", message.Destination), 
                 message.Body, "");
 

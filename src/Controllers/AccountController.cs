@@ -278,8 +278,6 @@ namespace braneTra.Web.Controllers
 				StoreDataInCookies(model);
 				StoreDataInSession(model);
 
-				var result = await SignInManager.PasswordSignInAsync(model.Email, model.Password, model.RememberMe, shouldLockout: true);
-
 				var user = await UserManager.FindByNameAsync(model.Email);
 				if (user != null)
 				{
@@ -287,9 +285,9 @@ namespace braneTra.Web.Controllers
 					model.RequireCaptchaAfter = user != null && user.Security != null && user.Security.Policy != null ? user.Security.Policy.intReqCaptchaAfter : 0;
 				}
 
-				// check captcha if required.
+				// check captcha if required, before the password signs the user in.
 				string response = string.Empty;
-				if (!string.IsNullOrWhiteSpace(response = Request.Form.Get("g-recaptcha-response")))
+				if (!string.IsNullOrWhiteSpace(response = Request.Form.Get("g-recaptcha-response")) || (model.RequireCaptchaAfter > 0 && model.AccessFailedCount >= model.RequireCaptchaAfter))
 				{
 					bool captchaResponse = await GoogleReCaptcha.IsValidResponse(response);
 					if (!captchaResponse)
@@ -297,6 +295,12 @@ namespace braneTra.Web.Controllers
 						ModelState.AddModelError("", "Invalid Captcha.");
 						return View(Startup.isAzureADEnabled ? "LoginADStep2" : "Login", model);
 					}
+				}
+
+				var result = await SignInManager.PasswordSignInAsync(model.Email, model.Password, model.RememberMe, shouldLockout: true);
+				if (user != null)
+				{
+					model.AccessFailedCount = user.AccessFailedCount;
 				}
 
 				switch (result)
@@ -546,7 +550,11 @@ namespace braneTra.Web.Controllers
 					return View(model);
 				}
 
-				this.SendPassword(model);
+				if (await this.SendPassword(model) == null)
+				{
+					ModelState.AddModelError("", "Your password could not be sent.");
+					return View(model);
+				}
 				ViewBag.Message = "Your password has been sent to your email.";
 				return View("ForgotPasswordConfirmation");
 			}
@@ -818,7 +826,7 @@ namespace braneTra.Web.Controllers
 			var headers = new Dictionary<string, string>();
 			headers.Add("Authorization", "Basic " + _helper.CreateAuthorizationToken(serverCredentials));
 
-			var result = await Security.RequestAsync<string>(RequestType.Post, string.Format("i21/api/usersecurity/sendpassword?email={0}", model.Email), null, headers: headers);
+			var result = await Security.RequestAsync<string>(RequestType.Post, string.Format("i21/api/usersecurity/sendpassword?email={0}", Uri.EscapeDataString(model.Email)), null, headers: headers);
 
 			return result;
 		}

@@ -1,13 +1,14 @@
 using IdentityServer3.Core.Services.InMemory;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Security.Claims;
 using System.Web;
 
 namespace braneTra.Web.IdSvr
 {
     /// <summary>
-    /// An in-memory user store with one fixed user. Its credentials and claims live in the source
-    /// code itself.
+    /// An in-memory user store with one fixed user. Its claims live in the source code; its
+    /// password comes from the IdSvrUserPassword setting.
     /// </summary>
     static public class Users
     {
@@ -20,7 +21,7 @@ namespace braneTra.Web.IdSvr
             lstUsers.Add(new InMemoryUser
             {
                 Username = "bob",
-                Password = "secret",
+                Password = ConfigurationManager.AppSettings["IdSvrUserPassword"],
                 Subject = "1",
                 Claims = new Claim[]
                 {

@@ -66,6 +66,28 @@ namespace braneTra.Web.Tests
                 // Even the right password is refused while locked out.
                 Assert.Contains("Please try to login after", await (await site.Login(name, "Secret-1")).Content.ReadAsStringAsync());
             }
+            // A count of 0 disables the lockout.
+            name = Site.NewName("nolock");
+            Site.CreateUser(name, "Secret-1", Policy("intLockUserAccountAfter, intLockUserAccountDuration", 0, 90));
+            using (var site = new Site())
+            {
+                Assert.Contains("Invalid username or password.", await (await site.Login(name, "bad")).Content.ReadAsStringAsync());
+                Assert.Equal(HttpStatusCode.Redirect, (await site.Login(name, "Secret-1")).StatusCode);
+            }
+        }
+
+        [Fact]
+        public async Task CaptchaIsDueAfterThePolicyCountBeforeThePasswordIsTaken()
+        {
+            var name = Site.NewName("cap");
+            Site.CreateUser(name, "Secret-1", Policy("intReqCaptchaAfter", 1));
+            using (var site = new Site())
+            {
+                Assert.Contains("class=\"g-recaptcha\"", await (await site.Login(name, "bad")).Content.ReadAsStringAsync());
+                var refused = await site.Login(name, "Secret-1");
+                Assert.Contains("Invalid Captcha.", await refused.Content.ReadAsStringAsync());
+                Assert.DoesNotContain(site.Cookies.GetCookies(new Uri(Site.Url)).Cast<Cookie>(), c => c.Name.Contains("ApplicationCookie"));
+            }
         }
 
         [Fact]
@@ -85,6 +107,11 @@ namespace braneTra.Web.Tests
             Site.CreateUser(name, "Secret-1", Policy("strAfterHoursLogin, dtmBusHoursStartTime, dtmBusHoursEndTime", "Prevent", start.ToUniversalTime(), start.AddHours(1).ToUniversalTime()));
             using (var site = new Site())
                 Assert.Contains("You are not allowed to login at this point of time.", await (await site.Login(name, "Secret-1")).Content.ReadAsStringAsync());
+            // A window that spans midnight (it starts in two hours and ends in one) holds the present.
+            name = Site.NewName("night");
+            Site.CreateUser(name, "Secret-1", Policy("strAfterHoursLogin, dtmBusHoursStartTime, dtmBusHoursEndTime", "Prevent", start.ToUniversalTime(), start.AddHours(-1).ToUniversalTime()));
+            using (var site = new Site())
+                Assert.Equal(HttpStatusCode.Redirect, (await site.Login(name, "Secret-1")).StatusCode);
         }
 
         [Fact]
@@ -104,6 +131,8 @@ namespace braneTra.Web.Tests
                 Assert.Equal(HttpStatusCode.Redirect, done.StatusCode);
                 Assert.Contains("successfully updated", await site.GetText(done.Headers.Location.OriginalString));
                 Assert.Equal(HttpStatusCode.Redirect, (await site.Login(name, "Newer-1")).StatusCode);
+                // The history keeps the new password as stored, not as plain text.
+                Assert.Equal(Site.Scalar("SELECT strPassword FROM tblEMEntityCredential WHERE intEntityId = @p0", id), Site.Scalar("SELECT strPassword FROM tblSMUserSecurityPasswordHistory WHERE intEntityId = @p0 ORDER BY dtmDateChange DESC", id));
             }
         }
 

@@ -33,6 +33,10 @@ namespace braneTra.Web.Tests
             using (var site = new Site())
             {
                 Assert.Contains("Invalid email address! There is no user associated with this email address!", await Forgot(site, "nobody@example.test"));
+                // An entity without a credential has no password to send.
+                var lone = Site.NewName("lone");
+                Site.Scalar("INSERT INTO tblEMEntity (strName, strEmail, ysnActive) VALUES (@p0, @p1, 1)", lone, lone + "@example.test");
+                Assert.Contains("Your password could not be sent.", await Forgot(site, lone + "@example.test"));
                 var name = Site.NewName("smtp");
                 Site.CreateUser(name, "Secret-1");
                 foreach (var (column, empty, message) in new[] { ("strSMTPHost", "NULL", "SMTP Host"), ("intSMTPPort", "0", "SMTP Port"), ("strSMTPUserName", "NULL", "SMTP Username"), ("strSMTPPassword", "NULL", "SMTP Password"), ("strSMTPFromEmail", "NULL", "SMTP From Email"), ("strSMTPFromName", "NULL", "SMTP From Name"), ("strSMTPSsl", "NULL", "SMTP SSL") })
