@@ -277,7 +277,7 @@ namespace braneTra.Web.Controllers
 
         public async Task<IEnumerable<string>> ExcludeModuleByEntityType(IEnumerable<string> availableModules, int roleId)
         {
-            if (!await IsContact(roleId))
+            if (await IsContact(roleId))
                 availableModules = availableModules.Where(x => new[] { "Contract Management", "Financial Reporting" }.Contains(x));
 
             // A missing or false EnableNewReports setting removes every module whose name contains

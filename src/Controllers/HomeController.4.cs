@@ -56,9 +56,8 @@ namespace braneTra.Web.Controllers
                 var trans = await _db.GetQuery<tblSMLanguageTranslation>().Where(w => labels.Any(a => a.ToLower() == w.strLabel.ToLower()) && w.intLanguageId == languageId).ToListAsync();
                 foreach (var label in labels)
                 {
-                    // Matching here is case-sensitive, though the query matched labels ignoring
-                    // case, so a translation stored with different casing falls back to empty.
-                    var text = trans.Where(w => w.strLabel == label).Select(s => s.strTranslation).FirstOrDefault();
+                    // Matching ignores case, as the query does.
+                    var text = trans.Where(w => string.Equals(w.strLabel, label, StringComparison.OrdinalIgnoreCase)).Select(s => s.strTranslation).FirstOrDefault();
                     page.Add(Tuple.Create(label, text ?? ""));
                 }
             }

@@ -80,9 +80,15 @@ namespace braneTra.Web.Controllers
                                         mid = m.menu.mid,
                                         intParentMenuId = m.menu.intParentMenuId,
                                         n = translation.strTranslation,
-                                        o = m.menu.n
+                                        o = m.menu.n,
+                                        noCategory = m.menu.strCategory == null,
+                                        s = m.menu.s
                                     }
                         ).Distinct()
+                        // Distinct drops the order of the query, so it is applied again.
+                        .OrderBy(m => m.noCategory)
+                        .ThenBy(m => m.s)
+                        .ThenBy(m => m.mid)
                         .ToListAsync();
                 parentMenu = meonly.Select(m =>
                                 new vyuSMUserRoleMenuSubRoleMVC()

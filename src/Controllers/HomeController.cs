@@ -77,6 +77,8 @@ namespace braneTra.Web.Controllers
         {
             var entity = await _db.GetQuery<tblEMEntityCredential>().Where(e => e.strUserName == User.Identity.Name).AsNoTracking().FirstOrDefaultAsync();
             UserViewModel user = await SigninEntity(entity);
+            if (user == null)
+                return RedirectToAction("Login", "Account");
             return View(user);
         }
 
@@ -169,8 +171,10 @@ namespace braneTra.Web.Controllers
             tblSMCompanyPreference companyPreference = await _db.GetQuery<tblSMCompanyPreference>().AsNoTracking().FirstOrDefaultAsync();
 
             // The back-office sign-in needs the stored credential. If no row matches the current
-            // name, entity is null and SigninEntity throws.
+            // name, entity is null, SigninEntity answers null and the user goes back to login.
             UserViewModel user = await SigninEntity(entity);
+            if (user == null)
+                return RedirectToAction("Login", "Account");
             // The token is set on the view model before serialization so the page script receives
             // it in window.user.
             user.token = await _helper.GenerateLocalAccessToken(user);
@@ -208,7 +212,9 @@ namespace braneTra.Web.Controllers
                 }
             }
 
-            string vmodel = JsonConvert.SerializeObject(user);
+            // Stored text is HTML-escaped (\u003c...), so no value can close the script element.
+            var escapeHtml = new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml };
+            string vmodel = JsonConvert.SerializeObject(user, escapeHtml);
             HtmlNode htmlNode = HtmlNode.CreateNode("<script></script>");
             htmlNode.SetAttributeValue("type", "text/javascript");
             // The values go in as JSON literals inside an immediately invoked function, so the
@@ -216,8 +222,8 @@ namespace braneTra.Web.Controllers
             // head is parsed.
             htmlNode.InnerHtml = "(function () {" +
             "window.user = " + vmodel + ";" +
-            "window.ocr = " + JsonConvert.SerializeObject(ocr) + ";" +
-            "window.sharedproject = " + JsonConvert.SerializeObject(sharedproject) + ";" +
+            "window.ocr = " + JsonConvert.SerializeObject(ocr, escapeHtml) + ";" +
+            "window.sharedproject = " + JsonConvert.SerializeObject(sharedproject, escapeHtml) + ";" +
             "})();";
             htmlHead.ChildNodes.Add(htmlNode);
 
@@ -288,8 +294,9 @@ namespace braneTra.Web.Controllers
             var localToken = _helper.GenerateLocalAccessToken(User);
 
             // The back office expects the user name and the decrypted stored password as UTF-8
-            // Base64. A null entity, a null password, or a request without a User-Agent header
-            // throws here.
+            // Base64. A null entity (no credential row) answers null; a null password, or a
+            // request without a User-Agent header throws here.
+            if (entity == null) return null;
             var user = await Security.RequestAsync<UserViewModel>(RequestType.POST, "i21/api/usersecurity/signinentity", new { userName = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(entity.strUserName)), password = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Security.AesDecrypt(entity.strPassword))), portalLogin = string.Empty, is2FA = false, code = string.Empty, userAgent = Request.UserAgent.ToString() }, localToken);
 
             return user;

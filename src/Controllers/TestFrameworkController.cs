@@ -43,7 +43,7 @@ namespace braneTra.Web.Controllers
 
             UserViewModel model = await SigninEntity(user);
             
-            string serialized = JsonConvert.SerializeObject(model);
+            string serialized = JsonConvert.SerializeObject(model, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml });
 
             HtmlDocument html = new HtmlDocument();
             html.Load(Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory).FullName + @"\app\TestFramework\index.tpl");
@@ -74,6 +74,7 @@ namespace braneTra.Web.Controllers
 
         private async Task<UserViewModel> SigninEntity(tblEMEntityCredential entity)
         {
+            if (entity == null) return new UserViewModel();
             entity.strUserName = Convert.ToBase64String(Encoding.ASCII.GetBytes(User.Identity.Name));
             entity.strPassword =
                 Convert.ToBase64String(Encoding.ASCII.GetBytes(Security.AesDecrypt(entity.strPassword)));

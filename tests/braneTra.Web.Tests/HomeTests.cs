@@ -24,6 +24,15 @@ namespace braneTra.Web.Tests
                 Assert.Contains("Company registration", page);
                 Assert.Contains("Your DEMO company has no license!", page);
             }
+            using (var site = new Site())
+            {
+                // A user without a default contact.
+                var name = Site.NewName("nocontact");
+                var id = Site.CreateUser(name, "Secret-1");
+                Site.Scalar("DELETE FROM tblEMEntityToContact WHERE intEntityId = @p0", id);
+                await site.Login(name, "Secret-1");
+                Assert.Contains("Company registration", await site.GetText("/"));
+            }
         }
 
         [Fact]
@@ -50,6 +59,14 @@ namespace braneTra.Web.Tests
                 var other = await site.Get("/?Company=other");
                 Assert.Equal("/Account/Login?Company=other", other.Headers.Location.OriginalString);
                 Assert.Equal(HttpStatusCode.Redirect, (await site.Get("/Home/Fott")).StatusCode);
+            }
+            using (var site = new Site())
+            {
+                // The signed-in name no longer has a credential row.
+                var name = await site.SignInNewUser();
+                Site.Scalar("UPDATE tblEMEntityCredential SET strUserName = @p1 WHERE strUserName = @p0", name, name + "-renamed");
+                foreach (var path in new[] { "/", "/Home/Fott", "/Home/SetupTwoFactor" })
+                    Assert.Equal("/Account/Login", (await site.Get(path)).Headers.Location?.OriginalString);
             }
         }
 
