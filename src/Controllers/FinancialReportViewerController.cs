@@ -900,7 +900,7 @@ namespace braneTra.Web.Controllers
                 lbl.LocationFloat = new DevExpress.Utils.PointFloat(0, starty);
                 lbl.Text = item.strUserName + " (" + item.dtmAdded.Value.ToShortDateString() + ") -  " + item.strComment;
                 commentBand.Controls.Add(lbl);
-                starty += 10;
+                starty += lbl.HeightF;
             }
 
             return Report;

@@ -18,6 +18,7 @@ namespace braneTra.Web.Controllers
         #region Private variable(s)
 
         private IHubProxy _proxy;
+        private Task _nextReport;
         private ISrReportViewerBl SrReportViewer;
         private readonly IExportLogBl _reportLogBl;
         #endregion
@@ -93,7 +94,7 @@ namespace braneTra.Web.Controllers
         [ActionName("IndexExport")]
         public async Task<ActionResult> ExportReportByName(string module, string name, [ModelBinder(typeof(SrReportParamBinder))]string Id)
         {
-            var fDxArgument = HttpContext.Request.Form["DXArgument"].ToString();
+            var fDxArgument = HttpContext.Request.Form["DXArgument"] ?? string.Empty;
 
             var electron = Request.QueryString.AllKeys.Any(a => a == "electronPrint");
 
@@ -140,7 +141,7 @@ namespace braneTra.Web.Controllers
         {
             if (DXCallbackErrorMessage == "")
             {
-                return View("~/Shared/Error");
+                return View("~/Views/Shared/Error.cshtml");
             }
 
             return PartialView("SrError", DXCallbackErrorMessage);
@@ -177,6 +178,11 @@ namespace braneTra.Web.Controllers
                     {
                         await connection.Start();
                     }
+                    // The next-report call ends before the connection is disposed.
+                    if (_nextReport != null)
+                    {
+                        await _nextReport;
+                    }
                 }
                 catch (Exception)
                 {
@@ -193,7 +199,7 @@ namespace braneTra.Web.Controllers
         {
             if (obj.NewState == ConnectionState.Connected)
             {
-                _proxy.Invoke("RunNextReport", 0, "Completed", "Yeah!").Dispose();
+                _nextReport = _proxy.Invoke("RunNextReport", 0, "Completed", "Yeah!");
             }
         }
 

@@ -72,6 +72,8 @@ public class ReportTests
         var pdf = await Export(site, path, "format:pdf;showPrintDialog:true");
         Assert.Equal("inline; filename=\"Ledger lines.pdf\"", pdf.Content.Headers.ContentDisposition.ToString());
         Assert.Matches($"^%PDF-1.4(.|\n)*\\({p} beta\\)", await Text(pdf));
+        // Electron prints by query string, without DXArgument.
+        Assert.Equal(new[] { "application/pdf", "Ledger lines.pdf" }, File(await site.Client.PostAsync(path + "&electronPrint=1", null)));
 
         log = Add("tblSRExportLog", "strStatus", "Queued");
         Assert.Equal(HttpStatusCode.InternalServerError, (await site.Get($"/SrReportViewer/IndexPartial?module=GL&name=None&reportLogId={log}")).StatusCode);
