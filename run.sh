@@ -59,6 +59,8 @@ runtests() {
   mono "$(ls "$HOME"/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)" "$DATA/bin/tests/braneTra.Web.Tests.dll" -parallel none 2>&1 | tee "$DATA/tests.log"
   rc=${PIPESTATUS[0]}
   set -e
+  # A failed run shows the site's logged errors.
+  [ "$rc" -eq 0 ] || awk '/^fastcgi|^Duplicate/ { p = /Error: 0|Warning: 0/ && !/Report .None.|name=None|imgCompanyLogo/ } p' "$DATA/site.log" | tail -60
   stop
   return $rc
 }
