@@ -60,7 +60,7 @@ runtests() {
   rc=${PIPESTATUS[0]}
   set -e
   # A failed run shows the site's logged errors.
-  [ "$rc" -eq 0 ] || awk '/^fastcgi|^Duplicate/ { p = /Error: 0|Warning: 0/ && !/Report .None.|name=None|imgCompanyLogo/ } p' "$DATA/site.log" | tail -60
+  [ "$rc" -eq 0 ] || awk '/^fastcgi|^Duplicate/ { p = /Error: 0|Warning: 0/ && !/Report .None.|name=None|imgCompanyLogo/ } p && !/^ +at /' "$DATA/site.log" | tail -60
   stop
   return $rc
 }

@@ -22,11 +22,11 @@ namespace braneTra.Web.Tests
 
         public AzureAdEnabled()
         {
-            try { File.WriteAllText(Config, _off.Replace("key=\"AzureADEnabled\" value=\"false\"", "key=\"AzureADEnabled\" value=\"true\"")); WaitFor(true); }
+            try { Site.Restart(() => File.WriteAllText(Config, _off.Replace("key=\"AzureADEnabled\" value=\"false\"", "key=\"AzureADEnabled\" value=\"true\""))); WaitFor(true); }
             catch { Dispose(); throw; }
         }
 
-        public void Dispose() { File.WriteAllText(Config, _off); WaitFor(false); }
+        public void Dispose() { Site.Restart(() => File.WriteAllText(Config, _off)); WaitFor(false); }
 
         static void WaitFor(bool ad)
         {

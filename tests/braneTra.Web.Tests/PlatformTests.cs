@@ -24,7 +24,7 @@ namespace braneTra.Web.Tests
         public async Task StartEmptiesEachCompanysConnectedUsers()
         {
             Site.Scalar("INSERT INTO tblSMConnectedUser DEFAULT VALUES");
-            File.SetLastWriteTimeUtc(Path.Combine(Site.Root, "src", "Web.config"), DateTime.UtcNow);
+            Site.Restart(() => File.SetLastWriteTimeUtc(Path.Combine(Site.Root, "src", "Web.config"), DateTime.UtcNow));
             using (var site = new Site())
             {
                 for (int i = 0; i < 60 && Site.Scalar("SELECT COUNT(*) FROM tblSMConnectedUser").ToString() != "0"; i++)

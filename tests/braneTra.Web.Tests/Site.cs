@@ -43,6 +43,17 @@ namespace braneTra.Web.Tests
             Client.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (X11; Linux x86_64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/120.0 Safari/537.36");
         }
 
+        /// <summary>
+        /// Makes a change that restarts the site, then sends nothing until the old application domain has
+        /// unloaded: under Mono a request that reaches it as it unloads is cut off or never answered, and the
+        /// cut-off request's execution timer later aborts whatever request then runs on its thread.
+        /// </summary>
+        public static void Restart(Action change)
+        {
+            change();
+            System.Threading.Thread.Sleep(5000);
+        }
+
         public async Task<HttpResponseMessage> Get(string path) => await Client.GetAsync(path);
 
         public async Task<string> GetText(string path) => await (await Client.GetAsync(path)).Content.ReadAsStringAsync();
