@@ -16,12 +16,11 @@ namespace braneTra.Web
         public static async Task<bool> IsValidResponse(string response)
         {
             string secret = GetKeyValue(SECRET_KEY);
-            string url = response;
-            if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(secret)) { return false; }
+            if (string.IsNullOrEmpty(response) || string.IsNullOrEmpty(secret)) { return false; }
 
             string result;
             using (var client = new WebClient())
-                result = await client.DownloadStringTaskAsync(new Uri(string.Format("https://www.google.com/recaptcha/api/siteverify?secret={0}&response={1}", secret, url)));
+                result = await client.DownloadStringTaskAsync(new Uri(string.Format("https://www.google.com/recaptcha/api/siteverify?secret={0}&response={1}", secret, response)));
 
             var serializer = new JavaScriptSerializer();
             var captchaResponse = serializer.Deserialize<GoogleVerificationResponse>(result);

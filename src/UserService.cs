@@ -55,7 +55,6 @@ namespace braneTra.Web
             {
                 var upnClaim = externalUser.Claims.FirstOrDefault(claim => claim.Type == Constants.ClaimTypes.Name);
                 externalUserName = upnClaim?.Value;
-                externalUserName = upnClaim?.Value;
             }
             
             if (string.IsNullOrEmpty(externalUserName))
@@ -76,7 +75,7 @@ namespace braneTra.Web
                 if (!result)
                 {
                     await _helper.RegisterLogin(user, "Not allowed at this time");
-                    var updResult = await userManager.UpdateAsync(user);
+                    await userManager.UpdateAsync(user);
                     ctx.AuthenticateResult = new AuthenticateResult("You are not allowed to login at this point of time.");
                     return;
                 }
@@ -95,10 +94,9 @@ namespace braneTra.Web
             var user = await userManager.FindByIdAsync(userID);
             var authResultClaims = await GetClaimsForAuthenticateResult(user);
 
-            var userID2 = userID.ToString();
             var displayName = await GetDisplayNameForAccountAsync(userID);
 
-            return new AuthenticateResult(userID2, displayName, authResultClaims, provider, "external");
+            return new AuthenticateResult(userID.ToString(), displayName, authResultClaims, provider, "external");
         }
 
         public override async Task GetProfileDataAsync(ProfileDataRequestContext ctx)

@@ -837,7 +837,7 @@ namespace braneTra.Web.Controllers
 			{
 				if (_db != null)
 				{
-					((IDisposable)_db).Dispose();
+					_db.Dispose();
 				}
 				if (UserManager != null)
 				{

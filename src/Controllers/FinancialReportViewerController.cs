@@ -156,7 +156,6 @@ namespace braneTra.Web.Controllers
                     }
                     else if (st.ToLower().Contains("xlsx"))
                     {
-                        DevExpress.XtraPrinting.XlsxExportOptions xlsxExportOptions = report.ExportOptions.Xlsx;
 
                         report.ExportToXlsx(ms);
 
@@ -165,7 +164,6 @@ namespace braneTra.Web.Controllers
                     }
                     else if (st.ToLower().Contains("xls"))
                     {
-                        DevExpress.XtraPrinting.XlsExportOptions xlsExportOptions = report.ExportOptions.Xls;
 
                         report.ExportToXls(ms);
 
@@ -174,7 +172,6 @@ namespace braneTra.Web.Controllers
                     }
                     else if (st.ToLower().Contains("png"))
                     {
-                        DevExpress.XtraPrinting.ImageExportOptions imageExportOptions = report.ExportOptions.Image;
                         report.ExportOptions.Image.Format = ImageFormat.Png;
                         report.ExportToImage(ms);
 
@@ -185,7 +182,7 @@ namespace braneTra.Web.Controllers
                     {
                         DevExpress.XtraPrinting.TextExportOptions textExportOptions = report.ExportOptions.Text;
                         textExportOptions.Encoding = System.Text.Encoding.Unicode;
-                        textExportOptions.Separator = System.Globalization.CultureInfo.CurrentCulture.TextInfo.ListSeparator.ToString();
+                        textExportOptions.Separator = System.Globalization.CultureInfo.CurrentCulture.TextInfo.ListSeparator;
                         report.ExportToText(ms);
 
                         ms.Seek(0, System.IO.SeekOrigin.Begin);
@@ -193,7 +190,6 @@ namespace braneTra.Web.Controllers
                     }
                     else if (st.ToLower().Contains("rtf"))
                     {
-                        DevExpress.XtraPrinting.RtfExportOptions rtfExportOptions = report.ExportOptions.Rtf;
                         report.ExportToRtf(ms);
                         ms.Seek(0, System.IO.SeekOrigin.Begin);
                         zip.AddEntry(filename + ".rtf", ms);
@@ -201,7 +197,6 @@ namespace braneTra.Web.Controllers
                     }
                     else if (st.ToLower().Contains("mht"))
                     {
-                        DevExpress.XtraPrinting.MhtExportOptions imageExportOptions = report.ExportOptions.Mht;
                         report.ExportToMht(ms);
 
                         ms.Seek(0, System.IO.SeekOrigin.Begin);
@@ -209,7 +204,6 @@ namespace braneTra.Web.Controllers
                     }
                     else if (st.ToLower().Contains("html"))
                     {
-                        DevExpress.XtraPrinting.HtmlExportOptions htmlExportOptions = report.ExportOptions.Html;
                         report.ExportToHtml(ms);
 
                         ms.Seek(0, System.IO.SeekOrigin.Begin);
@@ -228,7 +222,7 @@ namespace braneTra.Web.Controllers
                             var label = report.Bands[BandKind.Detail].FindControl("lbl_" + i.ToString(), true);
                             if (label != null)
                             {
-                                label.Text = label.Text.ToString().Replace(",", "").Replace(")", "").Replace("(", "-");
+                                label.Text = label.Text.Replace(",", "").Replace(")", "").Replace("(", "-");
                             }
                         }
 
@@ -288,7 +282,7 @@ namespace braneTra.Web.Controllers
                                 var label = report.Bands[BandKind.Detail].FindControl("lbl_" + i.ToString(), true);
                                 if (label != null)
                                 {
-                                    label.Text = label.Text.ToString().Replace(",","").Replace(")","").Replace("(","-");
+                                    label.Text = label.Text.Replace(",","").Replace(")","").Replace("(","-");
                                 }
                             }
 
@@ -334,7 +328,7 @@ namespace braneTra.Web.Controllers
                                 var label = report.Bands[BandKind.Detail].FindControl("lbl_" + i.ToString(), true);
                                 if (label != null)
                                 {
-                                    label.Text = label.Text.ToString().Replace(",", "").Replace(")", "").Replace("(", "-");
+                                    label.Text = label.Text.Replace(",", "").Replace(")", "").Replace("(", "-");
                                 }
                             }
 
@@ -376,7 +370,7 @@ namespace braneTra.Web.Controllers
                                 var label = report.Bands[BandKind.Detail].FindControl("lbl_" + i.ToString(), true);
                                 if (label != null)
                                 {
-                                    label.Text = label.Text.ToString().Replace(",", "").Replace(")", "").Replace("(", "-");
+                                    label.Text = label.Text.Replace(",", "").Replace(")", "").Replace("(", "-");
                                 }
                             }
 
@@ -468,12 +462,12 @@ namespace braneTra.Web.Controllers
                     f.intReportId = _reportid;
                     if (_type.Contains("HierarchyLevelDrillDown_"))
                     {
-                        f.intReportDetailId = Convert.ToInt32(_type.Replace("HierarchyLevelDrillDown_", "").ToString());
+                        f.intReportDetailId = Convert.ToInt32(_type.Replace("HierarchyLevelDrillDown_", ""));
 
                     }
                     else
                     {
-                        f.intReportDetailId = Convert.ToInt32(_type.Replace("DrillDownPrintEach", "").Replace("DrillDown", "").ToString());
+                        f.intReportDetailId = Convert.ToInt32(_type.Replace("DrillDownPrintEach", "").Replace("DrillDown", ""));
                     }
                     f.dtmAsOfDate = Convert.ToDateTime(_asofdate);
                     ReportDetailIDs.Add(f);

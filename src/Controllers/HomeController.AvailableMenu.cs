@@ -60,7 +60,7 @@ namespace braneTra.Web.Controllers
                 // This is a left join on the label. A menu without a translation gets a null n,
                 // and o keeps the original label. Distinct only merges identical rows, so two
                 // different translations of one label produce two rows.
-                var meonly = await query
+                var translatedMenus = await query
                     .GroupJoin(
                         _db.GetQuery<tblSMLanguageTranslation>().Where(w => w.intLanguageId == languageId),
                         m => m.n,
@@ -90,7 +90,7 @@ namespace braneTra.Web.Controllers
                         .ThenBy(m => m.s)
                         .ThenBy(m => m.mid)
                         .ToListAsync();
-                parentMenu = meonly.Select(m =>
+                parentMenu = translatedMenus.Select(m =>
                                 new vyuSMUserRoleMenuSubRoleMVC()
                                 {
                                     c = m.c,

@@ -23,7 +23,6 @@ using System.Security.Claims;
 using System.Resources;
 using Microsoft.AspNet.Identity.EntityFramework;
 using braneTra.GCE.Core;
-using System.Configuration;
 using System.Web.Configuration;
 using System.Web.Security;
 using System.Deployment.Internal;

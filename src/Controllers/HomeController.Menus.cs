@@ -21,48 +21,48 @@ namespace braneTra.Web.Controllers
             var menus = new List<vyuSMUserRoleMenuLocationMVC>();
             // Only top-level entries (parent id 0) for this user and location are kept. They must
             // be visible, must not belong to "Origin", and must come from a licensed module.
-            IQueryable<vyuSMUserRoleMenuLocationMVC> db = _db.GetQuery<vyuSMUserRoleMenuLocationMVC>()
+            IQueryable<vyuSMUserRoleMenuLocationMVC> userMenus = _db.GetQuery<vyuSMUserRoleMenuLocationMVC>()
                 .Where(m => m.intEntityId == user.EntityId && m.intCompanyLocationId == user.CurrentCompanyLocation.intCompanyLocationId && m.intParentMenuId == 0 && m.m != "Origin" && m.ysnVisible)
                 .Where(m => available.Contains(m.m));
-            IQueryable<vyuSMUserRoleMenuLocationMVC> filteredDb;
+            IQueryable<vyuSMUserRoleMenuLocationMVC> companyMenus;
             // In multi-company mode only the current company's entries are kept. Otherwise only
             // the entries with an empty cc are kept.
             if (forMultiCompany)
-                filteredDb = db.Where(m => m.cc == company);
+                companyMenus = userMenus.Where(m => m.cc == company);
             else
-                filteredDb = db.Where(m => m.cc == string.Empty);
+                companyMenus = userMenus.Where(m => m.cc == string.Empty);
 
             // Entries with a category sort first, because false orders before true. They are then
             // sorted by s and then by mid.
-            IQueryable<vyuSMUserRoleMenuLocationMVC> re = (from m in filteredDb
-                                                           orderby m.strCategory == null, m.s, m.mid
-                                                           select m).AsNoTracking();
+            IQueryable<vyuSMUserRoleMenuLocationMVC> orderedMenus = (from m in companyMenus
+                                                                     orderby m.strCategory == null, m.s, m.mid
+                                                                     select m).AsNoTracking();
 
             // In multi-company mode with no company-specific entries, fall back to the entries
             // shared by all companies (empty cc). Count() runs a separate query before the menu is
             // loaded.
-            if (re.Count() == 0 & forMultiCompany)
+            if (orderedMenus.Count() == 0 & forMultiCompany)
             {
-                re = (from m in db.Where(m => m.cc == string.Empty)
-                      orderby m.strCategory == null, m.s, m.mid
-                      select m).AsNoTracking();
+                orderedMenus = (from m in userMenus.Where(m => m.cc == string.Empty)
+                                orderby m.strCategory == null, m.s, m.mid
+                                select m).AsNoTracking();
             }
             i21License license = new i21License();
             int entityId = user.EntityId;
 
             string localToken = _helper.GenerateLocalAccessToken(this.User);
-            bool _multilanguage = await license.CheckIfLicensed("Multi-Language", localToken);
+            bool isMultiLanguage = await license.CheckIfLicensed("Multi-Language", localToken);
             int? languageId;
             // Only a non-English language setting is read. An English user gets the default here.
             languageId = await this._db.GetQuery<tblSMUserSecurity>().Where(w => w.intEntityId == entityId && w.tblSMLanguage.strLanguage != "English").Select(s => s.intLanguageId).FirstOrDefaultAsync();
-            bool _languageIdExists = await this._db.GetQuery<tblSMLanguageTranslation>().Where(w => w.intLanguageId == languageId).AnyAsync();
+            bool languageIdExists = await this._db.GetQuery<tblSMLanguageTranslation>().Where(w => w.intLanguageId == languageId).AnyAsync();
             // Labels are translated only when the Multi-Language license is present and the user's
             // language has translation rows.
-            if (_multilanguage & _languageIdExists)
+            if (isMultiLanguage & languageIdExists)
             {
                 // The left join keeps menus that have no translation. o always keeps the original
                 // label, and n takes the translated text.
-                var translated = await (from menu in re
+                var translated = await (from menu in orderedMenus
                                         join translation in this._db.GetQuery<tblSMLanguageTranslation>().Where(w => w.intLanguageId == languageId)
                                         on menu.n equals translation.strLabel into g
                                         select new { menu, translation = g })
@@ -95,7 +95,7 @@ namespace braneTra.Web.Controllers
             }
             else
             {
-                menus = await re.AsNoTracking().ToListAsync();
+                menus = await orderedMenus.AsNoTracking().ToListAsync();
             }
 
             // The view receives a flat array with empty child lists, and pid is the parent menu

@@ -406,9 +406,9 @@ namespace braneTra.Web.Controllers
         private async Task<IEnumerable<HomeMenuViewModel>> GetHomeMenus(tblEMEntityCredential entity, UserViewModel user)
         {
             // CurrentCompanyLocation must be set before this call, or reading its id throws.
-            var gap = await Security.RequestAsync<IEnumerable<HomeMenuViewModel>>(RequestType.GET, $"i21/api/EntityMenuFavorite/GetHomeMenus?CompanyLocationId={user.CurrentCompanyLocation.intCompanyLocationId}&EntityId={user.EntityId}", null, user.token);
-            ViewBag.HomeMenus = gap;
-            return gap;
+            var homeMenus = await Security.RequestAsync<IEnumerable<HomeMenuViewModel>>(RequestType.GET, $"i21/api/EntityMenuFavorite/GetHomeMenus?CompanyLocationId={user.CurrentCompanyLocation.intCompanyLocationId}&EntityId={user.EntityId}", null, user.token);
+            ViewBag.HomeMenus = homeMenus;
+            return homeMenus;
         }
 
         #endregion

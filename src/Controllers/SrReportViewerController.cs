@@ -69,7 +69,7 @@ namespace braneTra.Web.Controllers
             }
             catch (Exception ex)
             {
-                errorMsg = ex.Message.ToString();
+                errorMsg = ex.Message;
             }
 
 
@@ -158,12 +158,12 @@ namespace braneTra.Web.Controllers
 
         private async Task RunNextExport()
         {
-            var schem = System.Web.HttpContext.Current.Request.Url.Scheme;
+            var scheme = System.Web.HttpContext.Current.Request.Url.Scheme;
             var authority = System.Web.HttpContext.Current.Request.Url.Authority;
             var path = System.Web.HttpContext.Current.Request.ApplicationPath;
             path = (path == "/") ? string.Empty : path;
 
-            var url = $"{schem}://{authority}{path}/{"signalr"}";
+            var url = $"{scheme}://{authority}{path}/signalr";
 
             var authorization = $"Authorization=Bearer {Security.GetAuthorizationToken()}";
 

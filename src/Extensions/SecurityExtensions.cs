@@ -10,12 +10,12 @@ namespace braneTra.Web.Extensions
     {
         public static IAppBuilder UseSecurityHeaders(this IAppBuilder app)
         {
-            var allowedUrl = ConfigurationManager.AppSettings["CSP:AllowedUrls"]?.ToString();
-            var allowedScripts = ConfigurationManager.AppSettings["CSP:AllowedScripts"]?.ToString();
-            var allowedStyles = ConfigurationManager.AppSettings["CSP:AllowedStyles"]?.ToString();
-            var allowedFonts = ConfigurationManager.AppSettings["CSP:AllowedFonts"]?.ToString();
-            var allowedImages = ConfigurationManager.AppSettings["CSP:AllowedImages"]?.ToString();
-            var allowedFrames = ConfigurationManager.AppSettings["CSP:AllowedFrames"]?.ToString();
+            var allowedUrl = ConfigurationManager.AppSettings["CSP:AllowedUrls"];
+            var allowedScripts = ConfigurationManager.AppSettings["CSP:AllowedScripts"];
+            var allowedStyles = ConfigurationManager.AppSettings["CSP:AllowedStyles"];
+            var allowedFonts = ConfigurationManager.AppSettings["CSP:AllowedFonts"];
+            var allowedImages = ConfigurationManager.AppSettings["CSP:AllowedImages"];
+            var allowedFrames = ConfigurationManager.AppSettings["CSP:AllowedFrames"];
             
             app.Use(async (IOwinContext context, System.Func<Task> next) => {
                 var connectSrc = allowedUrl + " maps.googleapis.com blob:";

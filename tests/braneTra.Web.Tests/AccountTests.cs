@@ -7,7 +7,7 @@ using Xunit;
 
 namespace braneTra.Web.Tests
 {
-    /// <summary>Login page, password sign-in, lockout, expired password and log off (J2, J3, J5, J8).</summary>
+    /// <summary>Login page, password sign-in, lockout, expired password and log off.</summary>
     public class AccountTests
     {
         public static int Policy(string columns, params object[] values) =>

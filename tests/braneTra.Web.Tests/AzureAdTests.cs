@@ -44,7 +44,7 @@ namespace braneTra.Web.Tests
         }
     }
 
-    /// <summary>Azure AD sign-in through the embedded OpenID Connect server (J10).</summary>
+    /// <summary>Azure AD sign-in through the embedded OpenID Connect server.</summary>
     public class AzureAdTests : IClassFixture<AzureAdEnabled>
     {
         static Task<HttpResponseMessage> Step1(Site site, string email) =>

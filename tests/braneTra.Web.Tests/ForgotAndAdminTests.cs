@@ -6,7 +6,7 @@ using Xunit;
 
 namespace braneTra.Web.Tests
 {
-    /// <summary>Forgot password, create admin account, terms and old path (J6, J7, J9).</summary>
+    /// <summary>Forgot password, create admin account, terms and old path.</summary>
     public class ForgotAndAdminTests
     {
         static async Task<string> Forgot(Site site, string email) =>

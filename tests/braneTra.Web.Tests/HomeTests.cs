@@ -11,7 +11,7 @@ using Xunit;
 
 namespace braneTra.Web.Tests
 {
-    /// <summary>Home page gate, home extras, Fott and the test framework pages (J11–J14).</summary>
+    /// <summary>Home page gate, home extras, Fott and the test framework pages.</summary>
     public class HomeTests
     {
         [Fact]

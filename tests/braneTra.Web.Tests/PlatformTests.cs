@@ -17,7 +17,7 @@ using Xunit;
 
 namespace braneTra.Web.Tests
 {
-    /// <summary>Site start, the token refresh API and the cross-cutting filters (J1, J15, J18).</summary>
+    /// <summary>Site start, the token refresh API and the cross-cutting filters.</summary>
     public class PlatformTests
     {
         [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace braneTra.Web.Tests;
 
-/// <summary>SR report viewer and financial report viewer with their exports and archives (J16, J17).</summary>
+/// <summary>SR report viewer and financial report viewer with their exports and archives.</summary>
 public class ReportTests
 {
     static int Add(string table, string columns, params object[] values) => Convert.ToInt32(Site.Scalar($"INSERT INTO {table} ({columns}) VALUES " +

@@ -14,7 +14,7 @@ using Xunit;
 namespace braneTra.Web.Tests
 {
     /// <summary>
-    /// The telemetry filter and the error attribute (J18). They need a web request, so they run in an
+    /// The telemetry filter and the error attribute. They need a web request, so they run in an
     /// application domain set up as the site's: under Mono, System.Web in the test domain itself would
     /// replace its configuration for every later test.
     /// </summary>

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace braneTra.Web.Tests
 {
-    /// <summary>Two-factor sign-in: send, verify, resend and remember the code (J4).</summary>
+    /// <summary>Two-factor sign-in: send, verify, resend and remember the code.</summary>
     public class TwoFactorTests
     {
         static string User(string medium, out int id, int? policy = null)

@@ -394,7 +394,7 @@ GO
 -- Creates the first administrator: the entity, its credential (strPassword = @password as
 -- given), its own default contact link, an admin role when none exists, and the user security
 -- row. @entityId returns the new entity id.
--- Report viewers (J16, J17): SR reports, their archives and export log; financial report designer
+-- Report viewers: SR reports, their archives and export log; financial report designer
 -- records and archives; the general ledger the financial reports read. Models: braneTra.GCE.Model
 -- (Reports/*.cs) and braneTra.FinancialReportDesigner.Model.
 

@@ -51,9 +51,6 @@ namespace DevExpress.XtraPrinting
         public readonly ImageExportOptions Image = new();
         public readonly TextExportOptions Text = new();
         public readonly CsvExportOptions Csv = new();
-        public readonly RtfExportOptions Rtf = new();
-        public readonly MhtExportOptions Mht = new();
-        public readonly HtmlExportOptions Html = new();
     }
 
     public class PdfExportOptions { public readonly PdfDocumentOptions DocumentOptions = new(); }
@@ -61,9 +58,6 @@ namespace DevExpress.XtraPrinting
     public class XlsxExportOptions { public TextExportMode TextExportMode; }
     public class XlsExportOptions { public TextExportMode TextExportMode; }
     public class ImageExportOptions { public ImageFormat Format = ImageFormat.Png; }
-    public class RtfExportOptions { }
-    public class HtmlExportOptions { }
-    public class MhtExportOptions : HtmlExportOptions { }
 
     public class TextExportOptions
     {
