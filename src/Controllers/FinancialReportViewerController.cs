@@ -477,7 +477,7 @@ namespace braneTra.Web.Controllers
                         _type = "DrillDownPrintEach";
                     }else if (_type.Contains("HierarchyLevelDrillDown_"))
                     {
-                        _type = _type;
+                        // A hierarchy level drill-down keeps its type.
                     }
                     else
                     {

@@ -145,7 +145,7 @@ namespace braneTra.Web.Models
             {
                 var result = tblEntityToContacts;
                 if (result == null) return null;
-                return (from d in result select d).FirstOrDefault();
+                return result.FirstOrDefault();
             }
         }
 
