@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -19,7 +20,10 @@ namespace braneTra.Web.Tests
             Site.CreateUser(name, "Secret-9");
             using (var site = new Site())
             {
-                Assert.Contains("Your password has been sent to your email.", await Forgot(site, name + "@example.test"));
+                // From the login page of a visitor whose company is not known yet: the form offers the choice.
+                var link = Regex.Match(await site.GetText("/Account/Login"), "href=\"(/Account/ForgotPassword[^\"]*)\"").Groups[1].Value;
+                Assert.Contains("<option value=\"demo\"", await site.GetText(link));
+                Assert.Contains("Your password has been sent to your email.", await (await site.PostForm(link, link, "Company", "demo", "Email", name + "@example.test")).Content.ReadAsStringAsync());
                 string mail = null;
                 for (int i = 0; i < 40 && mail == null; i++, await Task.Delay(250)) mail = Site.LastMail(name + "@example.test");
                 Assert.Contains("User name: " + name, mail);
